@@ -136,5 +136,25 @@ public enum UnidadeIdade
 public enum UnidadeMedidaMedicamento
 {
     [XmlEnum("1")] Caixa = 0,
-    [XmlEnum("2")] Frasco
+    [XmlEnum("2")] Frasco,
+    [XmlEnum("3")] Unidade
+}
+
+/// <summary>
+/// Blank is 0 and carries its own code, so an unset value still serializes.
+/// </summary>
+public enum SimNaoNull
+{
+    [XmlEnum("")] Nulo = 0,
+    [XmlEnum("S")] Sim,
+    [XmlEnum("N")] Nao
+}
+
+/// <summary>
+/// No codes; the member names are the values sent.
+/// </summary>
+public enum UF
+{
+    AC, AL, AM, AP, BA, CE, DF, ES, GO, MA, MG, MS, MT, PA,
+    PB, PE, PI, PR, RJ, RN, RO, RR, RS, SC, SE, SP, TO
 }

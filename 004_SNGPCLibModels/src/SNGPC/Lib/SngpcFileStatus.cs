@@ -8,5 +8,13 @@ public enum SngpcFileStatus
     Unknown,
     Pending,
     Accepted,
-    Rejected
+    Rejected,
+    /// <summary>
+    /// Received for processing, not yet validated.
+    /// </summary>
+    Processed,
+    /// <summary>
+    /// The agency answered without a verdict yet.
+    /// </summary>
+    NoStatus
 }

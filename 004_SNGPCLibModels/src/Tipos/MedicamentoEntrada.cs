@@ -1,0 +1,24 @@
+using System.Xml.Serialization;
+
+namespace SNGPC.Lib.Models.Tipos;
+
+/// <summary>
+/// Medicine line of a receipt; the therapeutic class comes before the Medicamento elements.
+/// </summary>
+public class MedicamentoEntrada
+{
+    [XmlElement("classeTerapeutica")]
+    public ClasseTerapeutica ClasseTerapeutica { get; set; }
+
+    [XmlElement("registroMSMedicamento")]
+    public required string RegistroMSMedicamento { get; set; }
+
+    [XmlElement("numeroLoteMedicamento")]
+    public required string NumeroLoteMedicamento { get; set; }
+
+    [XmlElement("quantidadeMedicamento")]
+    public int QuantidadeMedicamento { get; set; }
+
+    [XmlElement("unidadeMedidaMedicamento")]
+    public UnidadeMedidaMedicamento UnidadeMedidaMedicamento { get; set; }
+}
