@@ -22,6 +22,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Globalization;
+using PDV.Core.DTOs;
 
 public class ApiClient
 {

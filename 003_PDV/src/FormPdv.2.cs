@@ -9,37 +9,21 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using PDV.Core.Application.DTOs.Pdv;
-using PDV.Core.Infrastructure.ApiClient;
-using PDV.Core.Application.Mappers;
 using PDV.Core.Application.Services;
 using PDV.Core.Domain.Entities;
 using PDV.Core.Domain.Enums;
-using PDV.Core.Infrastructure.Barras;
-using PDV.Core.Infrastructure.Certificados;
 using PDV.Core.Infrastructure.Configuration;
-using PDV.Core.Infrastructure.Database;
-using PDV.Core.Infrastructure.Fiscal;
-using PDV.Core.Infrastructure.Impressao;
 using PDV.Core.Infrastructure.Printing;
-using PDV.Core.Infrastructure.Text;
-using PDV.Core.Infrastructure.Utils;
 using FastReport;
 using PDV.Desktop;
 using PDV.Desktop.Forms;
-using PDV.Desktop.Forms.Certificados;
 using PDV.Desktop.Forms.Balanca;
-using PDV.Desktop.Forms.Dav;
-using PDV.Desktop.Forms.Impressao;
-using PDV.Desktop.Forms.Inutilizacao;
 using PDV.Desktop.Forms.Produtos;
-using PDV.Desktop.Forms.Warnings;
 using PDV.Desktop.Forms.Vendas;
 using PDV.Desktop.Wpf;
-using PDV.Desktop.Wpf.Clientes;
 using PDV.Desktop.Forms.Tef;
 
-namespace PDV;
+namespace PDV.Desktop;
 
 public partial class FormPdv : FormLayoutPadrao
 {

@@ -11,9 +11,8 @@ using PDV.Core.Infrastructure.Data;
 using PDV.Desktop;
 using PDV.Desktop.Forms.Floating;
 using PDV.Desktop.Forms.Vendas;
-using PDV.PDVPrincipal.Atalhos;
 
-namespace PDV;
+namespace PDV.Desktop;
 
 public partial class FormPdv : FormLayoutPadrao
 {
@@ -87,7 +86,7 @@ public partial class FormPdv : FormLayoutPadrao
 
                         if (isCrediario)
                         {
-                            using var formCrediario = new PDV.FormFinalizacaoCrediario(_dbHelper, _totalVendaAtual, _vendaAtual, PDV.Sessao.UsuarioID);
+                            using var formCrediario = new PDV.FormFinalizacaoCrediario(_dbHelper, _totalVendaAtual, _vendaAtual, Sessao.UsuarioID);
                             // If the installment form is cancelled nothing is reset; control falls
                             // to the common clear of the input only.
                             if (formCrediario.ShowDialog() == DialogResult.OK)

@@ -1,6 +1,8 @@
 using System.Drawing; 
 using System.Windows.Forms;
 
+namespace PDV.Desktop;
+
 public partial class FormPdv : PDV.Desktop.FormLayoutPadrao
 {
     // ==================== PALETA ====================

@@ -12,11 +12,9 @@ using System.Drawing;
 using System.Globalization;
 using System.Windows.Forms;
 using System.Linq;
-using PDV.Core.Infrastructure.External.Balanca;
 using System.IO.Ports;
 using PDV.Core.Infrastructure.External.Fiscal;
 using Evvinor.Business.DFe.Xml.NFe;
-using PDV.Core.Infrastructure.External.Tef;
 
 namespace PDV.Desktop
 {

@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using PDV.Domain.Entities;
 
 namespace PDV.Api.DTOs;
 

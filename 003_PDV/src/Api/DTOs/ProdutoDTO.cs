@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using PDV.Domain.Entities;
 
 namespace PDV.Api.DTOs;
 
@@ -23,4 +22,8 @@ public class ResultadoBuscaProdutoDTO
     /// </summary>
     public bool Encontrado { get; set; }
     public string? Mensagem { get; set; }
+}
+
+public class ProdutoDTO
+{
 }

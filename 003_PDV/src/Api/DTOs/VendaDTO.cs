@@ -28,3 +28,7 @@ public class ResultadoVendaDTO
     public string? Mensagem { get; set; }
     public bool Sucesso { get; set; }
 }
+
+public class ItemVendaDTO
+{
+}

@@ -8,28 +8,14 @@ using System.Net.Http;
 using Microsoft.Extensions.Configuration;
 using PDV.Core.Domain.Entities;
 using PDV.Core.Domain.Enums;
-using PDV.Core.Infrastructure.Hardware;
-using PDV.Core.Infrastructure.Hardware.Balanca;
 using PDV.Core.Application.Services.Interfaces;
-using PDV.Core.Application.Services.Implementations;
 using PDV.Core.Infrastructure.Data;
 using PDV.Core.Infrastructure.Printing;
-using PDV.Desktop.Helpers;
-using PDV.Desktop.Forms.Event;
 using PDV.Desktop.Forms.Floating;
 using PDV.Desktop.Forms.Balanca;
-using PDV.Desktop.Forms.Cadastro;
-using PDV.Desktop.Forms.Service;
-using PDV.Desktop.Forms.ContaClientes;
-using PDV.Desktop.Forms.Frente_de_Caixa;
-using PDV.Desktop.Forms.Notas;
-using PDV.Desktop.Forms.Relatorio;
-using PDV.Desktop.Forms.Sistema;
-using PDV.Desktop.Sncpg;
-using PDV.Desktop.Utils;
 using PDV.Desktop.Wpf;
 
-namespace PDV.Desktop.Forms
+namespace PDV.Desktop
 {
     public partial class FormPdv : FormLayoutPadrao
     {

@@ -9,7 +9,7 @@ using PDV.Core.Application.Services.Interfaces;
 using PDV.Core.Domain.Entities;
 using PDV.Core.Infrastructure.Data;
 
-namespace PDV.Desktop.TelaPrincipalPdv
+namespace PDV.Desktop
 {
     /// <summary>
     /// Formulário Principal do PDV

@@ -1,6 +1,5 @@
 using PDV.Core.Domain.Entities;
 using PDV.Core.Infrastructure.Data;
-using PDV.Desktop.Wpf.Helpers;
 using System.Windows;
 using System.Windows.Input;
 using Microsoft.Extensions.Configuration;

@@ -17,7 +17,6 @@ using PDV.Core.Application.Services.Interfaces;
 using PDV.Core.Domain.Entities;
 using PDV.Core.Infrastructure.Data;
 using PDV.Core.Infrastructure.External.Fiscal;
-using PDV.Core.Utils;
 using PDV.Integrations.Tef;
 
 namespace PDV.Desktop.Wpf

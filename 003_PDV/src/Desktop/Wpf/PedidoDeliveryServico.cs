@@ -1,3 +1,4 @@
+using System.Windows;
 using System.Globalization;
 using PDV.Core.Application.DTOs.CupomNaoFiscal;
 using PDV.Core.Application.DTOs.Delivery;

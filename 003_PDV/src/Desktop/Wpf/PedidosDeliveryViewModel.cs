@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Threading;
 using Newtonsoft.Json;
 using PDV.Core.Application.DTOs.Delivery;
-using PDV.Core.Application.DTOs.Venda;
 using PDV.Core.Application.Services;
 using PDV.Core.Application.Services.Interfaces;
 using PDV.Core.Domain.Entities;

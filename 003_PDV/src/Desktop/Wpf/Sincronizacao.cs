@@ -10,7 +10,6 @@ using PDV.Core.Domain.Entities;
 using PDV.Core.Infrastructure.Data;
 using PDV.Core.Infrastructure.External.Fiscal.Modelo55;
 using PDV.Core.Shared.Constants;
-using PDV.Core.Shared.Helpers;
 
 namespace PDV.Desktop.Wpf;
 

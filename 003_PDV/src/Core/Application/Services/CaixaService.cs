@@ -163,9 +163,9 @@ namespace PDV.Core.Application.Services
                 // AbrirCaixaAPI may have replaced the local Id with the server Id and the audit
                 // entry should carry the current one.
                 AuditoriaService.Registrar(
-                    acao: "abertura_caixa",
+                    tipo: "abertura_caixa",
                     descricao: "Caixa aberto",
-                    observacao: string.IsNullOrWhiteSpace(observacao) ? null : observacao,
+                    motivo: string.IsNullOrWhiteSpace(observacao) ? null : observacao,
                     caixaId: _dbHelper.BuscarCaixaAberto(usuarioId)?.Id,
                     valor: valorAbertura
                 );
@@ -328,7 +328,7 @@ namespace PDV.Core.Application.Services
                         "Caixa fechado",
                         caixaId: caixaLocalId > 0 ? caixaLocalId : null,
                         valor: valorFechamento,
-                        detalhesJson: new { valorDinheiro, valorCheque, valorOutros }
+                        dados: new { valorDinheiro, valorCheque, valorOutros }
                     );
 
                     return true;
@@ -431,9 +431,9 @@ namespace PDV.Core.Application.Services
                 AuditoriaService.Registrar(
                     "sangria",
                     "Sangria de caixa",
-                    observacao: observacao,
+                    motivo: observacao,
                     caixaId: caixaId,
-                    vendaIdLocal: idLocal > 0 ? $"#{idLocal}" : null,
+                    referencia: idLocal > 0 ? $"#{idLocal}" : null,
                     valor: valor
                 );
 
@@ -529,9 +529,9 @@ namespace PDV.Core.Application.Services
                 AuditoriaService.Registrar(
                     "suprimento",
                     "Suprimento de caixa",
-                    observacao: observacao,
+                    motivo: observacao,
                     caixaId: caixaId,
-                    vendaIdLocal: idLocal > 0 ? $"#{idLocal}" : null,
+                    referencia: idLocal > 0 ? $"#{idLocal}" : null,
                     valor: valor
                 );
 

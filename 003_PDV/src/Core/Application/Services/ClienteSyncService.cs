@@ -277,8 +277,8 @@ namespace PDV.Core.Application.Services
         }
 
         /// <summary>
-        /// The missing address fields are filled from the issuer and saved, which bumps the sync
-        /// version. Returns false and writes nothing when the issuer is null or nothing was
+        /// The missing address fields are filled from the issuer and saved, which marks it pending
+        /// again. Returns false and writes nothing when the issuer is null or nothing was
         /// missing.
         /// </summary>
         private static bool TentarCompletarEnderecoCliente(
@@ -324,7 +324,7 @@ namespace PDV.Core.Application.Services
             // before the record is saved.
             var cidade = cidades.FirstOrDefault(ci => ci.Id == c.CidadeId.GetValueOrDefault());
             ClienteFormatacao.AplicarCamposDerivados(c, cidade);
-            db.AtualizarCliente(c, incrementarSyncVersion: true);
+            db.AtualizarCliente(c, marcarPendenteEnvio: true);
             return true;
         }
 

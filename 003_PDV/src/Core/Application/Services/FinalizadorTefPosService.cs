@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using PDV.Core.Application.Services.Interfaces;
 using PDV.Core.Domain.Entities;
-using PDV.Core.Infrastructure.Services;
 using PDV.Integrations.Tef;
 
 namespace PDV.Core.Application.Services

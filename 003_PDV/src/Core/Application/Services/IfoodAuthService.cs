@@ -8,7 +8,6 @@ using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PDV.Core.Infrastructure.Configuration;
-using PDV.Core.Infrastructure.Services;
 
 namespace PDV.Core.Application.Services
 {

@@ -5,7 +5,6 @@ using System.Text;
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using PDV.Core.Services.Logging;
 using PDV.Core.Shared.Constants;
 
 namespace PDV.Core.Infrastructure.Configuration;

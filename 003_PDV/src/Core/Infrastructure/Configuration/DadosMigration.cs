@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using PDV.Core.Services.Logging;
 using PDV.Core.Shared.Constants;
 
 namespace PDV.Core.Infrastructure.Configuration;

@@ -411,15 +411,6 @@ private static void TentarExtrairEnderecoResumo(string resumo, ref string bairro
 // DELIVERY — FILA DE SINCRONIZAÇÃO OFFLINE
 // ---------------------------------------------------------------
 
-public sealed class DeliveryFilaSyncRow
-{
-    public int     Id       { get; set; }
-    public int     PedidoId { get; set; }
-    public string  Tipo     { get; set; } = "";
-    public int?    RefTempId{ get; set; }
-    public string  Payload  { get; set; } = "";
-}
-
 public void DeliveryFilaEnqueue(int pedidoId, string tipo, int? refTempId, string payloadJson)
 {
     // At most one CRIAR_PEDIDO is queued per order; repeat calls are ignored. Every other type can

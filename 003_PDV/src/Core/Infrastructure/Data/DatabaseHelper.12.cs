@@ -1,10 +1,7 @@
 using Microsoft.Data.Sqlite;
 using Newtonsoft.Json;
-using PDV.Core.Application.DTOs.Catalogo;
 using PDV.Core.Application.DTOs.Enquetes;
-using PDV.Core.Application.DTOs.Lote;
 using PDV.Core.Domain.Entities;
-using PDV.Core.Infrastructure.Config;
 using System.Data.Common;
 
 namespace PDV.Core.Infrastructure.Data

@@ -1,10 +1,6 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.VisualBasic;
 using PDV.Core.Application.DTOs.ListaPreco;
-using PDV.Core.Configuration;
-using PDV.Core.Infrastructure.Services;
-using PDV.Core.Security;
-using PDV.Wrapper.Placas;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Data.Sqlite;
 using PDV.Core.Domain.Entities;
+using PDV.Core.DTOs;
 
 namespace PDV.Core.Infrastructure.Data
 {

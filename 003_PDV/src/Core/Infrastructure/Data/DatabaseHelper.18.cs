@@ -1,7 +1,4 @@
-using PDV.Core.Configuration;
 using PDV.Core.Domain.Entities;
-using PDV.Core.Infrastructure.Logging;
-using PDV.Core.Infrastructure.Security;
 using Microsoft.Data.Sqlite;
 using System;
 using System.Collections.Generic;

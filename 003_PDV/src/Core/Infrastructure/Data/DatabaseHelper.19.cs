@@ -19,7 +19,7 @@ namespace PDV.Core.Infrastructure.Data
         /// Lists a product's variations ordered by description. When a price list is active, each
         /// variation's price goes through that list.
         /// </summary>
-        public List<ProdutoVariacao> ListarVariacoesProduto(int produtoId, int? listaPrecoAtivaId)
+        public List<ProdutoVariacao> ListarVariacoesProduto(int produtoId, int? listaPrecoAtivaId = null)
         {
             var lista = new List<ProdutoVariacao>();
             // A non-positive id returns an empty list without opening a connection.
@@ -108,7 +108,7 @@ namespace PDV.Core.Infrastructure.Data
         /// Lists the active products that share one grid reference, ordered by grid label and then
         /// name. A missing status counts as active.
         /// </summary>
-        public List<Produto> ListarVariacoesGrade(string? referenciaGrade, int? listaPrecoAtivaId)
+        public List<Produto> ListarVariacoesGrade(string? referenciaGrade, int? listaPrecoAtivaId = null)
         {
             var lista = new List<Produto>();
             if (string.IsNullOrWhiteSpace(referenciaGrade))
@@ -385,21 +385,6 @@ namespace PDV.Core.Infrastructure.Data
             };
 
             return p;
-        }
-
-        /// <summary>
-        /// Counts of local records still waiting to sync or still open, meant for display before
-        /// closing or syncing.
-        /// </summary>
-        public record ResumoPendenciasSync
-        {
-            public int FilaMesas { get; init; }
-            public int FilaDelivery { get; init; }
-            public int CuponsNaoEnviados { get; init; }
-            public int ClientesNaoEnviados { get; init; }
-            public int OrcamentosPendentes { get; init; }
-            public int PedidosDeliveryLocais { get; init; }
-            public int ComandasAbertas { get; init; }
         }
 
         /// <summary>

@@ -8,14 +8,12 @@ using System.Data;
 using System.Linq.Expressions;
 using System.Text.Json;
 using PDV.Core.Domain.Entities;
-using PDV.Core.Domain.Services;
 using PDV.Core.Application.DTOs;
 using PDV.Core.Application.DTOs.Delivery;
 using PDV.Core.Application.DTOs.Enquetes;
 using System.Text;
 using PDV.Core.Infrastructure.Configuration;
 using PDV.Core.Infrastructure.Data.Repositories.Interfaces;
-using PDV.Core.Infrastructure.GeoIp;
 using PDV.Desktop.Wpf;
 
 namespace PDV.Core.Infrastructure.Data;

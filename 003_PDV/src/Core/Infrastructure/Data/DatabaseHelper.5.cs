@@ -1,7 +1,4 @@
-using FastReport.Design;
 using Microsoft.Data.Sqlite;
-using PDV.CTN;
-using PDV.Fiscal;
 using System;
 using System.Collections.Generic;
 using System.Text;

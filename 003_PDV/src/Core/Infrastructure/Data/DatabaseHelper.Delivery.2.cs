@@ -72,7 +72,7 @@ namespace PDV.Core.Infrastructure.Data
 
             // The field comparison only scans today's local orders. An order from another day is
             // not found by customer, value and time.
-            foreach (var local in ListarPedidosDeliveryLocal(null, somenteDoDia: true))
+            foreach (var local in ListarPedidosDeliveryLocal(null, apenasHoje: true))
             {
                 if (PedidoDeliveryCorrespondem(local, api))
                     return local;

@@ -4,7 +4,6 @@ using System.Text.Json.Serialization;
 using System.Collections.Generic; // Adicionado para List<>  
 using System.Buffers;  
 using System.Diagnostics;  
-using PDV.Infrastructure.Configuration;  
 using Microsoft.Data.Sqlite;
 
 namespace PDV.Core.Infrastructure.Data

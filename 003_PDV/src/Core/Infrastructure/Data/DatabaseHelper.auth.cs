@@ -4,10 +4,8 @@ using System.Text.Json.Serialization;
 using System.Collections.Generic; // Adicionado para List<>  
 using System.Buffers;  
 using System.Diagnostics;  
-using PDV.Infrastructure.Configuration;  
 using Microsoft.Data.Sqlite;  
 using PDV.Core.Domain.Entities;  
-using PDV.Core.Domain.Utils;  
 using System.Security.Cryptography;
 
 namespace PDV.Core.Infrastructure.Data
@@ -207,31 +205,6 @@ namespace PDV.Core.Infrastructure.Data
             return usuario;
         }
 
-        private static Usuario LerUsuario(SqliteDataReader reader)
-        {
-            return new Usuario
-            {
-                Id = reader.GetInt32(0),
-                Name = reader.GetString(1),
-                Email = reader.GetString(2),
-                Admin = reader.GetInt32(3) == 1,
-                NotificacaoCardapio = reader.GetInt32(4) == 1,
-                NotificacaoMarketplace = reader.GetInt32(5) == 1,
-                NotificacaoEcommerce = reader.GetInt32(6) == 1,
-                EscolherLocalidadeVenda = reader.GetInt32(7) == 1,
-                Status = reader.GetInt32(8) == 1,
-                EmpresaId = reader.GetInt32(9),
-                EmpresaNome = reader.IsDBNull(10) ? null : reader.GetString(10),
-                AppName = reader.IsDBNull(11) ? null : reader.GetString(11),
-                AppDescription = reader.IsDBNull(12) ? null : reader.GetString(12),
-                CreatedAt = reader.IsDBNull(13) ? DateTime.Now : DateTime.Parse(reader.GetString(13)),
-                UpdatedAt = reader.IsDBNull(14) ? DateTime.Now : DateTime.Parse(reader.GetString(14)),
-                Imagem = reader.IsDBNull(15) ? null : reader.GetString(15),
-                TemaPadrao = reader.IsDBNull(16) ? null : reader.GetString(16),
-                FinalizacaoPdv = reader.IsDBNull(17) ? null : reader.GetString(17),
-            };
-        }
-
         /// <summary>
         /// This returns the row matching the email if there is one. Otherwise it returns the most
         /// recently inserted user of any email. It returns null only when the table is empty, and
@@ -257,6 +230,19 @@ namespace PDV.Core.Infrastructure.Data
 
             using var reader = cmd.ExecuteReader();
             return reader.Read() ? LerUsuario(reader) : null;
+        }
+
+        /// <summary>
+        /// Bancos antigos criaram usuarios sem as colunas que vieram depois: acrescenta as que
+        /// faltam, logo após o CREATE.
+        /// </summary>
+        private static void EnsureUsuariosTableMigration(SqliteConnection connection)
+        {
+            foreach (var coluna in new[] { "empresa_nome", "app_name", "app_description", "imagem", "tema_padrao", "finalizacao_pdv", "senha_hash" })
+            {
+                if (!ColunaExiste(connection, "usuarios", coluna))
+                    Exec(connection, $"ALTER TABLE usuarios ADD COLUMN {coluna} TEXT;");
+            }
         }
 
         #endregion

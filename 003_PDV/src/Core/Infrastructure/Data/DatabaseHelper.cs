@@ -1,12 +1,6 @@
 using Microsoft.Data.Sqlite;
 using PDV.Core.Domain;
-using PDV.Core.Domain.Models;
-using PDV.Core.Domain.Models.DTO;
-using PDV.Services.Fiscal;
-using PDV.Services.Fiscal.Mapeamento;
-using PDV_PRO.Core.Infrastructure.Data;
 using System.Data.Common;
-using static PDV.Core.Domain.Models.DocumentoFiscalValidacaoResultado;
 
 namespace PDV.Core.Infrastructure.Data
 {

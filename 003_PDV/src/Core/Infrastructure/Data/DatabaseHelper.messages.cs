@@ -3,7 +3,6 @@ using Microsoft.Data.Sqlite;
 using System.Text.Json.Serialization;  
 using System.Collections.Generic; // Adicionado para List<>  
 using System.Buffers;  
-using PDV.Infrastructure.Configuration;  
 using Microsoft.Data.Sqlite;
 
 namespace PDV.Core.Infrastructure.Data
@@ -170,11 +169,11 @@ namespace PDV.Core.Infrastructure.Data
                     Autorizacao = reader.IsDBNull(7) ? null : reader.GetString(7),
                     Motivo = reader.IsDBNull(8) ? null : reader.GetString(8),
                     Referencia = reader.IsDBNull(9) ? null : reader.GetString(9),
-                    ProdutoId = reader.IsDBNull(10) ? (long?)null : reader.GetInt64(10),
+                    ProdutoId = reader.IsDBNull(10) ? (int?)null : reader.GetInt32(10),
                     ProdutoNome = reader.IsDBNull(11) ? null : reader.GetString(11),
-                    Quantidade = reader.IsDBNull(12) ? (double?)null : reader.GetDouble(12),
-                    Valor = reader.IsDBNull(13) ? (double?)null : reader.GetDouble(13),
-                    ValorAnterior = reader.IsDBNull(14) ? (double?)null : reader.GetDouble(14),
+                    Quantidade = reader.IsDBNull(12) ? (decimal?)null : reader.GetDecimal(12),
+                    Valor = reader.IsDBNull(13) ? (decimal?)null : reader.GetDecimal(13),
+                    ValorAnterior = reader.IsDBNull(14) ? (decimal?)null : reader.GetDecimal(14),
                     DadosJson = reader.IsDBNull(15) ? null : reader.GetString(15),
                     Terminal = reader.IsDBNull(16) ? string.Empty : reader.GetString(16),
                     OcorridoEm = oc == default ? DateTime.Now : oc,

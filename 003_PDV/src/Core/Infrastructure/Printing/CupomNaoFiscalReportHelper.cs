@@ -2,7 +2,6 @@ using PDV.Core.Application.DTOs.CupomNaoFiscal;
 using PDV.Core.Domain.Entities;
 using PDV.Core.Shared.Constants;
 using FastReport;
-using FastReport.Data;
 using FastReport.Utils;
 using System.Drawing;
 

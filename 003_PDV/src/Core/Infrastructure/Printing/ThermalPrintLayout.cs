@@ -127,7 +127,7 @@ public static class ThermalPrintLayout
 
     /// <summary>Converte emojis e símbolos comuns para texto seguro na térmica.</summary>
     private static string TxtDelivery(string? texto) =>
-        TextoImpressaoProducao.ParaImpressora(texto, highlightEmojis: true);
+        TextoImpressaoProducao.ParaImpressora(texto);
 
     private static void AppendLinhasEnvolvidas(EscPos escpos, string texto, int col, bool negrito = false)
     {

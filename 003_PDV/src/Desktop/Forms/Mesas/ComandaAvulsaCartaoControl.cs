@@ -1,3 +1,5 @@
+using System.Drawing;
+using System.Windows.Forms;
 using System.Drawing.Drawing2D;
 using PDV.Core.Domain.Entities;
 

@@ -1,7 +1,5 @@
 using System;
 using PDV.Core.Domain.Entities;
-using PDV.Infrastructure.Data;
-using PDV.Infrastructure.Services.Print;
 
 namespace PDV.Desktop.Forms.Mesas
 {

@@ -6,10 +6,6 @@ using System.Drawing;
 using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
-using PDV.Application.Services;
-using PDV.Shared.DTOs;
-using PDV.Shared.Helpers;
-using PDV.Application;
 using PDV.Desktop.Forms.Produtos;
 
 namespace PDV.Desktop.Forms.Mesas

@@ -8,8 +8,6 @@ using System.Drawing;
 using PDV.Core.Domain.Entities;
 using PDV.Core.Infrastructure.Data;
 using PDV.Core.Application.Services;
-using PDV.Desktop.Utils;
-using PDV.Desktop.Forms.Fiscal;
 using System.Drawing.Drawing2D;
 using System.Globalization;
 using Newtonsoft.Json;

@@ -1,11 +1,10 @@
+using System.Windows.Forms;
 using PDV.Core.Application.DTOs.CupomNaoFiscal;
 using PDV.Core.Application.Services;
 using PDV.Core.Application.Services.Interfaces;
 using PDV.Core.Domain.Entities;
 using PDV.Core.DTOs;
-using PDV.Desktop.Forms.Cupom;
 using PDV.Desktop.Forms.Floating;
-using PDV.Desktop.Forms.Mesas.Models;
 using System.Globalization;
 using PDV.Desktop.Wpf;
 using PDV.Core.Infrastructure.Data;
@@ -17,7 +16,6 @@ using PDV.Core.Application.Services;
 using PDV.Core.Domain.Entities;
 using PDV.Core.DTOs;
 using PDV.Desktop.Forms.Mesas;
-using PDV.Desktop.Forms.Mesas.Models;
 
 public partial class FormMesas : FormLayoutPadrao
 {

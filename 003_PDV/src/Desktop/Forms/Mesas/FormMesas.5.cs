@@ -1,6 +1,5 @@
 using System.Drawing;
 using System.Windows.Forms;
-using PDV.Desktop.Controls;
 
 namespace PDV.Desktop.Forms.Mesas
 {

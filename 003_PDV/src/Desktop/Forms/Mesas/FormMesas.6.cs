@@ -3,12 +3,9 @@ using System.Windows.Forms;
 using System.Drawing;
 using System.Globalization;
 using PDV.Core.Domain.Entities;
-using PDV.Core.Infrastructure.Http;
-using PDV.Core.Infrastructure.Threading;
 using PDV.Core.Infrastructure.Data;
 using PDV.Desktop.Forms.Produtos;
 using SNGPC.Lib;
-using PDV.Desktop.Forms.Menus;
 using System.Linq;
 
 namespace PDV.Desktop.Forms.Mesas

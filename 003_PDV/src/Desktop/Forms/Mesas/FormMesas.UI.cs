@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using PDV.Core.Domain.Entities;
-using PDV.Infrastructure.Data;
 
 namespace PDV.Desktop.Forms.Mesas
 {

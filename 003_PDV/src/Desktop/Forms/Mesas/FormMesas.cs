@@ -14,7 +14,6 @@ using PDV.Core.Domain.Entities;
 using PDV.Core.Domain.Enums;
 using PDV.Core.Infrastructure.Data;
 using PDV.Core.Infrastructure.External.Fiscal;
-using PDV.WinForms;
 
 namespace PDV.Desktop.Forms.Mesas;
 
@@ -310,7 +309,7 @@ public partial class FormMesas : FormLayoutPadrao
     private async Task SincronizarAsync()
     {
         SetStatus("Enviando alterações locais (fila)...");
-        PDV.Core.Infrastructure.Logging.Logger.Info(
+        Logger.Info(
             $"SincronizarAsync: fila antes={_db.MesasFilaContar()}", "Mesas");
         // The local queue is sent before the layout is fetched. Offline changes reach the server
         // first, and the server's answer then already reflects them. A queue failure does not stop
@@ -318,14 +317,14 @@ public partial class FormMesas : FormLayoutPadrao
         try
         {
             var (filaOk, filaErr) = await _api.ProcessarFilaMesasAsync(_db);
-            PDV.Core.Infrastructure.Logging.Logger.Info(
+            Logger.Info(
                 $"SincronizarAsync: ProcessarFila OK={filaOk} err={filaErr} filaDepois={_db.MesasFilaContar()}", "Mesas");
             if (!filaOk)
                 SetStatus("⚠ Fila: " + filaErr + " — tente de novo com F5.");
         }
         catch (Exception ex)
         {
-            PDV.Core.Infrastructure.Logging.Logger.Error("SincronizarAsync: ProcessarFila exceção", ex, "Mesas");
+            Logger.Error("SincronizarAsync: ProcessarFila exceção", ex, "Mesas");
             SetStatus("⚠ Fila: " + ex.Message);
         }
 

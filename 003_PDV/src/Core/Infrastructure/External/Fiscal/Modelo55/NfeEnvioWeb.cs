@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using PDV.Core.Domain.Entities;
 using PDV.Core.Infrastructure.Data;
+using PDV.Core.DTOs;
 
 namespace PDV.Core.Infrastructure.External.Fiscal.Modelo55;
 

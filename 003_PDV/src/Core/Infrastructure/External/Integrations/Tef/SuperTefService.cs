@@ -2,11 +2,9 @@ using System;
 using System.Drawing.Printing;
 using System.Threading;
 using System.Threading.Tasks;
-using PDV.Core.Domain.Entities.Payments;
 using PDV.Integrations.Tef;
 using PDV.Core.Infrastructure;
 using PDV.Core.Infrastructure.Configuration;
-using PDV.Core.Infrastructure.Logging;
 using Microsoft.Extensions.Configuration;
 
 namespace PDV.Core.Infrastructure.External.Integrations.Tef
@@ -158,12 +156,11 @@ namespace PDV.Core.Infrastructure.External.Integrations.Tef
                     _config.ClienteChave,
                     posId,
                     transactionType,
+                    installmentCount: 1,
                     installmentType: 1,
-                    installmentNumber: 1,
-                    valor,
-                    orderId,
-                    orderDescription,
-                    useQrCode: true
+                    amount: valor,
+                    orderId: orderId,
+                    description: orderDescription
                 );
 
                 int paymentUniqueid = pagamento.PaymentUniqueid;

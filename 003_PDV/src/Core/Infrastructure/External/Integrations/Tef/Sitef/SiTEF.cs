@@ -5,7 +5,6 @@ using System.Xml;
 using PDV.Integrations.Tef;
 using PDV.Core.Infrastructure;
 using PDV.Core.Infrastructure.Configuration;
-using PDV.Core.Infrastructure.Logging;
 using Microsoft.Extensions.Configuration;
 using Formatting = System.Xml.Formatting;
 

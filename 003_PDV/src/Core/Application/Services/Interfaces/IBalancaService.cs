@@ -1,0 +1,7 @@
+namespace PDV.Core.Application.Services.Interfaces
+{
+    public interface IBalancaService
+    {
+        string LerPesoBalanca();
+    }
+}

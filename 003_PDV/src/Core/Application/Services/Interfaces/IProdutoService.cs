@@ -1,0 +1,6 @@
+namespace PDV.Core.Application.Services.Interfaces
+{
+    public interface IProdutoService
+    {
+    }
+}

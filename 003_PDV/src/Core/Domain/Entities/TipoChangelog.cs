@@ -1,0 +1,10 @@
+namespace PDV.Core.Domain.Entities
+{
+    public enum TipoChangelog
+    {
+        Novidade,
+        Melhoria,
+        Correcao,
+        EmBreve
+    }
+}

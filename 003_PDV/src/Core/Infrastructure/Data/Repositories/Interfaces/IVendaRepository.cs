@@ -1,0 +1,5 @@
+namespace PDV.Core.Infrastructure.Data.Repositories.Interfaces;
+
+public interface IVendaRepository
+{
+}
