@@ -480,6 +480,10 @@ namespace PDV.Desktop;
 
     ThermalPrintLayout.ApplyDavFromConfiguration(config);
 
+    // Endereço da API SNGPC da Anvisa (Sngpc:BaseUrl); sem a chave fica o padrão de SNGPCWS.
+    if (!string.IsNullOrWhiteSpace(config["Sngpc:BaseUrl"]))
+      SNGPC.Lib.SNGPCWS.UrlBase = config["Sngpc:BaseUrl"]!;
+
     var services = new ServiceCollection();
 
     var dbPath = ApplicationConstants.GetCaminhoBanco();

@@ -466,6 +466,16 @@ namespace PDV.Desktop.Wpf
         }
 
         /// <summary>
+        /// Só os dígitos do CNPJ; null quando vazio ou sem os 14 dígitos, para o chamador cair no
+        /// cnpjEmissor do XML salvo.
+        /// </summary>
+        private static string? NormalizarCnpj(string? cnpj)
+        {
+            var digitos = new string((cnpj ?? string.Empty).Where(char.IsAsciiDigit).ToArray());
+            return digitos.Length == 14 ? digitos : null;
+        }
+
+        /// <summary>
         /// The date is parsed with InvariantCulture and only the date part is kept. If the element
         /// is missing or the text cannot be parsed, the result is null.
         /// </summary>
@@ -607,6 +617,22 @@ namespace PDV.Desktop.Wpf
                 Insumos = Array.Empty<InsumoInventario>()
             }
         };
+
+        /// <summary>
+        /// Mensagem de movimentação sem operações para o período escolhido, com o CNPJ e o CPF do
+        /// cabeçalho do inventário. Sem início ou fim do período, lança, e ExecutarSngpcAsync registra
+        /// a falha.
+        /// </summary>
+        private MovimentacaoSngpc CriarMovimentacaoVazia()
+        {
+            if (DtMovimentoInicio.SelectedDate is not DateTime inicio || DtMovimentoFim.SelectedDate is not DateTime fim)
+                throw new InvalidOperationException("Informe o início e o fim do período da movimentação.");
+            return new MovimentacaoSngpc
+            {
+                Cabecalho = new MovimentacaoCabecalho { CnpjEmissor = TxtInventarioCnpj.Text.Trim(), CpfTransmissor = TxtInventarioCpf.Text.Trim(), DataInicio = inicio.Date, DataFim = fim.Date },
+                Corpo = new MovimentacaoCorpo()
+            };
+        }
 
         private void AdicionarMovimento_Click(object sender, RoutedEventArgs e)
         {
