@@ -1,10 +1,20 @@
+using System.Net;
+using System.Net.Sockets;
 using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.Configuration;
 using PDV.Core.Infrastructure.Data;
+using PDV.Core.Shared.Constants;
+using Xunit;
+
+// Os testes dividem estado do processo (Sessao, a pasta de dados, o banco do programa).
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace PDV.Tests;
 
 /// <summary>
-/// Banco SQLite novo numa pasta temporária, com o schema do PDV (DatabaseHelper.CriarTabelas).
+/// Banco SQLite novo com o schema do PDV (DatabaseHelper.CriarTabelas): numa pasta temporária, ou
+/// no caminho do banco do programa (ApplicationConstants.GetCaminhoBanco), que os serviços
+/// estáticos (auditoria) abrem sozinhos.
 /// </summary>
 public sealed class BancoTemporario : IDisposable
 {
@@ -12,9 +22,16 @@ public sealed class BancoTemporario : IDisposable
     public string Caminho { get; }
     public DatabaseHelper Db { get; }
 
-    public BancoTemporario(bool criarTabelas = true)
+    public BancoTemporario(bool criarTabelas = true, bool bancoDoPrograma = false)
     {
         Caminho = Path.Combine(Pasta, "Banco.sqlite");
+        if (bancoDoPrograma)
+        {
+            Caminho = ApplicationConstants.GetCaminhoBanco();
+            Directory.CreateDirectory(Path.GetDirectoryName(Caminho)!);
+            SqliteConnection.ClearAllPools();
+            File.Delete(Caminho);
+        }
         Db = new DatabaseHelper(Caminho);
         if (criarTabelas) Db.CriarTabelas();
     }
@@ -39,5 +56,30 @@ public sealed class BancoTemporario : IDisposable
     {
         SqliteConnection.ClearAllPools();
         try { Directory.Delete(Pasta, true); } catch (IOException) { }
+    }
+}
+
+public static class Configuracao
+{
+    /// <summary>Uma porta de 127.0.0.1 livre no momento (nada escuta nela).</summary>
+    public static int PortaLivre()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        var porta = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return porta;
+    }
+
+    /// <summary>appsettings com a API da nuvem num endereço de 127.0.0.1 (sem servidor, se nenhum for dado).</summary>
+    public static IConfiguration Api(string? baseUrl = null, params (string chave, string valor)[] extras)
+    {
+        var valores = new Dictionary<string, string?>
+        {
+            ["API:Ambiente"] = "Personalizado",
+            ["API:BaseUrl"] = baseUrl ?? $"http://127.0.0.1:{PortaLivre()}",
+        };
+        foreach (var (chave, valor) in extras) valores[chave] = valor;
+        return new ConfigurationBuilder().AddInMemoryCollection(valores).Build();
     }
 }

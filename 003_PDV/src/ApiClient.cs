@@ -75,7 +75,7 @@ public class ApiClient
         _httpClient.BaseAddress = new Uri(_baseUrl);
         // The token is sent as the raw Authorization header value, with no scheme prefix. Every
         // request made through this client carries it.
-        _httpClient.DefaultRequestHeaders.Add("Authorization", _token);
+        _httpClient.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", _token);
         Logger.Info(
             $"[AUTH] ApiClient iniciado | BaseURL={_baseUrl} | Token appsettings={FormatTokenLog(tokenAppSettings)} | Token sync efetivo={FormatTokenLog(_token)} | AdminToken=gerenciar-planos (separado)",
             CONTEXTO_API);

@@ -228,7 +228,7 @@ namespace PDV.Core.Application.Services
             try
             {
                 using var request = new HttpRequestMessage(HttpMethod.Post, url);
-                request.Headers.Add("Authorization", Sessao.Tokem);
+                request.Headers.TryAddWithoutValidation("Authorization", Sessao.Tokem);
                 request.Headers.Add("Accept", "application/json");
                 request.Content = new StringContent(JsonConvert.SerializeObject(payload), Encoding.UTF8, "application/json");
 

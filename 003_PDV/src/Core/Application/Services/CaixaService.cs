@@ -54,7 +54,7 @@ namespace PDV.Core.Application.Services
                 var url = $"{baseUrl}/api/v1/caixa/open?usuario_id={usuarioId}";
 
                 var request = new HttpRequestMessage(HttpMethod.Get, url);
-                request.Headers.Add("Authorization", Sessao.Tokem);
+                request.Headers.TryAddWithoutValidation("Authorization", Sessao.Tokem);
 
                 // The call blocks on .Result, so this method runs synchronously and any network
                 // exception lands in the catch below, which returns null.
@@ -140,7 +140,7 @@ namespace PDV.Core.Application.Services
                 {
                     EmpresaId = Sessao.WebEmpId,
                     UsuarioId = usuarioId,
-                    ValorAbertura = valorAbertura.ToString("F2"),
+                    ValorAbertura = valorAbertura.ToString("F2", System.Globalization.CultureInfo.InvariantCulture),
                     Observacao = observacao,
                     Status = 1,
                     CreatedAt = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
@@ -203,7 +203,7 @@ namespace PDV.Core.Application.Services
                 var content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
 
                 var request = new HttpRequestMessage(HttpMethod.Post, url);
-                request.Headers.Add("Authorization", Sessao.Tokem);
+                request.Headers.TryAddWithoutValidation("Authorization", Sessao.Tokem);
                 request.Content = content;
 
                 var response = _httpClient.SendAsync(request).Result;
@@ -301,10 +301,10 @@ namespace PDV.Core.Application.Services
                 }
 
                 // Atualiza local primeiro
-                bool localSuccess = _dbHelper.FecharCaixaLocal(usuarioId, valorFechamento.ToString("F2"),
-                                                                valorDinheiro.ToString("F2"),
-                                                                valorCheque.ToString("F2"),
-                                                                valorOutros.ToString("F2"));
+                bool localSuccess = _dbHelper.FecharCaixaLocal(usuarioId, valorFechamento.ToString("F2", System.Globalization.CultureInfo.InvariantCulture),
+                                                                valorDinheiro.ToString("F2", System.Globalization.CultureInfo.InvariantCulture),
+                                                                valorCheque.ToString("F2", System.Globalization.CultureInfo.InvariantCulture),
+                                                                valorOutros.ToString("F2", System.Globalization.CultureInfo.InvariantCulture));
 
                 // A false result means there was no open register to close, and the server is not
                 // called in that case.
@@ -363,17 +363,17 @@ namespace PDV.Core.Application.Services
                 {
                     empresa_id = empresaId,
                     usuario_id = usuarioId,
-                    valor_fechamento = valorFechamento.ToString("F2"),
-                    valor_dinheiro = valorDinheiro.ToString("F2"),
-                    valor_cheque = valorCheque.ToString("F2"),
-                    valor_outros = valorOutros.ToString("F2")
+                    valor_fechamento = valorFechamento.ToString("F2", System.Globalization.CultureInfo.InvariantCulture),
+                    valor_dinheiro = valorDinheiro.ToString("F2", System.Globalization.CultureInfo.InvariantCulture),
+                    valor_cheque = valorCheque.ToString("F2", System.Globalization.CultureInfo.InvariantCulture),
+                    valor_outros = valorOutros.ToString("F2", System.Globalization.CultureInfo.InvariantCulture)
                 };
 
                 var json = Newtonsoft.Json.JsonConvert.SerializeObject(requestData);
                 var content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
 
                 var request = new HttpRequestMessage(HttpMethod.Post, url);
-                request.Headers.Add("Authorization", Sessao.Tokem);
+                request.Headers.TryAddWithoutValidation("Authorization", Sessao.Tokem);
                 request.Content = content;
 
                 var response = _httpClient.SendAsync(request).Result;
@@ -476,7 +476,7 @@ namespace PDV.Core.Application.Services
                 var content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
 
                 var request = new HttpRequestMessage(HttpMethod.Post, url);
-                request.Headers.Add("Authorization", Sessao.Tokem);
+                request.Headers.TryAddWithoutValidation("Authorization", Sessao.Tokem);
                 request.Headers.Add("Accept", "application/json");
                 request.Content = content;
 
@@ -573,7 +573,7 @@ namespace PDV.Core.Application.Services
 
                 // This request has no Accept header, unlike the withdrawal request.
                 var request = new HttpRequestMessage(HttpMethod.Post, url);
-                request.Headers.Add("Authorization", Sessao.Tokem);
+                request.Headers.TryAddWithoutValidation("Authorization", Sessao.Tokem);
                 request.Content = content;
 
                 var response = _httpClient.SendAsync(request).Result;

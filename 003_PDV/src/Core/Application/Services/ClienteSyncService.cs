@@ -181,7 +181,7 @@ namespace PDV.Core.Application.Services
                 if (idLocal < 0)
                     db.SubstituirClienteAposSync(idLocal, saved);
                 else
-                    db.MarcarClienteEnviado(saved.Id);
+                    db.MarcarClienteEnviado(idLocal);
 
                 status?.Invoke($"✓ Cliente \"{nomeExibicao}\" enviado à API (ID {saved.Id})");
                 return (true, null);

@@ -175,7 +175,7 @@ namespace PDV.Core.Application.Services
         private static void AdicionarCabecalhos(HttpRequestMessage request)
         {
             // The token is sent as the raw Authorization value, with no scheme prefix added.
-            request.Headers.Add("Authorization", Sessao.Tokem);
+            request.Headers.TryAddWithoutValidation("Authorization", Sessao.Tokem);
             request.Headers.Add("Accept", "application/json");
         }
     }

@@ -380,6 +380,17 @@ namespace PDV.Core.Application.Services
         }
 
         /// <summary>
+        /// Id local de um pedido cujo id iFood não é numérico (UUID): o mesmo em toda execução,
+        /// positivo, tirado do SHA-256 do id.
+        /// </summary>
+        private static int IdEstavel(string orderId)
+        {
+            var hash = System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(orderId ?? ""));
+            var id = BitConverter.ToInt32(hash, 0) & int.MaxValue;
+            return id == 0 ? 1 : id;
+        }
+
+        /// <summary>
         /// Always returns a DTO and never null. Every missing field falls back to a fixed text, 0,
         /// or the current time.
         /// </summary>
@@ -389,7 +400,7 @@ namespace PDV.Core.Application.Services
             var idNumerico = ParseInt(json["id"]?.ToString() ?? orderId, 0);
             var pedido = new PedidoDeliveryResumoDto
             {
-                Id = idNumerico > 0 ? idNumerico : Math.Abs(orderId.GetHashCode()),
+                Id = idNumerico > 0 ? idNumerico : IdEstavel(orderId),
                 NumeroSequencial = ParseInt(json["sequence"]?.ToString() ?? json["orderNumber"]?.ToString() ?? json["id"]?.ToString(), 0),
                 Estado = NormalizarEstadoPedidoIfood((json["orderStatus"] ?? json["status"] ?? "novo").ToString()),
                 ValorTotal = ParseDecimal(json["totalPrice"] ?? json["total"] ?? json["totalAmount"], 0m),

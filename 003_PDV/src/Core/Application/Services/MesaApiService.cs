@@ -99,8 +99,8 @@ namespace PDV.Core.Application.Services
 
         /// <summary>
         /// Numbers are read directly. Strings are tried first in invariant culture, then pt-BR, so
-        /// "12.5" and "12,5" both give 12.5. Note that with NumberStyles.Any, invariant parsing
-        /// reads "1,5" as 15 before pt-BR is ever tried.
+        /// "12.5" and "12,5" both give 12.5. The invariant try takes no thousands separator, so a
+        /// comma always falls through to pt-BR.
         /// </summary>
         private static decimal TokenDecimal(JToken t, decimal fallback = 0m)
         {
@@ -118,7 +118,7 @@ namespace PDV.Core.Application.Services
             if (string.IsNullOrEmpty(s))
                 return fallback;
             if (decimal.TryParse(s,
-                    NumberStyles.Any,
+                    NumberStyles.Float,
                     CultureInfo.InvariantCulture,
                     out var d))
                 return d;

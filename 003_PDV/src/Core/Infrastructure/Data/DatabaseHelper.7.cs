@@ -370,16 +370,14 @@ namespace PDV.Core.Infrastructure.Data
                     if (valorLancado < 0)
                         valorLancado = 0;
                     var cmd = conn.CreateCommand();
-                    cmd.CommandText = @"UPDATE cupom_pagamentos
+                    cmd.CommandText = @"UPDATE cupom_pagamento
                                                 SET valor_total = $valor_total,
                                                     valor_pago = $valor_pago,
-                                                    troco = $troco,
-                                                    updated_at = $updated
+                                                    troco = $troco
                                                 WHERE id = $id AND cupom_id = $cupom_id";
                     cmd.Parameters.AddWithValue("$valor_total", valorLancado);
                     cmd.Parameters.AddWithValue("$valor_pago", vp);
                     cmd.Parameters.AddWithValue("$troco", tr);
-                    cmd.Parameters.AddWithValue("$updated", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                     cmd.Parameters.AddWithValue("$id", pagamento.Id);
                     cmd.Parameters.AddWithValue("$cupom_id", cupomId);
                     cmd.ExecuteNonQuery();
