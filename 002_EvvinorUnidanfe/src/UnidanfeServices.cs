@@ -138,7 +138,7 @@ namespace Evvinor.Unidanfe
 
                         var errorCode = process.ExitCode;
 
-                        if (errorCode != 0 && output.Length > 8 && string.IsNullOrWhiteSpace(output.Substring(7)))
+                        if (errorCode != 0)
                         {
                             throw new UnidanfeException($"{output}{Environment.NewLine}ErrorCode:{errorCode}");
                         }
