@@ -117,6 +117,18 @@ internal sealed class ServidorHttp
         ouvinte?.Close();
     }
 
+    /// <summary>Para os programas de stubs/: espera Ctrl+C.</summary>
+    public static Task EsperarCtrlC()
+    {
+        var fim = new TaskCompletionSource();
+        Console.CancelKeyPress += (_, e) =>
+        {
+            e.Cancel = true;
+            fim.TrySetResult();
+        };
+        return fim.Task;
+    }
+
     private async Task LacoAsync(HttpListener ouvinte)
     {
         while (ouvinte.IsListening)

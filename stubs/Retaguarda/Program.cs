@@ -1,6 +1,7 @@
 // Substituto da retaguarda na nuvem do produto, como programa:
 //   dotnet run --project stubs/Retaguarda -- <porta> [dados.json]
 // Sem arquivo, usa retaguarda.exemplo.json (copiado ao lado do executável).
+using PDV.Stubs;
 using PDV.Stubs.Retaguarda;
 
 var porta = args.Length > 0 ? int.Parse(args[0]) : 5081;
@@ -10,10 +11,4 @@ using var servidor = ServidorRetaguarda.DeArquivo(dados);
 servidor.Iniciar(porta);
 Console.WriteLine($"Retaguarda (substituto) em http://127.0.0.1:{porta} com {dados}. Ctrl+C encerra.");
 
-var fim = new TaskCompletionSource();
-Console.CancelKeyPress += (_, e) =>
-{
-    e.Cancel = true;
-    fim.TrySetResult();
-};
-await fim.Task;
+await ServidorHttp.EsperarCtrlC();
