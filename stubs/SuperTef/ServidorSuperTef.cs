@@ -68,7 +68,7 @@ public sealed class ServidorSuperTef : IDisposable
             : tipo is not ("0" or "1" or "2" or "3") ? "Tipo de transação inválido."
             : null;
         if (erro != null)
-            return Resposta.Json(new JsonObject { ["status"] = false, ["errors"] = new JsonArray(new JsonArray(erro)) }, 422);
+            return Falha(erro);
 
         var id = _pagamentos.Count + 1;
         var pagamento = new JsonObject
@@ -97,7 +97,7 @@ public sealed class ServidorSuperTef : IDisposable
     {
         var id = r.Parametro(0);
         if (!_pagamentos.TryGetValue(id, out var p))
-            return Resposta.Json(new JsonObject { ["status"] = false, ["errors"] = new JsonArray(new JsonArray("Pagamento não encontrado.")) });
+            return Falha("Pagamento não encontrado.");
 
         var consultas = p.Consultas + 1;
         _pagamentos[id] = (p.Pagamento, consultas);
@@ -125,4 +125,8 @@ public sealed class ServidorSuperTef : IDisposable
             ["acquirer_cnpj"] = ""
         };
     }
+
+    /// <summary>Recusa no formato da API: HTTP 200 com status false e a lista de erros.</summary>
+    private static Resposta Falha(string erro) =>
+        Resposta.Json(new JsonObject { ["status"] = false, ["errors"] = new JsonArray(new JsonArray(erro)) });
 }
