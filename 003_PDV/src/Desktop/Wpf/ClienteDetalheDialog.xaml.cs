@@ -102,7 +102,7 @@ namespace PDV.Desktop.Wpf
             var nome = _vm.RazaoSocial?.Trim();
             if (!DialogHelper.Confirmar(this, "Excluir cliente",
                     $"Deseja realmente excluir o cliente \"{nome}\"?",
-                    "Excluir", "Cancelar", destructive: true))
+                    "Excluir", "Cancelar", destrutivo: true))
             {
                 return;
             }

@@ -149,7 +149,7 @@ public partial class GarcomServicoWindow : Window
             // brush and nothing is thrown.
             var (ok, msg) = await Task.Run(acao);
             LblMensagem.Text = msg;
-            LblMensagem.Foreground = FindResource(ok ? "Verde" : "Erro") as System.Windows.Media.Brush;
+            LblMensagem.Foreground = FindResource(ok ? "Verde" : "Error") as System.Windows.Media.Brush;
             AtualizarEstado();
         }
         finally

@@ -198,7 +198,7 @@ namespace PDV.Desktop.Wpf
                     $"Não há cliente cadastrado com \"{termo}\".\n\nDeseja cadastrar como cliente novo?",
                     "Cadastrar novo",
                     "Voltar",
-                    perigoso: false);
+                    destrutivo: false);
                 if (cadastrar)
                     AtivarClienteAvulso("", termo);
                 else
@@ -797,7 +797,7 @@ namespace PDV.Desktop.Wpf
                 $"Criar pedido para {nome} ({fone})?\n\nForma: {tipoEntrega}{descTexto}{agTexto}",
                 "Criar pedido",
                 "Não",
-                perigoso: false);
+                destrutivo: false);
             if (!conf)
                 return;
 
