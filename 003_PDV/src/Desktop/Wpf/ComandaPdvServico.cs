@@ -111,7 +111,7 @@ namespace PDV.Desktop.Wpf
                     Sessao.BaseURL, Sessao.WebEmpId, Sessao.Tokem);
                 // The tab's pending queue entries are sent first, so its orders reach the back
                 // office before it is closed.
-                await mesaApi.ProcessarFilaMesasAsync(db, comandaId: comandaId);
+                await mesaApi.ProcessarFilaMesasAsync(db, apenasPedidoId: comandaId);
 
                 // If queue processing already handled the close request, nothing is left to do.
                 if (!db.MesasFilaPedidosComFecharContaPendente().Contains(comandaId))

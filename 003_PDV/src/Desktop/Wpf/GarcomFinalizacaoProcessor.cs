@@ -55,7 +55,7 @@ public static class GarcomFinalizacaoProcessor
                     var itens = PDV.Desktop.Wpf.ItensVendaComanda.Montar(db, fin.Itens, fin.Taxa);
                     if (itens.Count == 0)
                     {
-                        db.GarcomFinalizacaoFalhar(fin.Id, "Finalização sem itens.", tentativas: 1);
+                        db.GarcomFinalizacaoFalhar(fin.Id, "Finalização sem itens.", maxTentativas: 1);
                         continue;
                     }
 

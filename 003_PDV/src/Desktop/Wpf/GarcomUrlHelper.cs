@@ -19,8 +19,8 @@ internal static class GarcomUrlHelper
     {
         try
         {
-            // The config path is fixed, so the configured location is not read here.
-            var path = Path.Combine(@"C:\PlenoPDV", "Garcom", "config.json");
+            // O mesmo config.json que o serviço instalado usa (GarcomServicoHelper).
+            var path = GarcomServicoHelper.CaminhoConfig;
             if (File.Exists(path))
             {
                 using var doc = JsonDocument.Parse(File.ReadAllText(path));

@@ -545,14 +545,14 @@ public class MesasViewModel : ObservableObject
                 "ADD_ITEM",
                 novoItem.Id,
                 JsonConvert.SerializeObject(new {
-                    produdoitensid = novoItem.Id,
-                    produdoid      = produto.Id,
-                    quantidade     = qtd,
-                    valuntitem     = subTotal,
-                    observacao     = obs,
-                    adicionaisids  = adicionaisIds ?? new List<int>(),
-                    tamanhoid      = novoItem.TamanhoId,
-                    saboresids     = novoItem.SaboresEscolhidos
+                    tempItemId = novoItem.Id,
+                    produtoId  = produto.Id,
+                    quantidade = qtd,
+                    subTotal,
+                    observacao = obs,
+                    adicionais = adicionaisIds ?? new List<int>(),
+                    tamanhoId  = novoItem.TamanhoId,
+                    sabores    = novoItem.SaboresEscolhidos
                 }));
 
             Status = "Item adicionado: " + produto.Nome;
@@ -601,7 +601,7 @@ public class MesasViewModel : ObservableObject
                     _comandaAtiva.Id,
                     "REMOVE_ITEM",
                     null,
-                    JsonConvert.SerializeObject(new { produdoitensid = itemId }));
+                    JsonConvert.SerializeObject(new { itemId }));
             }
 
             _comandaAtiva.Total = _comandaAtiva.Itens.Sum(i => i.SubTotal);
@@ -616,12 +616,12 @@ public class MesasViewModel : ObservableObject
                     $"Item cancelado na {DescreverComanda(_comandaAtiva)}: {itemLocal.Quantidade:0.###} x {itemLocal.ProdutoNome}",
                     autorizacao?.Motivo,
                     autorizacao?.Autorizacao,
-                    entidade: ReferenciaComanda(_comandaAtiva),
-                    referenciaProdutoId: itemLocal.ProdutoId,
-                    referenciaProduto: itemLocal.ProdutoNome,
-                    quantidadeMovimentada: itemLocal.Quantidade,
-                    valorMovimentado: itemLocal.SubTotal,
-                    valorDepois: new
+                    referencia: ReferenciaComanda(_comandaAtiva),
+                    produtoId: itemLocal.ProdutoId,
+                    produtoNome: itemLocal.ProdutoNome,
+                    quantidade: itemLocal.Quantidade,
+                    valor: itemLocal.SubTotal,
+                    dados: new
                     {
                         PedidoId = _comandaAtiva.Id,
                         _comandaAtiva.MesaNome,
@@ -1188,10 +1188,10 @@ public class MesasViewModel : ObservableObject
             $"({_comandaAtiva.Itens.Count} {(_comandaAtiva.Itens.Count == 1 ? "item" : "itens")})",
             autorizacao?.Motivo,
             autorizacao?.Autorizacao,
-            entidade: ReferenciaComanda(_comandaAtiva),
-            quantidadeMovimentada: _comandaAtiva.Itens.Count,
-            valorMovimentado: _comandaAtiva.TotalLiquido,
-            valorDepois: new
+            referencia: ReferenciaComanda(_comandaAtiva),
+            quantidade: _comandaAtiva.Itens.Count,
+            valor: _comandaAtiva.TotalLiquido,
+            dados: new
             {
                 PedidoId = pedidoId,
                 _comandaAtiva.MesaNome,
@@ -1270,7 +1270,9 @@ public class MesasViewModel : ObservableObject
     }
 
     // ── Nova Comanda ──────────────────────────────────────────────────────────
-    public async Task<bool> AbrirNovaComandaAsync(string numeroCartao, string clienteNome, string clienteFone, Mesa? mesa)
+    public Task<bool> AbrirNovaComandaAsync(Mesa mesa) => AbrirNovaComandaAsync(string.Empty, null, null, mesa);
+
+    public async Task<bool> AbrirNovaComandaAsync(string numeroCartao, string? clienteNome, string? clienteFone = null, Mesa? mesa = null)
     {
         try
         {
@@ -1406,7 +1408,7 @@ public class MesasViewModel : ObservableObject
             }
             // The destination's own queue is flushed first. If a comanda there still has a
             // temporary id afterwards, the transfer is refused.
-            await _api.ProcessarFilaMesasAsync(_db, comandaIds: destinoIds);
+            await _api.ProcessarFilaMesasAsync(_db, apenasPedidoIds: destinoIds);
             if (_db.BuscarComandasAbertas().Any(c => c.MesaId == destino.Id && c.Id < 0))
             {
                 Mensagem?.Invoke("Sincronização",
@@ -1435,19 +1437,19 @@ public class MesasViewModel : ObservableObject
             AuditoriaService.Registrar(
                 "transferir_mesa",
                 $"Comanda {origemAuditoria.Comanda_Numero} transferida de {mesaOrigem} para {destino.Nome}",
-                entidade: ReferenciaComanda(origemAuditoria),
-                quantidadeMovimentada: origemAuditoria.Itens.Count,
-                valorMovimentado: origemAuditoria.TotalLiquido,
-                valorDepois: new { PedidoId = idComandaAnt, MesaOrigem = mesaOrigem, MesaDestino = destino.Nome, MesaDestinoId = destino.Id });
+                referencia: ReferenciaComanda(origemAuditoria),
+                quantidade: origemAuditoria.Itens.Count,
+                valor: origemAuditoria.TotalLiquido,
+                dados: new { PedidoId = idComandaAnt, MesaOrigem = mesaOrigem, MesaDestino = destino.Nome, MesaDestinoId = destino.Id });
         else
             AuditoriaService.Registrar(
                 "transferir_itens",
                 $"{itemIds.Count} {(itemIds.Count == 1 ? "item transferido" : "itens transferidos")} " +
                 $"de {DescreverComanda(origemAuditoria)} para {destino.Nome}",
-                entidade: ReferenciaComanda(origemAuditoria),
-                quantidadeMovimentada: itemIds.Count,
-                valorMovimentado: itensMovidos.Sum(i => i.SubTotal),
-                valorDepois: new { PedidoId = idComandaAnt, MesaOrigem = mesaOrigem, MesaDestino = destino.Nome, MesaDestinoId = destino.Id, Itens = itensMovidos.Select(i => new { i.ProdutoId, i.ProdutoNome, i.Quantidade, Subtotal = i.SubTotal }) });
+                referencia: ReferenciaComanda(origemAuditoria),
+                quantidade: itemIds.Count,
+                valor: itensMovidos.Sum(i => i.SubTotal),
+                dados: new { PedidoId = idComandaAnt, MesaOrigem = mesaOrigem, MesaDestino = destino.Nome, MesaDestinoId = destino.Id, Itens = itensMovidos.Select(i => new { i.ProdutoId, i.ProdutoNome, i.Quantidade, Subtotal = i.SubTotal }) });
 
         await SincronizarAsync();
         // Depois de recarregar, a comanda ativa volta a ser a original ou, se ela sumiu,
@@ -1671,10 +1673,10 @@ public class MesasViewModel : ObservableObject
             AuditoriaService.Registrar(
                 "juntar_mesas",
                 "Mesas juntadas: " + string.Join(", ", comandasOrigem.Select(DescreverComanda)),
-                entidade: "Conjunta #" + conjunta.Numero,
-                quantidadeMovimentada: comandasOrigem.Count,
-                valorMovimentado: conjunta.TotalGeral,
-                valorDepois: new
+                referencia: "Conjunta #" + conjunta.Numero,
+                quantidade: comandasOrigem.Count,
+                valor: conjunta.TotalGeral,
+                dados: new
                 {
                     PedidoPrincipalId = principalId,
                     Comandas = comandasOrigem.Select(c => new { c.Id, c.Comanda_Numero, c.MesaNome, c.TotalLiquido }),
@@ -1710,7 +1712,7 @@ public class MesasViewModel : ObservableObject
     {
         var ids = comandaIds.ToList();
 
-        var (enviou, erroSync) = await _api.ProcessarFilaMesasAsync(_db, comandaIds: ids);
+        var (enviou, erroSync) = await _api.ProcessarFilaMesasAsync(_db, apenasPedidoIds: ids);
 
         // A comanda ativa ainda com id temporário: procura a cópia já registrada no servidor.
         if (enviou && _comandaAtiva != null && _comandaAtiva.Id < 0 && ids.Contains(_comandaAtiva.Id))

@@ -572,10 +572,10 @@ namespace PDV.Desktop.Wpf
                 // pagamentos parciais já registrados na comanda.
                 var dialog = new FinalizarVendaDialog(
                     subtotal, senhaManipulaValor,
-                    taxa: comanda.TaxaAtiva ? comanda.Taxa : null, percentualTaxa: comanda.PercentualTaxa, taxaAtiva: comanda.TaxaAtiva,
+                    taxaServicoValor: comanda.TaxaAtiva ? comanda.Taxa : null, taxaPercentual: comanda.PercentualTaxa, taxaAtivaInicial: comanda.TaxaAtiva,
                     tefService: TefHabilitado ? _tefService : null,
-                    formasTefQueChamamTef: FormasQueChamamTef,
-                    solicitarClienteAntesDoTef: () =>
+                    formasTef: FormasQueChamamTef,
+                    identificarConsumidor: () =>
                     {
                         var dlgCli = new IdentificarConsumidorDialog(_dbHelper) { Owner = this };
                         if (dlgCli.ShowDialog() != true) return null;
@@ -584,7 +584,7 @@ namespace PDV.Desktop.Wpf
                         cpfCnpj = dlgCli.CpfCnpj;
                         return dlgCli.ClienteId;
                     },
-                    pagamentosParciaisIniciais: _vm.PagamentosParciaisParaVenda())
+                    pagamentosJaFeitos: _vm.PagamentosParciaisParaVenda())
                 { Owner = this };
 
                 // Cancelling the payment screen leaves the tab open. FinalizarComandaAsync is not

@@ -86,6 +86,12 @@ namespace PDV.Desktop.Wpf
 
         private static string NormalizarTelefone(string? telefone) => ClienteFormatacao.SomenteDigitos(telefone);
 
+        /// <summary>Só dígitos e a pontuação de telefone ("(11) 98765-4321", "+55 11 ..."), sem letras.</summary>
+        private static bool PareceTelefone(string? texto)
+            => !string.IsNullOrWhiteSpace(texto)
+               && texto.Any(char.IsDigit)
+               && texto.All(c => char.IsDigit(c) || " ()-+.".Contains(c));
+
         private IEnumerable<Cliente> BuscarClientes(string? termo, bool somenteExato = false)
         {
             termo = termo?.Trim() ?? "";
@@ -526,11 +532,11 @@ namespace PDV.Desktop.Wpf
                     var duplicado = _db.BuscarConflitoCliente(novo);
                     if (duplicado != null)
                     {
-                        _clienteIdSelecionado = duplicado.Value.Cliente.Id;
+                        _clienteIdSelecionado = duplicado.Value.Conflito!.Id;
                         _clienteAvulso = false;
                         RecarregarClientes();
                         DialogHelper.Informacao(this, "Cliente existente",
-                            ClienteFormatacao.MensagemClienteDuplicado(duplicado.Value.Cliente, duplicado.Value.Campo) +
+                            ClienteFormatacao.MensagemClienteDuplicado(duplicado.Value.Conflito!, duplicado.Value.PorDocumento) +
                             " Ele foi selecionado.");
                         return true;
                     }
@@ -560,7 +566,7 @@ namespace PDV.Desktop.Wpf
                 if (duplicadoAlt != null)
                 {
                     DialogHelper.Aviso(this, "Cliente existente",
-                        ClienteFormatacao.MensagemClienteDuplicado(duplicadoAlt.Value.Cliente, duplicadoAlt.Value.Campo));
+                        ClienteFormatacao.MensagemClienteDuplicado(duplicadoAlt.Value.Conflito!, duplicadoAlt.Value.PorDocumento));
                     // A conflict on an edited customer blocks the order so the operator can
                     // correct the data.
                     return false;

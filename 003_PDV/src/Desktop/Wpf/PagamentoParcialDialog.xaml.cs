@@ -205,6 +205,10 @@ public partial class PagamentoParcialDialog : Window
         Recalcular();
     }
 
+    /// <summary>Na caixa de pessoas só entram dígitos.</summary>
+    private void Pessoas_PreviewTextInput(object sender, TextCompositionEventArgs e)
+        => e.Handled = !e.Text.All(char.IsDigit);
+
     /// <summary>Número de pessoas mudou: divisão igualitária recalcula.</summary>
     private void Pessoas_Changed(object sender, TextChangedEventArgs e) => Recalcular();
 

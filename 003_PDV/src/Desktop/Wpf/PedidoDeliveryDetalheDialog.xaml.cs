@@ -665,7 +665,7 @@ public partial class PedidoDeliveryDetalheDialog : System.Windows.Window
             if (resultado is null)
                 return;
 
-            AplicarItensETotais(resultado.Value.Detalhe, resultado.Value.Itens);
+            AplicarItensETotais(resultado.Value.Pedido, resultado.Value.Itens);
             _alterado = true;
         }, null, null, true, true)
         {
@@ -692,7 +692,7 @@ public partial class PedidoDeliveryDetalheDialog : System.Windows.Window
         if (!_vm.Db.ProdutoRequerSelecaoVariacao(produto))
             return AplicarPrecoVenda(_vm.Db, produto);
 
-        var dlg = new VariacaoProdutoDialog(_vm.Db, produto)
+        var dlg = new VariacaoProdutoDialog(_vm.Db, produto, null)
         {
             Owner = owner
         };
@@ -751,7 +751,7 @@ public partial class PedidoDeliveryDetalheDialog : System.Windows.Window
         if (resultado is null)
             return;
 
-        AplicarItensETotais(resultado.Value.Detalhe, resultado.Value.Itens);
+        AplicarItensETotais(resultado.Value.Pedido, resultado.Value.Itens);
         _alterado = true;
     }
 
@@ -1091,7 +1091,7 @@ public partial class PedidoDeliveryDetalheDialog : System.Windows.Window
                 "Não"))
             return;
 
-        await _vm.ImprimirAsync(_pedidoId, seedLocal: false);
+        await _vm.ImprimirAsync(_pedidoId);
     }
 
     /// <summary>

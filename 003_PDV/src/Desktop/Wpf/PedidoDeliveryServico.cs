@@ -182,9 +182,9 @@ namespace PDV.Desktop.Wpf
                         null,
                         Newtonsoft.Json.JsonConvert.SerializeObject(new
                         {
-                            tipo_pagamento = tipoPagamentoKey,
-                            motoboy_id = motoboyId ?? pedido.MotoboyId,
-                            valor_pago_dinheiro = valorPagoDinheiro
+                            tipoPagamento = tipoPagamentoKey,
+                            motoboyId = motoboyId ?? pedido.MotoboyId,
+                            trocoPara = valorPagoDinheiro
                         }));
 
                     if (await _api.VerificarConexaoAsync())
@@ -205,9 +205,9 @@ namespace PDV.Desktop.Wpf
                         null,
                         Newtonsoft.Json.JsonConvert.SerializeObject(new
                         {
-                            tipo_pagamento = tipoPagamentoKey,
-                            motoboy_id = motoboyId ?? pedido.MotoboyId,
-                            valor_pago_dinheiro = valorPagoDinheiro
+                            tipoPagamento = tipoPagamentoKey,
+                            motoboyId = motoboyId ?? pedido.MotoboyId,
+                            trocoPara = valorPagoDinheiro
                         }));
                 }
 

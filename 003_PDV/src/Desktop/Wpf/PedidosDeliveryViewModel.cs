@@ -330,6 +330,22 @@ public partial class PedidosDeliveryViewModel : ObservableObject
         }
     }
 
+    /// <summary>
+    /// Busca do Kanban: número do pedido, nome do cliente e endereço (sem diferenciar maiúsculas
+    /// nem acentos) ou os dígitos do telefone.
+    /// </summary>
+    private static bool CorrespondeBusca(PedidoDeliveryResumoDto p, string busca)
+    {
+        var cmp = Br.CompareInfo;
+        var opcoes = CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace;
+        if (new[] { p.NumeroExibicao, p.ClienteNome, p.EnderecoResumo }
+                .Any(t => !string.IsNullOrEmpty(t) && cmp.IndexOf(t, busca, opcoes) >= 0))
+            return true;
+
+        var digitos = ClienteFormatacao.SomenteDigitos(busca);
+        return digitos.Length >= 3 && ClienteFormatacao.SomenteDigitos(p.ClienteTelefone).Contains(digitos);
+    }
+
     private void AtualizarIndicadores(List<PedidoDeliveryResumoDto> pedidos)
     {
         var naoCancelados = pedidos.Where(p => p.Estado != "cancelado").ToList();
@@ -702,11 +718,11 @@ public partial class PedidosDeliveryViewModel : ObservableObject
             nomesAdicionais, produto.Pizza?.TamanhoId, saboresIds);
         _db.DeliveryFilaEnqueue(pedidoId, "ADD_ITEM", tempId, JsonConvert.SerializeObject(new
         {
-            tempId, produtoId = produto.Id, variacaoId = produto.VariacaoId,
-            quantidade = qtd, valorUnitario = vUnit, valorTotal = total, observacoes = obs,
+            tempItemId = tempId, produtoId = produto.Id, variacaoId = produto.VariacaoId,
+            quantidade = qtd, valorUnitario = vUnit, subTotal = total, observacao = obs,
             adicionaisIds,
             tamanhoId = produto.Pizza?.TamanhoId,
-            saboresProdutoIds = saboresIds
+            sabores = saboresIds
         }));
 
         // The order may have been renumbered between the first resolve and now, so the id is
@@ -768,7 +784,7 @@ public partial class PedidosDeliveryViewModel : ObservableObject
             return;
 
         pedidoId = ResolverPedidoId(pedidoId);
-        var payload = JsonConvert.SerializeObject(new { descontoFixo, descontoPercentual });
+        var payload = JsonConvert.SerializeObject(new { desconto = descontoFixo, descontoPercentual });
         _db.DeliveryFilaEnqueue(pedidoId, "ATUALIZAR_DESCONTO", null, payload);
     }
 
@@ -793,7 +809,7 @@ public partial class PedidosDeliveryViewModel : ObservableObject
             return;
 
         pedidoId = ResolverPedidoId(pedidoId);
-        var payload = JsonConvert.SerializeObject(new { valorEntrega });
+        var payload = JsonConvert.SerializeObject(new { valor_entrega = valorEntrega });
         _db.DeliveryFilaEnqueue(pedidoId, "ATUALIZAR_TAXA_ENTREGA", null, payload);
     }
 

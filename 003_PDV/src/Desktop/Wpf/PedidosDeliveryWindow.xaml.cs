@@ -42,7 +42,7 @@ public partial class PedidosDeliveryWindow : Window {
 
         // The first load syncs online before iFood polling is checked.
         Loaded += async (_, _) => {
-            await _vm.CarregarAsync(fromSync: true);
+            await _vm.CarregarAsync(tentarSync: true);
             await IniciarPollingIfoodSeHabilitadoAsync();
         };
 
@@ -59,7 +59,7 @@ public partial class PedidosDeliveryWindow : Window {
         _syncTimer = new DispatcherTimer {
             Interval = PedidosDeliveryViewModel.IntervaloSincronizacaoDelivery
         };
-        _syncTimer.Tick += async (_, _) => await _vm.CarregarAsync(fromSync: true);
+        _syncTimer.Tick += async (_, _) => await _vm.CarregarAsync(tentarSync: true);
         _syncTimer.Start();
 
         _tempoTimer = new DispatcherTimer {
@@ -147,7 +147,7 @@ public partial class PedidosDeliveryWindow : Window {
     }
 
     private async void Atualizar_Click(object sender, RoutedEventArgs e) =>
-        await _vm.CarregarAsync(fromSync: true, manual: true);
+        await _vm.CarregarAsync(tentarSync: true, forcarSync: true);
 
     private async void Tipo_Checked(object sender, RoutedEventArgs e) {
         // Checked fires for the radio button marked IsChecked="True" inside InitializeComponent,
@@ -255,7 +255,7 @@ public partial class PedidosDeliveryWindow : Window {
         switch (e.Key) {
             case Key.F5:
                 e.Handled = true;
-                await _vm.CarregarAsync(fromSync: true, manual: true);
+                await _vm.CarregarAsync(tentarSync: true, forcarSync: true);
                 return;
             case Key.F2:
                 e.Handled = true;
