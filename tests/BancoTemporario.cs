@@ -83,3 +83,36 @@ public static class Configuracao
         return new ConfigurationBuilder().AddInMemoryCollection(valores).Build();
     }
 }
+
+/// <summary>
+/// appsettings.json de teste na pasta de dados do PDV (onde AppSettingsManager o lê), em JSON puro;
+/// o arquivo anterior volta no Dispose. Com Fiscal:Preview, a impressão ESC/POS vira um arquivo em
+/// Preview/ (lido por <see cref="UltimaImpressao"/>).
+/// </summary>
+public sealed class AppSettingsDeTeste : IDisposable
+{
+    private readonly string _caminho = Path.Combine(ApplicationConstants.GetDataDirectory(), "appsettings.json");
+    private readonly string? _anterior;
+    public string PastaPreview { get; } = Path.Combine(ApplicationConstants.GetDataDirectory(), "Preview");
+
+    public AppSettingsDeTeste(string json)
+    {
+        // EscPos grava em CP850, como o programa registra ao criar o CupomNaoFiscalService.
+        System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+        Directory.CreateDirectory(Path.GetDirectoryName(_caminho)!);
+        _anterior = File.Exists(_caminho) ? File.ReadAllText(_caminho) : null;
+        File.WriteAllText(_caminho, json);
+        if (Directory.Exists(PastaPreview)) Directory.Delete(PastaPreview, true);
+    }
+
+    public string UltimaImpressao()
+    {
+        var arquivo = Directory.GetFiles(PastaPreview, "preview_*.txt").OrderBy(f => f).Last();
+        return File.ReadAllText(arquivo, System.Text.Encoding.GetEncoding(850));
+    }
+
+    public void Dispose()
+    {
+        if (_anterior != null) File.WriteAllText(_caminho, _anterior); else File.Delete(_caminho);
+    }
+}
