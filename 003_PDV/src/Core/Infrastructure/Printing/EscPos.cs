@@ -25,6 +25,8 @@ namespace PDV.Core.Infrastructure.Printing
         /// </summary>
         private readonly List<byte> _buffer = new List<byte>();
 
+        private static int _previewSeq;
+
         // Comandos ESC/POS
         private static readonly byte ESC = 0x1B;
         private static readonly byte GS = 0x1D;
@@ -256,9 +258,9 @@ namespace PDV.Core.Infrastructure.Printing
             {
                 var pasta = System.IO.Path.Combine(ApplicationConstants.GetDataDirectory(), "Preview");
                 System.IO.Directory.CreateDirectory(pasta);
-                // The millisecond timestamp keeps quick successive previews from overwriting each
-                // other.
-                var arquivo = System.IO.Path.Combine(pasta, $"preview_{DateTime.Now:yyyyMMdd_HHmmssfff}.txt");
+                // O contador separa impressões no mesmo milissegundo (um ticket por impressora de
+                // produção sai em sequência), que com só o horário sobrescreviam uma à outra.
+                var arquivo = System.IO.Path.Combine(pasta, $"preview_{DateTime.Now:yyyyMMdd_HHmmssfff}_{System.Threading.Interlocked.Increment(ref _previewSeq) % 10000:D4}.txt");
                 var texto = ConverterParaTextoPreview(ToBytes());
                 System.IO.File.WriteAllText(arquivo, texto, Encoding.GetEncoding(850));
                 try

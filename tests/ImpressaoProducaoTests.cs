@@ -1,0 +1,108 @@
+using PDV.Core.Application.DTOs.Delivery;
+using PDV.Core.Application.Services;
+using PDV.Core.DTOs;
+using PDV.Core.Domain.Entities;
+using Xunit;
+
+namespace PDV.Tests;
+
+/// <summary>Ticket de produção (tela Mesas, F4) e via do pedido delivery, em modo prévia.</summary>
+public class ImpressaoProducaoTests
+{
+    private static string[] Impressoes(AppSettingsDeTeste settings) =>
+        Directory.GetFiles(settings.PastaPreview, "preview_*.txt").OrderBy(f => f)
+            .Select(f => File.ReadAllText(f, System.Text.Encoding.GetEncoding(850))).ToArray();
+
+    [Fact]
+    public void TicketDeCozinhaSaiUmPorImpressoraDeProducaoEMarcaOTicket()
+    {
+        using var banco = new BancoTemporario();
+        using var settings = new AppSettingsDeTeste("""{ "Fiscal": { "Preview": true }, "ImpressaoProducao": { "ImprimirCliente": true } }""");
+        var db = banco.Db;
+        db.SalvarProdutos(new List<Produto>
+        {
+            new() { Id = 1, Nome = "X-Burguer", ValorUnitario = "20.00", ImpressoraProducao = "COZINHA-01", ImpressoraProducaoNome = "Cozinha" },
+            new() { Id = 2, Nome = "Chopp", ValorUnitario = "12.00", ImpressoraProducao = "BAR-01", ImpressoraProducaoNome = "Bar" },
+            new() { Id = 3, Nome = "Água", ValorUnitario = "4.00" },
+            new() { Id = 4, Nome = "Pizza Grande", ValorUnitario = "60.00", ImpressoraProducao = "COZINHA-01", ImpressoraProducaoNome = "Cozinha" },
+            new() { Id = 11, Nome = "Pizza de Calabresa", ValorUnitario = "0" },
+            new() { Id = 12, Nome = "Pizza Frango", ValorUnitario = "0" },
+        });
+        db.SincronizarAdicionais(new List<AdicionalApiDto> { new() { Id = 5, Nome = "Bacon", Valor = 3m } },
+            new List<ProdutoAdicionalApiDto> { new() { ProdutoId = 1, AdicionalId = 5 } });
+
+        var ticket = new TicketCozinha
+        {
+            ComandaId = 40, MesaNome = "Mesa 4", ComandaNumero = "1004", ClienteNome = "João",
+            Itens =
+            {
+                new ComandaItem { Id = 1, ProdutoId = 1, ProdutoNome = "X-Burguer", Quantidade = 2, Observacao = "sem cebola", AdicionaisEscolhidos = { 5 } },
+                new ComandaItem { Id = 2, ProdutoId = 2, ProdutoNome = "Chopp", Quantidade = 1 },
+                new ComandaItem { Id = 3, ProdutoId = 3, ProdutoNome = "Água", Quantidade = 1 },
+                new ComandaItem { Id = 4, ProdutoId = 4, ProdutoNome = "Pizza Grande", Quantidade = 1, SaboresEscolhidos = { 11, 12 } },
+            }
+        };
+
+        // Como MesasViewModel.EnviarParaCozinhaAsync: grava o ticket, imprime e marca se algo saiu.
+        var ticketId = db.SalvarTicketCozinha(ticket);
+        var resultado = ImpressaoCozinha.Imprimir(ticket, db.ObterImpressoraProduto, db.ListarAdicionaisProduto,
+            pid => db.BuscarProdutoPorId(pid)?.Nome ?? $"#{pid}",
+            tid => db.CarregarCardapioPizza().Tamanhos.FirstOrDefault(t => t.Id == tid)?.Nome);
+        if (resultado.Impressos.Count > 0) db.MarcarTicketImpresso(ticketId);
+
+        Assert.Equal(new[] { "Cozinha", "Bar" }, resultado.Impressos);
+        Assert.Empty(resultado.Falhas);
+        Assert.Equal(1L, banco.Escalar("SELECT impresso FROM tickets_cozinha WHERE id = $id", ("$id", ticketId)));
+
+        var impressoes = Impressoes(settings);
+        Assert.Equal(2, impressoes.Length);
+        var cozinha = Assert.Single(impressoes, t => t.Contains("X-BURGUER"));
+        Assert.Contains("MESA 4", cozinha);
+        Assert.Contains("CLIENTE: JOAO", cozinha);
+        Assert.Contains("+ BACON", cozinha);
+        Assert.Contains("OBS: SEM CEBOLA", cozinha);
+        Assert.Contains("1/2 CALABRESA", cozinha);
+        Assert.Contains("1/2 FRANGO", cozinha);
+        Assert.DoesNotContain("CHOPP", cozinha);
+        var bar = Assert.Single(impressoes, t => t.Contains("CHOPP"));
+        Assert.DoesNotContain("X-BURGUER", bar);
+        Assert.DoesNotContain(impressoes, t => t.Contains("AGUA"));
+    }
+
+    [Fact]
+    public void ViaDoPedidoDeliverySaiComClienteEnderecoItensETotal()
+    {
+        using var banco = new BancoTemporario();
+        using var settings = new AppSettingsDeTeste("""{ "Fiscal": { "Preview": true, "NomeImpressora": "Termica" } }""");
+        var db = banco.Db;
+        db.SalvarEmitente(new Emitente { Id = 1, Nome = "Pizzaria Modelo Ltda", NomeFantasia = "Pizzaria Modelo", CpfCnpj = "11222333000181", Rua = "Rua A", Numero = "10" });
+        var id = db.ProximoTempPedidoDeliveryId();
+        db.InserirPedidoDeliveryLocal(new PedidoDeliveryAberturaDados
+        {
+            ClienteNome = "Maria Souza", ClienteFone = "11987654321", Rua = "Rua das Flores", Numero = "20", Observacao = "interfone 3"
+        }, id, db.ProximoNumeroLocalPedidoDelivery());
+        db.AdicionarItemPedidoDeliveryLocal(id, db.ProximoTempItemDeliveryId(), 4, null, "Pizza Grande", 1, 55m, 55m, "bem assada", new List<string> { "Borda de catupiry" });
+
+        // Como PedidosDeliveryViewModel.ImprimirAsync: dados do banco local e a via na térmica.
+        ImpressaoPedidoDelivery.Imprimir(db.MontarImpressaoPedidoDeliveryLocal(id)!);
+
+        var texto = settings.UltimaImpressao();
+        Assert.Contains("PIZZARIA MODELO", texto);
+        Assert.Contains("PEDIDO #", texto);
+        Assert.Contains("MARIA SOUZA", texto);
+        Assert.Contains("RUA DAS FLORES", texto);
+        Assert.Contains("PIZZA GRANDE", texto);
+        Assert.Contains("+ BORDA DE CATUPIRY", texto);
+        Assert.Contains("55,00", texto);
+        Assert.Contains("INTERFONE 3", texto);
+    }
+
+    [Fact]
+    public void ViaDoPedidoDeliverySemImpressoraConfiguradaFalhaComMensagem()
+    {
+        using var banco = new BancoTemporario();
+        using var settings = new AppSettingsDeTeste("""{ "Fiscal": { "Preview": false, "NomeImpressora": "" } }""");
+        var erro = Assert.Throws<InvalidOperationException>(() => ImpressaoPedidoDelivery.Imprimir(new PedidoDeliveryImpressaoResponse()));
+        Assert.Contains("Impressora nao configurada", erro.Message);
+    }
+}
