@@ -85,8 +85,9 @@ public class GarcomConfig
             else if (args[i] == "--api-key" && i + 1 < args.Length) cfg.ApiKey = args[++i];
         }
 
-        // Whitespace-only keys count as absent, so the check stays off.
-        ApiKeyAtual = cfg.ApiKey ?? "";
+        // Whitespace-only keys count as absent, so the check stays off. The key is trimmed, like
+        // the header it is compared with.
+        ApiKeyAtual = (cfg.ApiKey ?? "").Trim();
         GarcomAuth.ApiKeyObrigatoria = !string.IsNullOrWhiteSpace(ApiKeyAtual);
         return cfg;
     }

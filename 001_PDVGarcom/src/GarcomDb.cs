@@ -506,6 +506,7 @@ namespace PDV.Garcom
         public ComandaDto? BuscarComanda(int id)
         {
             using var cn = Conn();
+            id = ResolverIdRemap(cn, "comandas_remap", id);
             using var cmd = cn.CreateCommand();
             cmd.CommandText = """
                 SELECT id, mesa_id, mesa_nome, comanda_numero, total, acrescimo, desconto,
@@ -693,7 +694,7 @@ namespace PDV.Garcom
                 fila.Parameters.AddWithValue("$pid", newId);
                 fila.Parameters.AddWithValue("$pay", System.Text.Json.JsonSerializer.Serialize(new
                 {
-                    ComandaNumero = resolvedNumero,
+                    NumeroComanda = resolvedNumero,
                     MesaId = mesaId,
                     MesaNome = mesaNome,
                     ClienteNome = clienteNome,
@@ -806,6 +807,7 @@ namespace PDV.Garcom
                 ExecSemParam(cn, "BEGIN IMMEDIATE;");
                 try
                 {
+                    comandaId = ResolverIdRemap(cn, "comandas_remap", comandaId);
                     using var cmd = cn.CreateCommand();
                     cmd.CommandText = "UPDATE comandas SET confirma_mesa = 1, updated_at = $upd WHERE id = $id;";
                     cmd.Parameters.AddWithValue("$id", comandaId);
@@ -1335,7 +1337,8 @@ namespace PDV.Garcom
                 tamanhoId = null;
                 sabores = null;
                 // Normaliza server-side (dedup, não nulo) e valida as regras de categoria antes de abrir a transação.
-                ValidarEscolhaAdicionais(produtoId, (adicionaisIds ?? new()).Distinct().ToList());
+                adicionaisIds = (adicionaisIds ?? new()).Distinct().ToList();
+                ValidarEscolhaAdicionais(produtoId, adicionaisIds);
             }
             else
             {
@@ -1407,14 +1410,14 @@ namespace PDV.Garcom
                 // removals and edits before sync find and change it.
                 fila.Parameters.AddWithValue("$ref", tempId);
                 fila.Parameters.AddWithValue("$pay", System.Text.Json.JsonSerializer.Serialize(new {
-                    ComandaItemId = tempId,
+                    TempItemId = tempId,
                     ProdutoId = p.Id,
                     Quantidade = quantidade,
                     SubTotal = subTotal,
                     Observacao = observacao,
-                    AdicionaisIds = adicionaisIds ?? new(),
+                    Adicionais = adicionaisIds ?? new(),
                     TamanhoId = tamanhoId,
-                    SaboresIds = sabores ?? new(),
+                    Sabores = sabores ?? new(),
                     PontoCarne = pontoValidado // já validado contra PontosCarne acima
                 }));
                 fila.ExecuteNonQuery();
@@ -1543,7 +1546,7 @@ namespace PDV.Garcom
                         using var fila = cn.CreateCommand();
                         fila.CommandText = "INSERT INTO mesas_fila_sync (pedido_id, tipo, ref_temp_id, payload) VALUES ($pid,'REMOVE_ITEM',NULL,$pay);";
                         fila.Parameters.AddWithValue("$pid", comandaId);
-                        fila.Parameters.AddWithValue("$pay", System.Text.Json.JsonSerializer.Serialize(new { ComandaItemId = itemId }));
+                        fila.Parameters.AddWithValue("$pay", System.Text.Json.JsonSerializer.Serialize(new { ItemId = itemId }));
                         fila.ExecuteNonQuery();
                     }
                     ExecSemParam(cn, "COMMIT;");
@@ -1608,7 +1611,7 @@ namespace PDV.Garcom
                         using var fila = cn.CreateCommand();
                         fila.CommandText = "INSERT INTO mesas_fila_sync (pedido_id, tipo, ref_temp_id, payload) VALUES ($pid,'UPDATE_ITEM',NULL,$pay);";
                         fila.Parameters.AddWithValue("$pid", comandaId);
-                        fila.Parameters.AddWithValue("$pay", System.Text.Json.JsonSerializer.Serialize(new { ComandaItemId = itemId, Quantidade = quantidade }));
+                        fila.Parameters.AddWithValue("$pay", System.Text.Json.JsonSerializer.Serialize(new { ItemId = itemId, Quantidade = quantidade, SubTotal = vu * quantidade }));
                         fila.ExecuteNonQuery();
                     }
                     else

@@ -236,6 +236,14 @@ internal sealed class GarcomHttpServer
                         return;
                     }
 
+                    // POST /api/logout — encerra a sessão do token
+                    if (path == "/api/logout")
+                    {
+                        GarcomAuth.Revogar(req.Headers["Authorization"]);
+                        resp.Json(new { ok = true });
+                        return;
+                    }
+
                     // POST /api/comandas/{id}/finalizar
                     if (segments.Length == 4 && segments[1] == "comandas" && segments[3] == "finalizar")
                     {

@@ -11,11 +11,8 @@ namespace PDV.Garcom
     {
         public bool Ok { get; init; }
         public bool Impresso { get; init; }
-        /// <summary>
-        /// Lists have no initialiser, so they are null unless set when the object is built.
-        /// </summary>
-        public List<string> Impressos { get; init; }
-        public List<string> Falhas { get; init; }
+        public List<string> Impressos { get; init; } = new();
+        public List<string> Falhas { get; init; } = new();
         public string Mensagem { get; init; } = "";
     }
 }
