@@ -4,6 +4,8 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json.Nodes;
 using Microsoft.Data.Sqlite;
+using PDV.Core.Domain.Entities;
+using PDV.Core.DTOs;
 using PDV.Core.Infrastructure.Data;
 using PDV.Garcom;
 using Xunit;
@@ -37,28 +39,42 @@ public sealed class GarcomServerTests : IDisposable
         // A biblioteca nativa lê o ambiente do processo (getenv), que Environment.SetEnvironmentVariable não altera no Linux.
         SetenvNativo("WINSPOOL_PASTA", _impressoras, 1);
 
-        new DatabaseHelper(_banco).CriarTabelas();
+        // Esquema do PDV e dados como chegam pela sincronização do PDV.
+        var db = new DatabaseHelper(_banco);
+        db.CriarTabelas();
+        db.SincronizarGarcons(new()
+        {
+            new GarcomApiDto { Id = 1, Nome = "Ana", Pin = "1234", PodeFinalizarMesa = true },
+            new GarcomApiDto { Id = 2, Nome = "Beto", Pin = "5678" }
+        });
+        db.SalvarMesas(new() { new Mesa { Id = 1, Nome = "01", Status = 1 } });
+        Produto P(int id, string nome, string valor, string cat, string imp, int carne = 0) => new()
+        {
+            Id = id, Nome = nome, ValorUnitario = valor, Unidade = "UN", Categoria = cat, Status = 1,
+            ImpressoraProducao = imp, ImpressoraProducaoNome = imp, TipoCarne = carne
+        };
+        db.SalvarProdutosAsync(new()
+        {
+            P(10, "Picanha", "50.00", "Pratos", "COZINHA", 1), P(11, "Refrigerante", "6.50", "Bebidas", ""),
+            P(20, "PIZZA DE CALABRESA", "40", "Pizzas", "FORNO"), P(21, "PIZZA DE FRANGO", "45", "Pizzas", "FORNO"),
+            P(30, "Hambúrguer", "25.00", "Lanches", "COZINHA")
+        }).GetAwaiter().GetResult();
+        db.SincronizarAdicionais(
+            new() { new AdicionalApiDto { Id = 100, Nome = "Bacon", Valor = 4, CategoriaId = 1 }, new AdicionalApiDto { Id = 101, Nome = "Queijo", Valor = 3, CategoriaId = 1 } },
+            new() { new ProdutoAdicionalApiDto { ProdutoId = 30, AdicionalId = 100 }, new ProdutoAdicionalApiDto { ProdutoId = 30, AdicionalId = 101 } },
+            new() { new CategoriaAdicionalApiDto { Id = 1, Nome = "Extras", MaximoEscolha = 1 } });
+        db.SincronizarPizza(new PizzaConfigApiDto
+        {
+            ValorPizza = "divide",
+            Tamanhos = { new PizzaTamanho { Id = 1, Nome = "Grande", MaximoSabores = 2, QuantidadePedacos = 8 } },
+            Sabores = { 20, 21 },
+            Valores = { new PizzaValorApiDto { ProdutoId = 20, TamanhoId = 1, Valor = 50 }, new PizzaValorApiDto { ProdutoId = 21, TamanhoId = 1, Valor = 60 } }
+        });
+        Sql("INSERT INTO caixa (id, empresa_id, usuario_id, status) VALUES (1, 1, 1, 1);");
+
         int porta;
         using (var l = new TcpListener(IPAddress.Loopback, 0)) { l.Start(); porta = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); }
         var servidor = new GarcomHttpServer(new GarcomConfig { Port = porta, ImpressoraConta = "CAIXA" }, _banco);
-        Sql("""
-            INSERT INTO garcons (id, nome, pin, pode_finalizar_mesa) VALUES (1, 'Ana', '1234', 1), (2, 'Beto', '5678', 0);
-            INSERT INTO mesas (id, nome, status, ocupada) VALUES (1, '01', 1, 0);
-            INSERT INTO caixa (id, empresa_id, usuario_id, status) VALUES (1, 1, 1, 1);
-            INSERT INTO produtos (id, nome, valor_unitario, unidade, categoria, status, impressora_producao, impressora_producao_nome, tipo_carne) VALUES
-                (10, 'Picanha', '50.00', 'UN', 'Pratos', 1, 'COZINHA', 'Cozinha', 1),
-                (11, 'Refrigerante', '6.50', 'UN', 'Bebidas', 1, '', '', 0),
-                (20, 'PIZZA DE CALABRESA', '40', 'UN', 'Pizzas', 1, 'FORNO', 'Forno', 0),
-                (21, 'PIZZA DE FRANGO', '45', 'UN', 'Pizzas', 1, 'FORNO', 'Forno', 0),
-                (30, 'Hambúrguer', '25.00', 'UN', 'Lanches', 1, 'COZINHA', 'Cozinha', 0);
-            INSERT INTO categorias_adicional (id, nome, minimo_escolha, maximo_escolha) VALUES (1, 'Extras', 0, 1);
-            INSERT INTO adicionais (id, nome, valor, status, categoria_id) VALUES (100, 'Bacon', 4, 1, 1), (101, 'Queijo', 3, 1, 1);
-            INSERT INTO produto_adicionais (produto_id, adicional_id) VALUES (30, 100), (30, 101);
-            INSERT INTO pizza_tamanhos (id, nome, maximo_sabores, quantidade_pedacos, ordem) VALUES (1, 'Grande', 2, 8, 0);
-            INSERT INTO pizza_sabores (produto_id) VALUES (20), (21);
-            INSERT INTO pizza_valores (produto_id, tamanho_id, valor) VALUES (20, 1, 50), (21, 1, 60);
-            INSERT OR REPLACE INTO pizza_config (chave, valor) VALUES ('valor_pizza', 'divide');
-            """);
         _servidor = servidor.RunAsync(_cts.Token);
         _http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{porta}/") };
     }
