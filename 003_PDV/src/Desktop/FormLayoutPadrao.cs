@@ -60,6 +60,24 @@ public partial class FormLayoutPadrao : Form
         AplicarLayoutInicial();
     }
 
+    /// <summary>
+    /// Mantém a janela (em estado normal) no tamanho mínimo: 1366×768 nos formulários que forçam a
+    /// resolução padrão, senão o MinimumSize do próprio formulário.
+    /// </summary>
+    private void EnforcarResolucaoMinima()
+    {
+        if (WindowState != FormWindowState.Normal)
+        {
+            return;
+        }
+
+        var minimo = ForcarResolucao1366x768 ? ResolucaoPadrao : MinimumSize;
+        if (Width < minimo.Width || Height < minimo.Height)
+        {
+            Size = new Size(Math.Max(Width, minimo.Width), Math.Max(Height, minimo.Height));
+        }
+    }
+
     protected virtual void AplicarLayoutInicial()
     {
         if (ClientSize.Width < 100 || ClientSize.Height < 100)

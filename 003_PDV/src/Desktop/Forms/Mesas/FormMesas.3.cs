@@ -56,7 +56,7 @@ namespace PDV.Desktop.Forms.Mesas
             _comandaAtiva.Total = _comandaAtiva.Itens.Sum(i => i.SubTotal);
             _db.SalvarComanda(_comandaAtiva);
 
-            (resultado, _) = await _api.ProcessarFilaMesasAsync(_db, comandaId: _comandaAtiva.Id);
+            (resultado, _) = await _api.ProcessarFilaMesasAsync(_db, apenasPedidoId: _comandaAtiva.Id);
 
             // The tab is reloaded after processing the queue because the sync can replace it. The
             // in-memory copy is kept when the tab is no longer found locally.
@@ -604,7 +604,7 @@ namespace PDV.Desktop.Forms.Mesas
                     "Mesas");
                 // Processing the queue may already send the close. The pending list is checked
                 // before making a direct call.
-                await _api.ProcessarFilaMesasAsync(_db, comandaId: pedidoId);
+                await _api.ProcessarFilaMesasAsync(_db, apenasPedidoId: pedidoId);
                 if (!_db.MesasFilaPedidosComFecharContaPendente().Contains(pedidoId))
                     return true;
 

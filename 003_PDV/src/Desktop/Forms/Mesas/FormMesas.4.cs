@@ -189,8 +189,8 @@ public partial class FormMesas : FormLayoutPadrao
                     ? "NFC-e não transmitida à SEFAZ. Reenvie pelo Histórico NFC-e quando possível."
                     : null;
 
-                using (var formConfirm = new FormConfirmarImpressao(totalComDesconto, nfceMsg, 0, msgSucessoExterno: fiscalOk ? "NFCe autorizada com sucesso!" : null,
-                    valorDesconto: valorDescontoCupom, acrescimoTotal: acrescimoTotalCupom))
+                using (var formConfirm = new FormConfirmarImpressao(totalComDesconto, nfceMsg, 0, mensagemSucesso: fiscalOk ? "NFCe autorizada com sucesso!" : null,
+                    desconto: valorDescontoCupom, acrescimo: acrescimoTotalCupom))
                 {
                     if (formConfirm.ShowDialog(this) == DialogResult.OK && formConfirm.Imprimir)
                     {

@@ -440,7 +440,7 @@ namespace PDV.Desktop.Forms.Mesas
             btnJuntar.Font = new Font("Segoe UI", 8.25F, FontStyle.Bold);
             btnJuntar.FlatAppearance.BorderSize = 0;
             btnJuntar.Cursor = Cursors.Hand;
-            btnJuntar.Click += BtnJuntar_Click;
+            btnJuntar.Click += BtnJuntarMesas_Click;
             btnCozinha.Name = "btnCozinha";
             btnCozinha.Text = "F9 Cozinha";
             btnCozinha.BackColor = Color.FromArgb(21, 128, 61);

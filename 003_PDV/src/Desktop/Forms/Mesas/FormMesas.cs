@@ -52,8 +52,6 @@ public partial class FormMesas : FormLayoutPadrao
 
     private const string TagBotaoNovaAvulsa = "nova_avulsa";
 
-    private IContainer? components;
-
     private decimal _taxaPercentual = 10m;
     private bool    _taxaAtiva      = true;
         // -- Controles construídos por código ---------------------------------
@@ -150,28 +148,10 @@ public partial class FormMesas : FormLayoutPadrao
         // KeyPreview lets FormMesas_KeyDown see shortcut keys such as F5 before the focused child
         // control handles them.
         KeyPreview      = true;
-        KeyDown        += FormMesas_KeyDown;
         FormClosing    += FormMesas_FormClosing;
     }
 
     // ── Load ─────────────────────────────────────────────────────────────
-    private async void FormMesas_Load(object? sender, EventArgs e)
-    {
-        SetStatus("Carregando...");
-        MontarLegendaCores();
-        // The sync must finish before the grid is built. CarregarGrid reads _mesas and _comandas,
-        // which SincronizarAsync reloads from the local database.
-        await SincronizarAsync();
-        // The split is applied after the awaited sync, once the form is laid out and the split
-        // container has a real width.
-        AplicarLarguraInicialPainelDireito(MesasDashboardTema.LarguraFixaAbaComanda);
-        CarregarGrid();
-        SetStatus("Pronto");
-        AtualizarLabelTaxa();
-        AtualizarPainelComanda();
-        AjustarLayoutFluxoMesas();
-    }
-
     private void AplicarLarguraInicialPainelDireito(int larguraPainel2Px)
     {
         // Before layout the client width can be 0. Setting SplitterDistance then would be rejected

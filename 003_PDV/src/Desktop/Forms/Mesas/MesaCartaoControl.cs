@@ -123,4 +123,18 @@ internal sealed partial class MesaCartaoControl : Panel
     }
 
     public event EventHandler? CartaoClicado;
+
+    /// <summary>
+    /// Tira o prefixo "Mesa" do nome cadastrado ("Mesa 12" → "12"); outro nome fica como está.
+    /// </summary>
+    private static string ObterNumeroMesa(string nomeMesa)
+    {
+        var nome = (nomeMesa ?? "").Trim();
+        if (nome.StartsWith("Mesa", StringComparison.OrdinalIgnoreCase))
+        {
+            var resto = nome.Substring(4).Trim(' ', '-', '.', ':');
+            if (resto.Length > 0) return resto;
+        }
+        return nome;
+    }
 }
