@@ -156,16 +156,6 @@ public partial class FormPdv : FormLayoutPadrao
         dgvCupom.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
         
         // Eventos
-        dgvCupom.KeyDown += (s, e) =>
-        {
-            if (e.KeyCode == Keys.Delete)
-            {
-                // Marks the key as handled so the grid does not also process it.
-                e.Handled = true;
-                RemoverItemSelecionado();
-            }
-        };
-        
         dgvCupom.CellDoubleClick += (s, e) =>
         {
             // Header double-clicks report row index -1 and are ignored.
@@ -175,22 +165,28 @@ public partial class FormPdv : FormLayoutPadrao
             }
         };
 
-        dgvCupom.KeyDown += (s, e) =>
-        {
-            if (e.KeyCode == Keys.Delete)
-            {
-                e.Handled = true;
-                RemoverItemSelecionado();
-            }
-            else if ((e.KeyCode == Keys.E || e.KeyCode == Keys.Enter) && 
-                     dgvCupom.SelectedRows.Count > 0)
-            {
-                e.Handled = true;
-                MostrarPainelEditarQtd(dgvCupom.SelectedRows[0].Index);
-            }
-        };
+        // This setup runs from the constructor and again from Load: the handler is taken off
+        // first so that one Delete removes one item.
+        dgvCupom.KeyDown -= DgvCupom_KeyDown;
+        dgvCupom.KeyDown += DgvCupom_KeyDown;
 
         dgvCupom.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
+    }
+
+    private void DgvCupom_KeyDown(object? sender, KeyEventArgs e)
+    {
+        if (e.KeyCode == Keys.Delete)
+        {
+            // Marks the key as handled so the grid does not also process it.
+            e.Handled = true;
+            RemoverItemSelecionado();
+        }
+        else if ((e.KeyCode == Keys.E || e.KeyCode == Keys.Enter) && 
+                 dgvCupom.SelectedRows.Count > 0)
+        {
+            e.Handled = true;
+            MostrarPainelEditarQtd(dgvCupom.SelectedRows[0].Index);
+        }
     }
 
     private void AdicionarProdutoNaVenda(Produto produto, decimal quantidade)
@@ -704,7 +700,7 @@ public partial class FormPdv : FormLayoutPadrao
             if (produtos != null)
             {
                 await _dbHelper.SalvarProdutosAsync(produtos,
-                    onProgresso: (atual, total) =>
+                    onProgress: (atual, total) =>
                     {
                         // Progress is reported every 2000 items and once at the end. BeginInvoke
                         // marshals it to the UI thread, and IsHandleCreated avoids invoking on a

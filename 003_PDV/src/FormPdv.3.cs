@@ -208,7 +208,10 @@ public partial class FormPdv : FormLayoutPadrao
                                         numeroCupom, 
                                         emitirNfceSelecionado, 
                                         statusUpdater, 
-                                        cpfCnpjConsumidor);
+                                        cpfCnpjConsumidor,
+                                        trocoCliente,
+                                        ValorDescontoCupom,
+                                        AcrescimoCupom);
                                     
                                     // A non-null full response means the transaction was refused.
                                     // The early return skips every reset, so the cart stays intact
@@ -304,7 +307,10 @@ public partial class FormPdv : FormLayoutPadrao
                                             formaPrincipal, 
                                             escolhaUsuarioEmitirNfceSemTef, 
                                             statusUpdater, 
-                                            cpfCnpjConsumidor);
+                                            cpfCnpjConsumidor,
+                                            trocoCliente,
+                                            ValorDescontoCupom,
+                                            AcrescimoCupom);
                                         
                                         if (sucesso)
                                         {
