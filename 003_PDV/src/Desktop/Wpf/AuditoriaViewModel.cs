@@ -48,6 +48,16 @@ public class AuditoriaViewModel : ObservableObject
 
     public event Action<string, string, bool> Mensagem;
 
+    public AuditoriaViewModel(DatabaseHelper db)
+    {
+        _db = db;
+        _busca = string.Empty;
+        _status = string.Empty;
+        _atrasoBusca = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
+        _atrasoBusca.Tick += AtrasoBusca_Tick;
+    }
+
+
     public ObservableCollection<AuditoriaItem> Registros { get; } = new();
     public ObservableCollection<string> Operadores { get; } = new();
 

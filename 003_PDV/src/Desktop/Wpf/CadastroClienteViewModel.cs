@@ -268,7 +268,7 @@ public class CadastroClienteViewModel : ValidatableObject
                 var duplicado = _db.BuscarConflitoCliente(novo);
                 if (duplicado != null)
                 {
-                    Mensagem?.Invoke("Aviso", ClienteFormatacao.MensagemClienteDuplicado(duplicado.Value.conflito, duplicado.Value.tipo), true);
+                    Mensagem?.Invoke("Aviso", ClienteFormatacao.MensagemClienteDuplicado(duplicado.Value.Conflito, duplicado.Value.PorDocumento), true);
                     return false;
                 }
                 // The temporary Id together with the "N" flag keeps the record local until the
@@ -292,14 +292,14 @@ public class CadastroClienteViewModel : ValidatableObject
                 var conflito = _db.BuscarConflitoCliente(editado, _clienteIdEmEdicao);
                 if (conflito != null)
                 {
-                    Mensagem?.Invoke("Aviso", ClienteFormatacao.MensagemClienteDuplicado(conflito.Value.conflito, conflito.Value.tipo), true);
+                    Mensagem?.Invoke("Aviso", ClienteFormatacao.MensagemClienteDuplicado(conflito.Value.Conflito, conflito.Value.PorDocumento), true);
                     return false;
                 }
 
                 // Only positive Ids have reached the back office, so only those are marked
                 // pending. A local-only record is still sent as new.
                 var jaSincronizado = editado.Id > 0;
-                _db.AtualizarCliente(editado, marcarPendente: jaSincronizado);
+                _db.AtualizarCliente(editado, marcarPendenteEnvio: jaSincronizado);
                 ResultadoMensagem = jaSincronizado
                     ? $"Cliente \"{razao}\" atualizado. As alterações vão para a retaguarda na próxima sincronização."
                     : $"Cliente \"{razao}\" atualizado.";

@@ -112,7 +112,7 @@ public partial class ConsultaPrecoProdutoWindow : Window
 
     private Produto? BuscarProdutoPorCodigo(string codigo)
     {
-        var produtos = _dbHelper.BuscarProdutos(codigo, limit: 20, offset: 0);
+        var produtos = _dbHelper.BuscarProdutos(codigo, limite: 20, offset: 0);
 
         // Only the first 20 search results are checked. Among them, the first exact match wins,
         // tried by barcode, then sequence number, then Id. A match lying beyond those 20 results

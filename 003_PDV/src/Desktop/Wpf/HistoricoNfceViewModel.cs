@@ -229,6 +229,41 @@ namespace PDV.Desktop.Wpf
             Aplicar();
         }
 
+        /// <summary>
+        /// Refaz a lista exibida a partir das notas do período: filtro rápido e depois a busca
+        /// (número, série/cupom, chave, protocolo, valor, data), sem caixa nem acento.
+        /// </summary>
+        private void Aplicar()
+        {
+            IEnumerable<HistoricoItem> filtro = _filtroRapido switch
+            {
+                FiltroAutorizadasChave => _todas.Where(i => i.Status == "AUTORIZADO"),
+                FiltroContingenciaChave => _todas.Where(i => i.Status == "CONTINGENCIA"),
+                FiltroRejeitadasChave => _todas.Where(i => i.Status == "REJEITADO"),
+                _ => _todas
+            };
+
+            var busca = _busca.Trim();
+            if (busca.Length > 0)
+            {
+                var comparador = Br.CompareInfo;
+                const CompareOptions opcoes = CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace;
+                filtro = filtro.Where(i => comparador.IndexOf(string.Join(" ",
+                    i.Numero, i.SerieCupom, i.Chave, i.Protocolo, i.Valor, i.DataEmissao, i.SituacaoTexto),
+                    busca, opcoes) >= 0);
+            }
+
+            Registros.Clear();
+            foreach (var item in filtro)
+                Registros.Add(item);
+
+            OnPropertyChanged(nameof(SemResultados));
+            OnPropertyChanged(nameof(FiltroAtivo));
+            Status = Registros.Count == _todas.Count
+                ? $"{_todas.Count} nota(s)"
+                : $"{Registros.Count} de {_todas.Count} nota(s)";
+        }
+
         private int ContarPendentes()
         {
             // Any failure or null reads as zero pending, which hides the pending indicator rather

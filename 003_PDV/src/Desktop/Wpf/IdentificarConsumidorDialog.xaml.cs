@@ -295,12 +295,12 @@ public partial class IdentificarConsumidorDialog : Window
         try
         {
             var novo = CriarClienteNovo(nome, telefone, rua, numero, cep, complemento);
-            // A duplicate by name or phone blocks the insert; the message says which field
+            // A duplicate by document or phone blocks the insert; the message says which field
             // matched.
             var conflito = _db.BuscarConflitoCliente(novo);
             if (conflito is not null)
             {
-                LblFeedback.Text = "⚠  " + ClienteFormatacao.MensagemClienteDuplicado(conflito.Value.Cliente, conflito.Value.ViaTelefone);
+                LblFeedback.Text = "⚠  " + ClienteFormatacao.MensagemClienteDuplicado(conflito.Value.Conflito, conflito.Value.PorDocumento);
                 LblFeedback.Foreground = (System.Windows.Media.Brush)FindResource("Error");
                 return;
             }

@@ -236,6 +236,21 @@ public partial class NfeListaViewModel : ObservableObject
             : $"{Registros.Count} de {_todas.Count} nota(s)";
     }
 
+    /// <summary>
+    /// Cliente, número, série, valor, data e situação sem diferença de caixa nem de acento; os
+    /// dígitos da busca também valem contra o CPF/CNPJ e a chave de acesso.
+    /// </summary>
+    private static bool Contem(NfeListaItem item, string busca)
+    {
+        if (Comparador.IndexOf(string.Join(" ", item.Cliente, item.Numero, item.Serie, item.Valor,
+                item.EmissaoDia, item.StatusTexto, item.Nota.NaturezaDescricao), busca, OpcoesBusca) >= 0)
+            return true;
+
+        var digitos = new string(busca.Where(char.IsDigit).ToArray());
+        return digitos.Length >= 3
+               && (item.DocumentoDigitos.Contains(digitos) || (item.Nota.Chave ?? string.Empty).Contains(digitos));
+    }
+
     /// <summary>Copia cliente, itens e pagamentos de uma nota para uma nova; vencimentos já passados são descartados.</summary>
     public Nfe? CopiarParaRascunho(int nfeId)
     {
@@ -312,6 +327,22 @@ public partial class NfeListaItem
     private static readonly CultureInfo PtBr = CultureInfo.GetCultureInfo("pt-BR");
 
     public Nfe Nota { get; }
+
+    public NfeListaItem(Nfe nota)
+    {
+        Nota = nota;
+        DocumentoDigitos = new string((nota.ClienteCpfCnpj ?? string.Empty).Where(char.IsDigit).ToArray());
+        (StatusTexto, CorStatus, CorStatusFundo) = nota.Status switch
+        {
+            NfeStatus.Aprovada => ("Autorizada", "#2E9E5B", "#DCFCE7"),
+            NfeStatus.Rejeitada => ("Rejeitada", "#E11D48", "#FFE4E6"),
+            NfeStatus.Cancelada => ("Cancelada", "#9C7C96", "#F1F5F9"),
+            NfeStatus.Denegada => ("Denegada", "#E11D48", "#FFE4E6"),
+            NfeStatus.Rascunho => ("Rascunho", "#E67E22", "#FEF3C7"),
+            _ => (nota.Status, "#9C7C96", "#F1F5F9")
+        };
+    }
+
 
     public int Id => Nota.Id;
     public string Status => Nota.Status;

@@ -194,6 +194,38 @@ public partial class OrcamentosViewModel : ObservableObject
         Aplicar();
     }
 
+    /// <summary>
+    /// Refaz a lista exibida a partir dos orçamentos carregados: filtro rápido e depois a busca
+    /// (número, cliente, documento/telefone, total, data), sem caixa nem acento.
+    /// </summary>
+    private void Aplicar()
+    {
+        IEnumerable<OrcamentoLinha> filtro = _filtroRapido switch
+        {
+            FiltroSincronizadosChave => _todos.Where(o => o.Sincronizado),
+            FiltroPendentesChave => _todos.Where(o => !o.Sincronizado),
+            _ => _todos
+        };
+
+        var busca = SemAcento(_busca.Trim()).ToLowerInvariant();
+        if (busca.Length > 0)
+        {
+            filtro = filtro.Where(o => SemAcento(string.Join(" ",
+                    o.Numero, o.IdTexto, o.Cliente, o.ClienteDetalhe, o.Total, o.Dia))
+                .ToLowerInvariant().Contains(busca));
+        }
+
+        Orcamentos.Clear();
+        foreach (var linha in filtro)
+            Orcamentos.Add(linha);
+
+        OnPropertyChanged(nameof(SemResultados));
+        OnPropertyChanged(nameof(FiltroAtivo));
+        Status = Orcamentos.Count == _todos.Count
+            ? $"{_todos.Count} orçamento(s)"
+            : $"{Orcamentos.Count} de {_todos.Count} orçamento(s)";
+    }
+
     private static string SemAcento(string? texto)
     {
         if (string.IsNullOrEmpty(texto)) return string.Empty;

@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Globalization;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Media;
 using PDV.Core.Domain.Entities;
@@ -74,6 +75,8 @@ namespace PDV.Desktop.Wpf
                 return "Sem NCM";
             }
         }
+        /// <summary>Só os dígitos do NCM cadastrado ("" quando não há NCM).</summary>
+        public string NcmDigitos => new string((Produto.Ncm ?? string.Empty).Where(char.IsDigit).ToArray());
         /// <summary>NCM válido = 8 dígitos.</summary>
         public bool NcmInvalido => NcmDigitos.Length != 8;
 

@@ -7,9 +7,13 @@ using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
+using System.Windows.Controls;
+using System.Windows.Input;
 using PDV.Core.Application.Services.Interfaces;
 using PDV.Core.Domain.Entities;
+using PDV.Core.Infrastructure.Configuration;
 using PDV.Core.Infrastructure.Data;
+using PDV.Core.Infrastructure.External.Fiscal;
 
 namespace PDV.Desktop.Wpf
 {
@@ -145,6 +149,37 @@ namespace PDV.Desktop.Wpf
             Aplicar();
         }
 
+        /// <summary>
+        /// Refaz a lista exibida: filtro rápido (hoje, últimos 7 dias) e depois a busca por
+        /// número, registro, data ou total.
+        /// </summary>
+        private void Aplicar()
+        {
+            IEnumerable<VendaLinha> filtro = _filtroRapido switch
+            {
+                FiltroHojeChave => _todas.Where(v => v.V.DataVenda.Date == DateTime.Today),
+                FiltroSemanaChave => _todas.Where(v => v.V.DataVenda.Date >= DateTime.Today.AddDays(-6)),
+                _ => _todas
+            };
+
+            var busca = _busca.Trim();
+            if (busca.Length > 0)
+            {
+                filtro = filtro.Where(v => string.Join(" ", v.Numero, v.IdTexto, v.Data, v.Total, v.Itens)
+                    .Contains(busca, StringComparison.CurrentCultureIgnoreCase));
+            }
+
+            Vendas.Clear();
+            foreach (var venda in filtro)
+                Vendas.Add(venda);
+
+            OnPropertyChanged(nameof(SemResultados));
+            OnPropertyChanged(nameof(FiltroAtivo));
+            Status = Vendas.Count == _todas.Count
+                ? $"{_todas.Count} venda(s)"
+                : $"{Vendas.Count} de {_todas.Count} venda(s)";
+        }
+
         public (bool Ok, string Motivo) ValidarTransmitir(VendaLinha linha)
         {
             return _db.ValidarTransmitirDavParaNfce(linha.V.Id);
@@ -174,6 +209,121 @@ namespace PDV.Desktop.Wpf
 
             Mensagem?.Invoke("NFC-e", "Não foi possível emitir a NFC-e para este DAV.\nVerifique o log de emissão.", true);
             return false;
+        }
+    }
+
+    /// <summary>
+    /// Controle de DAV: vendas finalizadas sem NFC-e, com busca, filtros do dia/semana e a
+    /// emissão da NFC-e para a venda escolhida.
+    /// </summary>
+    public partial class VendasSemFiscalWindow : Window
+    {
+        private readonly FiscalManager _fiscalManager;
+        private readonly VendasSemFiscalViewModel _vm;
+        private bool _ocupado;
+
+        public VendasSemFiscalWindow(DatabaseHelper db, ICupomNaoFiscalService cupomNaoFiscalService,
+            IFiscalService fiscalService, FiscalManager fiscalManager)
+        {
+            InitializeComponent();
+            _fiscalManager = fiscalManager;
+            _vm = new VendasSemFiscalViewModel(db, fiscalService);
+            _vm.Mensagem += (titulo, texto, erro) =>
+            {
+                if (erro) DialogHelper.Aviso(this, titulo, texto);
+                else DialogHelper.Informacao(this, titulo, texto);
+            };
+            DataContext = _vm;
+            AppNavigationHelper.GarantirAplicacaoWpf();
+            Loaded += (_, _) =>
+            {
+                _vm.Carregar();
+                if (_vm.Vendas.Count > 0) GridVendas.SelectedIndex = 0;
+                TxtBusca.Focus();
+            };
+        }
+
+        private VendaLinha? Selecionada => GridVendas.SelectedItem as VendaLinha;
+
+        private void Atualizar_Click(object sender, RoutedEventArgs e) => _vm.Carregar();
+
+        private void LimparBusca_Click(object sender, RoutedEventArgs e)
+        {
+            _vm.LimparBusca();
+            TxtBusca.Focus();
+        }
+
+        private void Fechar_Click(object sender, RoutedEventArgs e) => Close();
+
+        private void Grid_DoubleClick(object sender, MouseButtonEventArgs e)
+        {
+            if (ItemsControl.ContainerFromElement(GridVendas, e.OriginalSource as DependencyObject) is DataGridRow)
+                Transmitir_Click(sender, e);
+        }
+
+        private async void Transmitir_Click(object sender, RoutedEventArgs e)
+        {
+            var linha = Selecionada;
+            if (linha == null || _ocupado) return;
+            if (!linha.PodeTransmitir)
+            {
+                DialogHelper.Aviso(this, "Transmitir DAV", "Só vendas não fiscais finalizadas podem virar NFC-e.");
+                return;
+            }
+            var (ok, motivo) = _vm.ValidarTransmitir(linha);
+            if (!ok)
+            {
+                DialogHelper.Aviso(this, "Transmitir DAV", motivo);
+                return;
+            }
+            if (!DialogHelper.Confirmar(this, "Transmitir DAV",
+                    $"Emitir a NFC-e da venda {linha.Numero} ({linha.Total}, {linha.Itens})?", "Emitir NFC-e", "Voltar"))
+                return;
+
+            _ocupado = true;
+            bool emitida;
+            var progresso = new ProgressoNFCeDialog("NFC-e", "Emitindo a NFC-e...") { Owner = this };
+            using (FiscalUiBridge.BeginScope(this, progresso))
+            {
+                progresso.Show();
+                try { emitida = await _vm.TransmitirParaNfceAsync(linha, progresso.Atualizar); }
+                finally
+                {
+                    progresso.Close();
+                    _ocupado = false;
+                }
+            }
+            if (!emitida) return;
+
+            // Como na venda: imprime direto ou pergunta, conforme Fiscal:ImprimirNfceAutomaticamente.
+            if (FiscalSettings.DeveConfirmarImpressaoNfce(true) &&
+                !DialogHelper.Confirmar(this, "NFC-e emitida", "Imprimir o DANFE da NFC-e agora?", "Imprimir", "Agora não"))
+                return;
+            try { await Task.Run(() => _fiscalManager.ImprimirUltimaNfcePreparada()); }
+            catch (Exception ex) { DialogHelper.Aviso(this, "Impressão", "Erro ao imprimir a NFC-e: " + ex.Message); }
+        }
+
+        private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
+        {
+            if (_ocupado) return;
+            switch (e.Key)
+            {
+                case Key.F5:
+                    Transmitir_Click(sender, e);
+                    e.Handled = true;
+                    break;
+                case Key.Down when Keyboard.FocusedElement is TextBox && _vm.Vendas.Count > 0:
+                    _vm.AplicarAgora();
+                    if (GridVendas.SelectedIndex < 0) GridVendas.SelectedIndex = 0;
+                    GridVendas.Focus();
+                    e.Handled = true;
+                    break;
+                case Key.Escape:
+                    if (_vm.TemBusca) _vm.LimparBusca();
+                    else Close();
+                    e.Handled = true;
+                    break;
+            }
         }
     }
 
