@@ -495,7 +495,7 @@ public partial class DatabaseHelper {
     }
 
     public void AtualizarNfeRetorno(int nfeId, string status, int? codigoStatus, string? motivo,
-        string? protocolo, string? recibo, string? caminhoXml, DateTime? dataAutorizacao) {
+        string? protocolo = null, string? recibo = null, string? caminhoXml = null, DateTime? dataAutorizacao = null) {
         using var conn = Conn();
         // COALESCE keeps the stored protocol, receipt, XML path and authorization date when the
         // reply does not carry them, so a later reply without a protocol does not erase an earlier
