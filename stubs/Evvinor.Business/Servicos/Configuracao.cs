@@ -12,6 +12,12 @@ public class Configuracao
     public TipoEmissao TipoEmissao { get; set; } = TipoEmissao.Normal;
 
     public X509Certificate2 CertificadoDigital { get; set; }
+
+    /// <summary>CSC (código de segurança do contribuinte) que assina o QR Code da NFC-e.</summary>
+    public string CSC { get; set; }
+
+    /// <summary>Identificador do CSC (cIdToken) no QR Code da NFC-e.</summary>
+    public int CSCIDToken { get; set; }
 }
 
 public enum TipoDFe

@@ -2,7 +2,8 @@
 // stand-in da biblioteca Evvinor.Business. Responde a partir do pedido, com os códigos do leiaute:
 // autoriza a NF-e bem formada e assinada (100, com protocolo), rejeita a malformada com código e
 // motivo, registra cancelamento, carta de correção e inutilização, e responde às consultas com o
-// que registrou (em memória, enquanto o processo vive). Com a variável de ambiente
+// que registrou (em memória, enquanto o processo vive). O QR Code da NFC-e aponta para endereços
+// deste stand-in (UrlQrCode, UrlChave), não para o portal da SEFAZ da UF. Com a variável de ambiente
 // EVVINOR_SEFAZ_INACESSIVEL=1, todo serviço falha como sem comunicação (HttpRequestException).
 using System.Globalization;
 using System.Net.Http;
@@ -17,6 +18,9 @@ namespace Evvinor.Business.DFe.Servicos;
 internal static class SefazSimulada
 {
     public const string VariavelInacessivel = "EVVINOR_SEFAZ_INACESSIVEL";
+    /// <summary>Endereços de consulta da NFC-e deste stand-in (postos no QR Code; nada os chama).</summary>
+    public const string UrlQrCode = "http://127.0.0.1/sefaz-substituta/nfce/qrcode";
+    public const string UrlChave = "http://127.0.0.1/sefaz-substituta/nfce/consulta";
     private const string VerAplic = "SEFAZ-STANDIN";
     private const string Ns = XmlGerador.NsNFe;
 

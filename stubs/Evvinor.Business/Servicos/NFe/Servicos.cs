@@ -57,11 +57,15 @@ public abstract class ServicoSefaz<TResultado> where TResultado : class
     }
 }
 
-/// <summary>NFeAutorizacao4: envia o lote de NF-e/NFC-e, assinando cada infNFe ainda sem assinatura.</summary>
+/// <summary>
+/// NFeAutorizacao4: envia o lote de NF-e/NFC-e, assinando cada infNFe ainda sem assinatura. A NFC-e
+/// (mod 65) sem infNFeSupl recebe o QR Code versão 2 (com o CSC da configuração; em contingência
+/// off-line, tpEmis 9, também o dia, o vNF e o DigestValue da assinatura).
+/// </summary>
 public class Autorizacao : ServicoSefaz<RetEnviNFe>
 {
     public Autorizacao(EnviNFe enviNFe, Configuracao configuracao)
-        : base(Assinar(XmlGerador.Gerar(enviNFe, "enviNFe"), "infNFe", configuracao), configuracao)
+        : base(IncluirQrCode(Assinar(XmlGerador.Gerar(enviNFe, "enviNFe"), "infNFe", configuracao), configuracao), configuracao)
     {
     }
 
@@ -70,7 +74,7 @@ public class Autorizacao : ServicoSefaz<RetEnviNFe>
     /// ou uma NFe, que vai num lote síncrono; a assinatura existente é mantida.
     /// </summary>
     public Autorizacao(string conteudoXML, Configuracao configuracao)
-        : base(Assinar(Lote(conteudoXML), "infNFe", configuracao), configuracao)
+        : base(IncluirQrCode(Assinar(Lote(conteudoXML), "infNFe", configuracao), configuracao), configuracao)
     {
     }
 
@@ -89,6 +93,34 @@ public class Autorizacao : ServicoSefaz<RetEnviNFe>
             ?? throw new ArgumentException("O XML não contém o elemento NFe.", nameof(conteudoXML));
         lote.DocumentElement!.AppendChild(lote.ImportNode(nfe, true));
         return XmlGerador.Reler(lote);
+    }
+
+    private static XmlDocument IncluirQrCode(XmlDocument doc, Configuracao configuracao)
+    {
+        foreach (var nfe in doc.GetElementsByTagName("NFe", XmlGerador.NsNFe).Cast<XmlElement>().ToList())
+        {
+            string Texto(string caminho) => nfe.SelectSingleNode(
+                string.Join("/", caminho.Split('/').Select(n => $"*[local-name()='{n}']")))?.InnerText;
+            if (Texto("infNFe/ide/mod") != "65" || Texto("infNFeSupl") != null)
+                continue;
+
+            var chave = ((XmlElement)nfe.SelectSingleNode("*[local-name()='infNFe']")!).GetAttribute("Id")[3..];
+            var p = $"{chave}|2|{Texto("infNFe/ide/tpAmb")}";
+            if (Texto("infNFe/ide/tpEmis") == "9")
+            {
+                var dia = DateTimeOffset.Parse(Texto("infNFe/ide/dhEmi"), System.Globalization.CultureInfo.InvariantCulture).ToString("dd");
+                var digest = Convert.ToHexString(System.Text.Encoding.UTF8.GetBytes(Texto("Signature/SignedInfo/Reference/DigestValue") ?? "")).ToLowerInvariant();
+                p += $"|{dia}|{Texto("infNFe/total/ICMSTot/vNF")}|{digest}";
+            }
+            p += $"|{configuracao?.CSCIDToken ?? 0}";
+            var hash = Convert.ToHexString(System.Security.Cryptography.SHA1.HashData(System.Text.Encoding.UTF8.GetBytes(p + configuracao?.CSC)));
+
+            var supl = doc.CreateElement("infNFeSupl", XmlGerador.NsNFe);
+            supl.AppendChild(doc.CreateElement("qrCode", XmlGerador.NsNFe)).InnerText = $"{SefazSimulada.UrlQrCode}?p={p}|{hash}";
+            supl.AppendChild(doc.CreateElement("urlChave", XmlGerador.NsNFe)).InnerText = SefazSimulada.UrlChave;
+            nfe.InsertAfter(supl, nfe.SelectSingleNode("*[local-name()='infNFe']"));
+        }
+        return doc;
     }
 
     private protected override RetEnviNFe Ler(XmlElement retorno)

@@ -101,7 +101,7 @@ public sealed class NfeManager
     }
 
     /// <summary>1 Simples Nacional, 2 sublimite, 3 regime normal, 4 MEI.</summary>
-    private static int CalcularCrt(string? tributacao)
+    internal static int CalcularCrt(string? tributacao)
     {
         var t = (tributacao ?? "").Trim();
         // Empty or unrecognized regime text falls back to 1; "sublimite" is checked before
@@ -909,7 +909,7 @@ public sealed class NfeManager
     /// <summary>
     /// Carrega a configuração fiscal local e o certificado digital usado na NF-e.
     /// </summary>
-    private static bool TentarCarregarCertificado(
+    internal static bool TentarCarregarCertificado(
         out IConfiguration configuracao,
         out System.Security.Cryptography.X509Certificates.X509Certificate2? certificado,
         out string erro)
@@ -948,7 +948,7 @@ public sealed class NfeManager
     /// <summary>
     /// Seção Fiscal:InfRespTec da configuração local; cada campo ausente cai no dado do emitente.
     /// </summary>
-    private static NfeResponsavelTecnico LerResponsavelTecnico(IConfiguration configuracao, Emitente emitente)
+    internal static NfeResponsavelTecnico LerResponsavelTecnico(IConfiguration configuracao, Emitente emitente)
     {
         var sec = configuracao.GetSection("Fiscal:InfRespTec");
 
@@ -968,15 +968,15 @@ public sealed class NfeManager
     }
 
     /// <summary>Versão do PDV informada no XML da NF-e.</summary>
-    private static string VersaoAplicativo()
+    internal static string VersaoAplicativo()
     {
         var version = Assembly.GetEntryAssembly()?.GetName().Version;
         return version == null ? "ZalviNix" : "ZalviNix " + version.ToString(3);
     }
 
-    private readonly record struct InfProt(int CStat, string? XMotivo, string? NProt, DateTime? DhRecbto);
+    internal readonly record struct InfProt(int CStat, string? XMotivo, string? NProt, DateTime? DhRecbto);
 
-    private static InfProt LerInfProt(System.Xml.XmlNode prot)
+    internal static InfProt LerInfProt(System.Xml.XmlNode prot)
     {
         string? Valor(string nome) => prot.SelectSingleNode($"*[local-name()='infProt']/*[local-name()='{nome}']")?.InnerText;
 
