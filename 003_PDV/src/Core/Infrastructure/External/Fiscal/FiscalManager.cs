@@ -149,7 +149,10 @@ public sealed class FiscalManager
         var autorizacao = new Autorizacao(envio, CriarConfiguracao(certificado, ctx.Emitente, TipoEmissao.ContingenciaOffLine));
         var historico = NovoHistorico(cupomId, ctx, serie, numero, envio.NFe[0].InfNFe[0].Chave, agora);
 
-        historico.CaminhoArquivoXml = GravarXml("Contingencia", historico.ChaveAcesso!, autorizacao.ConteudoXMLAssinado.OuterXml);
+        // Guarda a NFe assinada (com o QR Code), que é impressa agora e transmitida depois.
+        var nfe = autorizacao.ConteudoXMLAssinado.GetElementsByTagName("NFe", NfeArquivos.NsNFe)[0]!;
+        historico.CaminhoArquivoXml = GravarXml("Contingencia", historico.ChaveAcesso!,
+            "<?xml version=\"1.0\" encoding=\"UTF-8\"?>" + nfe.OuterXml);
         historico.NomeArquivoXml = Path.GetFileName(historico.CaminhoArquivoXml);
         historico.StatusEnvio = Contingencia;
         historico.MensagemStatus = "Emitida em contingência off-line; pendente de transmissão à SEFAZ.";
