@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Text;
 using PDV.Core.Application.Services;
 using PDV.Core.Domain.Entities;
 using PDV.Core.Infrastructure.Data;
@@ -21,8 +20,7 @@ public sealed class AmbienteFiscal : IDisposable
 {
     public const string Inacessivel = "EVVINOR_SEFAZ_INACESSIVEL";
     private readonly string? _xdgAnterior = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-    private readonly string _appsettings;
-    private readonly string? _appsettingsAnterior;
+    private readonly AppSettingsDeTeste _settings;
 
     public BancoTemporario Banco { get; } = new();
     public DatabaseHelper Db => Banco.Db;
@@ -30,13 +28,8 @@ public sealed class AmbienteFiscal : IDisposable
 
     public AmbienteFiscal(string? cnpj = null)
     {
-        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         if (!OperatingSystem.IsWindows())
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Banco.Pasta);
-        var dados = ApplicationConstants.GetDataDirectory();
-        Directory.CreateDirectory(dados);
-        _appsettings = Path.Combine(dados, "appsettings.json");
-        _appsettingsAnterior = File.Exists(_appsettings) ? File.ReadAllText(_appsettings) : null;
 
         Cnpj = cnpj ?? Documento(Random.Shared.Next(10_000_000, 99_999_999) + "0001");
         using (var rsa = RSA.Create(2048))
@@ -45,7 +38,7 @@ public sealed class AmbienteFiscal : IDisposable
             using var cert = pedido.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
             File.WriteAllBytes(Path.Combine(Banco.Pasta, "a1.pfx"), cert.Export(X509ContentType.Pfx, "senha"));
         }
-        File.WriteAllText(_appsettings, $$"""
+        _settings = new AppSettingsDeTeste($$"""
             { "CertificateSettings": { "Path": "{{Path.Combine(Banco.Pasta, "a1.pfx").Replace("\\", "\\\\")}}", "Password": "senha" },
               "Fiscal": { "Preview": true } }
             """);
@@ -91,8 +84,7 @@ public sealed class AmbienteFiscal : IDisposable
     public void Dispose()
     {
         SefazInacessivel(false);
-        if (_appsettingsAnterior != null) File.WriteAllText(_appsettings, _appsettingsAnterior);
-        else File.Delete(_appsettings);
+        _settings.Dispose();
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", _xdgAnterior);
         Banco.Dispose();
     }
