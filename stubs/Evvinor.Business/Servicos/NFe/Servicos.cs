@@ -1,7 +1,8 @@
 // Stand-in da biblioteca de NF-e Evvinor.Business (código externo, não servido por registro):
 // os web services da NF-e/NFC-e. Cada serviço monta o XML do pedido (assinado quando o leiaute
 // pede) e Executar() o entrega à SefazSimulada, que responde como a SEFAZ a partir do pedido,
-// pois a SEFAZ real não é alcançável daqui.
+// pois a SEFAZ real não é alcançável daqui. A Autorizacao põe na NFC-e o QR Code (infNFeSupl) com
+// o CSC da Configuracao e os endereços do stand-in.
 using System.Xml;
 using Evvinor.Business.DFe.Xml;
 using Evvinor.Business.DFe.Xml.NFe;
