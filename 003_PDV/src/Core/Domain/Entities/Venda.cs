@@ -76,10 +76,9 @@ namespace PDV.Core.Domain.Entities
     {
         public int produto_id { get; set; }
         /// <summary>
-        /// Whole units only; fractional quantities such as weighed goods cannot be expressed in
-        /// this field.
+        /// Decimal, like the crediário item posted to the same endpoint: weighed goods (0.5 kg).
         /// </summary>
-        public int quantidade { get; set; }
+        public decimal quantidade { get; set; }
         public decimal valor_unitario { get; set; }
 
         [JsonProperty("sub_total", NullValueHandling = NullValueHandling.Ignore)]

@@ -341,7 +341,7 @@ namespace PDV.Core.Infrastructure.Data
                     Id = reader.GetInt32(0),
                     CupomId = cupomId,
                     ProdutoId = reader.GetInt32(1),
-                    Quantidade = reader.GetInt32(2),
+                    Quantidade = reader.GetDecimal(2),
                     ValorUnitario = reader.GetDecimal(3),
                     Subtotal = reader.GetDecimal(4),
                     Descricao = reader.IsDBNull(5) ? null : reader.GetString(5),
