@@ -90,7 +90,7 @@ namespace PDV.Core.Infrastructure.Data
                     ("$pid", tempId),
                     ("$tipo", "ABRIR_COMANDA"),
                     ("$pay", JsonConvert.SerializeObject(
-                        new { numeroCartao = num, mesaId = mesa?.Id, mesaNome = mesa?.Nome,
+                        new { numeroComanda = num, mesaId = mesa?.Id, mesaNome = mesa?.Nome,
                               clienteNome, clienteFone })));
 
                 Exec(cn, "COMMIT;");
