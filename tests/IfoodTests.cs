@@ -12,7 +12,7 @@ public class IfoodTests
     public async Task TokenEPollingTrazemOPedidoIfoodParaODeliveryUmaVezSo()
     {
         using var banco = new BancoTemporario(bancoDoPrograma: true);
-        using var dados = new PastaDeDados(new { Ifood = new { } });
+        using var appsettings = new AppSettingsDeTeste("{}");
         using var ifood = ServidorIfood.DeArquivo(Path.Combine(AppContext.BaseDirectory, "ifood.exemplo.json"));
         var porta = Configuracao.PortaLivre();
         ifood.Iniciar(porta);

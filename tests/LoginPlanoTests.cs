@@ -30,20 +30,29 @@ public class LoginPlanoTests
     public async Task PlanoRecusadoPelaNuvemContinuaRecusadoOffline()
     {
         using var nuvem = new Nuvem();
-        var online = await new VerificacaoPlanoService(nuvem.Config).VerificarSistemaAtivoAsync(1);
-        Assert.False(online.PermitirAbrir);
-        Assert.False(online.UsouCacheOffline);
-        Assert.False(VerificacaoPlanoService.ObterPlanoDoCache()!.Ativo);
+        var cache = ApplicationConstants.GetCaminhoCachePlanoAtivo();
+        var anterior = File.Exists(cache) ? File.ReadAllBytes(cache) : null;
+        try
+        {
+            var online = await new VerificacaoPlanoService(nuvem.Config).VerificarSistemaAtivoAsync(1);
+            Assert.False(online.PermitirAbrir);
+            Assert.False(online.UsouCacheOffline);
+            Assert.False(VerificacaoPlanoService.ObterPlanoDoCache()!.Ativo);
 
-        // Sem retaguarda: decide o cache que a recusa deixou; sem cache, recusa também.
-        var semRede = new VerificacaoPlanoService(Configuracao.Api());
-        var comCache = await semRede.VerificarSistemaAtivoAsync(1);
-        Assert.False(comCache.PermitirAbrir);
-        Assert.True(comCache.UsouCacheOffline);
+            // Sem retaguarda: decide o cache que a recusa deixou; sem cache, recusa também.
+            var semRede = new VerificacaoPlanoService(Configuracao.Api());
+            var comCache = await semRede.VerificarSistemaAtivoAsync(1);
+            Assert.False(comCache.PermitirAbrir);
+            Assert.True(comCache.UsouCacheOffline);
 
-        File.Delete(ApplicationConstants.GetCaminhoCachePlanoAtivo());
-        var semCache = await semRede.VerificarSistemaAtivoAsync(1);
-        Assert.False(semCache.PermitirAbrir);
-        Assert.False(semCache.UsouCacheOffline);
+            File.Delete(cache);
+            var semCache = await semRede.VerificarSistemaAtivoAsync(1);
+            Assert.False(semCache.PermitirAbrir);
+            Assert.False(semCache.UsouCacheOffline);
+        }
+        finally
+        {
+            if (anterior != null) File.WriteAllBytes(cache, anterior); else File.Delete(cache);
+        }
     }
 }

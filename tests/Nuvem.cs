@@ -1,37 +1,8 @@
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;
-using PDV.Core.Shared.Constants;
 using PDV.Stubs.Retaguarda;
 
 namespace PDV.Tests;
-
-/// <summary>
-/// Pasta de dados do PDV (ApplicationConstants.GetDataDirectory: appsettings.json, cache do plano)
-/// numa pasta temporária, pelo XDG_DATA_HOME que o .NET lê em Linux; Dispose volta ao valor anterior.
-/// </summary>
-public sealed class PastaDeDados : IDisposable
-{
-    private readonly string? _anterior = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-    public string Pasta { get; } = Directory.CreateTempSubdirectory("pdv-dados-").FullName;
-
-    public PastaDeDados(object? appsettings = null)
-    {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Pasta);
-        var dados = ApplicationConstants.GetDataDirectory();
-        // Nunca grava na pasta de dados real do usuário.
-        if (!dados.StartsWith(Pasta))
-            throw new InvalidOperationException("A pasta de dados do PDV não foi redirecionada: " + dados);
-        Directory.CreateDirectory(dados);
-        if (appsettings != null)
-            File.WriteAllText(Path.Combine(dados, "appsettings.json"), JsonConvert.SerializeObject(appsettings));
-    }
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _anterior);
-        try { Directory.Delete(Pasta, true); } catch (IOException) { }
-    }
-}
 
 /// <summary>
 /// A retaguarda substituta (stubs/Retaguarda, dados de exemplo) numa porta livre de 127.0.0.1, o
@@ -45,7 +16,7 @@ public sealed class Nuvem : IDisposable
         ServidorRetaguarda.DeArquivo(Path.Combine(AppContext.BaseDirectory, "retaguarda.exemplo.json"));
     public string Url { get; }
     public IConfiguration Config { get; }
-    private readonly PastaDeDados _dados;
+    private readonly AppSettingsDeTeste _appsettings;
 
     public Nuvem()
     {
@@ -53,7 +24,7 @@ public sealed class Nuvem : IDisposable
         Servidor.Iniciar(porta);
         Url = $"http://127.0.0.1:{porta}";
         Config = Configuracao.Api(Url, ("API:Token", Token));
-        _dados = new PastaDeDados(new { API = new { Ambiente = "Personalizado", BaseUrl = Url, Token } });
+        _appsettings = new AppSettingsDeTeste(JsonConvert.SerializeObject(new { API = new { Ambiente = "Personalizado", BaseUrl = Url, Token } }));
         Sessao.BaseURL = Url;
         Sessao.Tokem = Token;
         Sessao.WebEmpId = 1;
@@ -63,7 +34,7 @@ public sealed class Nuvem : IDisposable
     public void Dispose()
     {
         Servidor.Dispose();
-        _dados.Dispose();
+        _appsettings.Dispose();
         Sessao.BaseURL = Sessao.Tokem = "";
         Sessao.WebEmpId = Sessao.UsuarioID = 0;
     }

@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PDV.Core.Infrastructure.External.Integrations.Tef;
 using PDV.Stubs.SuperTef;
@@ -13,10 +14,10 @@ public class SuperTefTests
         using var superTef = new ServidorSuperTef("token-tef");
         var porta = Configuracao.PortaLivre();
         superTef.Iniciar(porta);
-        using var dados = new PastaDeDados(new
+        using var appsettings = new AppSettingsDeTeste(JsonConvert.SerializeObject(new
         {
             Tef = new { Provider = "SuperTef", SuperTef = new { BaseUrl = $"http://127.0.0.1:{porta}/api", Token = "token-tef", ClienteChave = "loja-1", PosId = 7 } }
-        });
+        }));
 
         // Tef:Provider = SuperTef: Program.ConfigureServices registra new SuperTefService().
         var retorno = await new SuperTefService().IniciarTransacaoAsync(25.9m, "Cartão de Crédito", "VENDA-1");
