@@ -1,5 +1,7 @@
 using PDV.Core.Application.Services;
+using PDV.Core.Application.Services.Interfaces;
 using PDV.Core.Domain.Entities;
+using PDV.Core.Infrastructure.External.Fiscal;
 using PDV.Desktop.Wpf;
 using Xunit;
 
@@ -175,5 +177,22 @@ public class BackofficeTests
         var unico = Assert.Single(produtos);
         Assert.Equal(2, unico.ProdutoId);
         Assert.Equal(4m, unico.Quantidade);
+    }
+    [Fact]
+    public void DavListadoEmitidoComoNfceSaiDaListaENaoTransmiteDeNovo()
+    {
+        using var amb = new AmbienteFiscal();
+        var cupomId = amb.SalvarVenda();
+
+        // Como o Controle de DAV: lista, valida e emite pelo IFiscalService.
+        var dav = Assert.Single(amb.Db.BuscarVendasSemFiscal());
+        Assert.Equal((cupomId, 48m, 1), (dav.Id, dav.Total, dav.QuantidadeItens));
+        Assert.True(amb.Db.ValidarTransmitirDavParaNfce(cupomId).sucesso);
+        IFiscalService fiscal = new FiscalService(new FiscalManager(amb.Db), Configuracao.Api());
+        Assert.True(fiscal.EmitirNFCe(cupomId));
+
+        Assert.Equal("AUTORIZADO", amb.Historico(cupomId).StatusEnvio);
+        Assert.Empty(amb.Db.BuscarVendasSemFiscal());
+        Assert.Equal((false, "Este cupom já foi convertido em NFC-e."), amb.Db.ValidarTransmitirDavParaNfce(cupomId));
     }
 }
