@@ -2,6 +2,15 @@ using System.Collections.ObjectModel;
 
 namespace PDV.Desktop.Wpf;
 
+/// <summary>Quem escreveu a mensagem da conversa.</summary>
+public enum AutorPlena { Usuario, Plena }
+
+/// <summary>Como a mensagem aparece: texto comum, card de aviso ou enquete de estrelas.</summary>
+public enum TipoMensagemPlena { Texto, Aviso, Avaliacao }
+
+/// <summary>Nível do aviso (cor do card).</summary>
+public enum TomAvisoPlena { Info, Atencao, Urgente }
+
 /// <summary>
 /// Ação que a Plena pode oferecer junto de uma resposta — um botão que dispara um fluxo do
 /// próprio sistema.

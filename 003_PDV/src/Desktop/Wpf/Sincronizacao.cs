@@ -162,7 +162,7 @@ public static class Sincronizacao
             status?.Invoke("Sincronizando layout de mesas...");
             var mesas = await mesaApi.BuscarMesasAsync();
             if (mesaApi.ConfigTaxaServidor is { } taxa)
-                db.SalvarConfigTaxa(taxa.Percentual, taxa.Habilitado);
+                db.SalvarConfigTaxa(taxa.Percentual, taxa.Ativa);
             // A null or empty table list keeps the existing local tables. The service-fee config
             // is saved independently of it.
             if (mesas != null && mesas.Count > 0)

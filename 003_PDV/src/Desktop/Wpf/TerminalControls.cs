@@ -1,10 +1,6 @@
 namespace PDV.Desktop.Wpf;
 
 /// <summary>
-/// Display row for one recent sale; Valor is preformatted text, and Fiscal flags a fiscal sale.
-/// </summary>
-public sealed record VendaRecente( string Cliente, string Iniciais, string Detalhe, string Valor, string Situacao, bool Fiscal );
-/// <summary>
 /// Percentual carries the numeric share, while PercentualTexto holds its already formatted label.
 /// </summary>
 public sealed record PagamentoHoje( string Icone, string Nome, string Detalhe, string Valor, double Percentual, string PercentualTexto, string Cor );
