@@ -198,6 +198,9 @@ namespace PDV.Desktop.Wpf
         private static decimal ParseDecimal(string texto) => decimal.TryParse(texto, NumberStyles.Any, Br, out decimal v) ? v : 0m;
     }
 
+    /// <summary>Tom (cor) de um KPI ou de uma linha do resumo do fechamento.</summary>
+    public enum TomLinha { Neutro, Positivo, Negativo, Destaque, Aviso, Info }
+
     /// <summary>KPI no topo do fechamento.</summary>
     public class KpiFechamentoCaixa
     {

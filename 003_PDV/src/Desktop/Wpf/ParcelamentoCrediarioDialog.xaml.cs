@@ -61,6 +61,23 @@ public partial class ParcelamentoCrediarioDialog : Window
         return Math.Min(n, MaxParcelas);
     }
 
+    /// <summary>Prévia do rateio (mesma conta de <see cref="Confirmar"/>) a cada mudança de qtd ou vencimento.</summary>
+    private void Recalcular()
+    {
+        int n = LerParcelas();
+        DateTime primeiro = DtpPrimeiroVencimento.SelectedDate ?? DateTime.Today;
+        decimal basePorParcela = Math.Floor(_valorTotal / n * 100m) / 100m;
+        decimal ultima = basePorParcela + (_valorTotal - basePorParcela * n);
+
+        LblRotuloParcela.Text = n == 1 ? "Parcela única" : $"{n} parcelas de";
+        LblValorParcela.Text = basePorParcela.ToString("C", PtBR);
+        LblUltimaParcela.Text = n > 1
+            ? (ultima != basePorParcela ? $"Última parcela: {ultima.ToString("C", PtBR)} · " : "Última parcela ")
+              + $"vence em {primeiro.AddMonths(n - 1):dd/MM/yyyy}"
+            : $"Vence em {primeiro:dd/MM/yyyy}";
+        LblTotalParcelado.Text = _valorTotal.ToString("C", PtBR);
+    }
+
     private void TxtParcelas_PreviewKeyDown(object sender, KeyEventArgs e)
     {
         if (e.Key == Key.Enter) { e.Handled = true; Confirmar(); }

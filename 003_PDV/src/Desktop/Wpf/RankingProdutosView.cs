@@ -17,6 +17,9 @@ namespace PDV.Desktop.Wpf
         public RankingProdutosView() => InitializeComponent();
     }
 
+    /// <summary>Medalha do pódio: 1º ouro, 2º prata, 3º bronze; do 4º em diante nenhuma.</summary>
+    public enum Medalha { Nenhuma, Ouro, Prata, Bronze }
+
     public class RankingProdutosViewModel : ObservableObject
     {
         private const int TamanhoRanking = 10;
