@@ -300,7 +300,7 @@ public partial class IdentificarConsumidorDialog : Window
             var conflito = _db.BuscarConflitoCliente(novo);
             if (conflito is not null)
             {
-                LblFeedback.Text = "⚠  " + ClienteFormatacao.MensagemClienteDuplicado(conflito.Value.Cliente, conflito.Value.ViaTelefone);
+                LblFeedback.Text = "⚠  " + ClienteFormatacao.MensagemClienteDuplicado(conflito.Value.Conflito!, conflito.Value.PorDocumento);
                 LblFeedback.Foreground = (System.Windows.Media.Brush)FindResource("Error");
                 return;
             }

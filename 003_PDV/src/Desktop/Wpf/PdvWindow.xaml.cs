@@ -17,6 +17,7 @@ using PDV.Core.Application.Services.Interfaces;
 using PDV.Core.Domain.Entities;
 using PDV.Core.Infrastructure.Data;
 using PDV.Core.Infrastructure.External.Fiscal;
+using PDV.Balanca;
 using PDV.Integrations.Tef;
 
 namespace PDV.Desktop.Wpf
@@ -465,6 +466,45 @@ namespace PDV.Desktop.Wpf
             return true;
         }
 
+        private bool _configBalancaCarregada;
+
+        /// <summary>
+        /// Etiqueta de balança: EAN-13 de uso interno (começa com 2). O padrão configurado em
+        /// Balança (<see cref="BalancaConfig.PadraoEtiqueta"/>) escolhe o leitor; em Automatico os
+        /// leitores são tentados um a um, sem mensagem, e só quando nenhum produto tem esse código
+        /// de barras.
+        /// </summary>
+        /// <returns>true quando a etiqueta foi tratada aqui (item lançado ou erro já mostrado).</returns>
+        private bool TentarProcessarEtiquetaBalanca(string codigo)
+        {
+            if (codigo.Length != 13 || codigo[0] != '2' || !codigo.All(char.IsDigit))
+                return false;
+
+            if (!_configBalancaCarregada)
+            {
+                try { BalancaConfig.Load(); }
+                catch (Exception ex) { Logger.Warning("Configuração da balança não carregada: " + ex.Message, nameof(PdvWindow)); }
+                _configBalancaCarregada = true;
+            }
+
+            switch (BalancaConfig.PadraoEtiqueta)
+            {
+                case PadraoEtiquetaBalanca.CodigoBarrasPreco: return ProcessarEtiqueta_CodigoBarrasPreco(codigo);
+                case PadraoEtiquetaBalanca.Plu5Preco: return ProcessarEtiqueta_Plu5Preco(codigo, true);
+                case PadraoEtiquetaBalanca.Plu6Peso: return ProcessarEtiqueta_Plu6Peso(codigo, true);
+                case PadraoEtiquetaBalanca.Plu4Preco: return ProcessarEtiqueta_Plu4Preco(codigo, true);
+                case PadraoEtiquetaBalanca.Plu4Peso: return ProcessarEtiqueta_Plu4Peso(codigo, true);
+            }
+
+            if (BuscarProdutoPorCodigoBarras(codigo) != null)
+                return false;
+            return ProcessarEtiqueta_CodigoBarrasPreco(codigo)
+                || ProcessarEtiqueta_Plu5Preco(codigo, false)
+                || ProcessarEtiqueta_Plu6Peso(codigo, false)
+                || ProcessarEtiqueta_Plu4Preco(codigo, false)
+                || ProcessarEtiqueta_Plu4Peso(codigo, false);
+        }
+
         /// <summary>Busca produto pelo PLU (PLU de balança) ou pelo ID. PLU prioritário.</summary>
         private Produto? BuscarProdutoPorPlu(int plu)
         {
@@ -535,7 +575,7 @@ namespace PDV.Desktop.Wpf
                     AuditoriaService.Registrar("alterar_preco",
                         "Preço informado no PDV: " + produto.Nome,
                         produtoId: produto.Id, produtoNome: produto.Nome, quantidade: qtd,
-                        valorNovo: dlgPreco.Preco, valorOriginal: precoBase);
+                        valor: dlgPreco.Preco, valorAnterior: precoBase);
 
                 produto = ClonarProdutoComPrecoFixo(produto, dlgPreco.Preco);
             }
@@ -768,10 +808,10 @@ namespace PDV.Desktop.Wpf
                 null,
                 TefHabilitado ? _tefService : null,
                 FormasQueChamamTef.ToList(),
-                numeroVendaTef: Uteis.GerarNumeroCupom(_dbHelper),
-                jaIdentificado: !string.IsNullOrWhiteSpace(_vm.CpfConsumidor) || !string.IsNullOrWhiteSpace(_vm.ClienteNome),
-                onIdentificarConsumidor: IdentificarConsumidorNoDialogo,
-                clienteIdAtual: _vm.ClienteId)
+                orderIdTef: Uteis.GerarNumeroCupom(_dbHelper),
+                consumidorIdentificado: !string.IsNullOrWhiteSpace(_vm.CpfConsumidor) || !string.IsNullOrWhiteSpace(_vm.ClienteNome),
+                identificarConsumidor: IdentificarConsumidorNoDialogo,
+                clienteId: _vm.ClienteId)
             { Owner = this };
 
             if (dlg.ShowDialog() != true) return;
@@ -783,11 +823,11 @@ namespace PDV.Desktop.Wpf
             _vm.ImprimirCupomEntrega = dlg.ImprimirCupomEntrega;
             _vm.ParcelasCrediario = dlg.ParcelasCrediario;
 
-            // When the charge stays on, the helper adjusts the returned surcharge so the service
-            // charge is not counted twice in acrescimo.
+            // When the charge stays on, the helper adds it to the returned surcharge: the dialog's
+            // surcharge leaves the service charge out, and totalBruto holds only the items.
             if (temTaxaServico && dlg.TaxaServicoAtiva)
                 acrescimo = PDV.Core.Application.Services.VendaFinalizacaoHelper
-                    .CalcularAcrescimoAplicado(acrescimo, taxaServico, removerTaxaServicoDoAcrescimo: true);
+                    .CalcularAcrescimoAplicado(acrescimo, taxaServico, taxaComandasAtiva: true);
 
             // The final total is gross total minus discount plus surcharge. For example, 100 - 5 +
             // 10 = 105.
@@ -923,7 +963,7 @@ namespace PDV.Desktop.Wpf
             var total = totalComDesconto + desconto - acrescimo;
             AuditoriaService.RegistrarDescontoAcrescimo(
                 desconto, acrescimo, total, numeroCupom,
-                senhaManipula: _dbHelper.GetConfigGeral()?.SenhaManipulaValor);
+                senhaManipulacao: _dbHelper.GetConfigGeral()?.SenhaManipulaValor);
         }
 
         private async Task ImprimirCupomPosFinalizacaoAsync(List<ItemVenda> itens, decimal totalComDesconto, List<PagamentoItem> pagamentos, decimal troco, string? numeroCupom, bool foiFiscal, decimal desconto, decimal acrescimo)
@@ -1352,7 +1392,7 @@ namespace PDV.Desktop.Wpf
                 $"Item cancelado na venda: {linhaAvulsa.Qtd} x {linhaAvulsa.Descricao}",
                 motivo: autorizacao.Motivo, autorizacao: autorizacao.Autorizacao,
                 produtoId: linhaAvulsa.Item.Produto.Id, produtoNome: linhaAvulsa.Item.Produto.Nome,
-                quantidade: linhaAvulsa.Item.Quantidade, valorNovo: linhaAvulsa.Item.Subtotal);
+                quantidade: linhaAvulsa.Item.Quantidade, valor: linhaAvulsa.Item.Subtotal);
             _vm.DefinirMensagem("Item cancelado: " + linhaAvulsa.Descricao);
         }
 
@@ -1606,6 +1646,21 @@ namespace PDV.Desktop.Wpf
             [BtnSuprimento] = "\uE710",
             [BtnSair] = "\uE7E8",
         };
+
+        /// <summary>
+        /// Ordem em que os botões saem da barra quando falta largura: primeiro os de menor uso.
+        /// Só botões que o menu "⋯ mais opções" mostra (ou que ele já traz, como a Ajuda);
+        /// Concluir Venda e o próprio "⋯" nunca saem.
+        /// </summary>
+        private IEnumerable<Button> OrdemSaidaAtalhos()
+        {
+            var ordem = new[]
+            {
+                BtnAjuda, BtnComanda, BtnConsultarPrecos, BtnSuprimento, BtnSangria,
+                BtnIdentificarConsumidor, BtnCaixa, BtnCancItem, BtnCancelarVenda, BtnSair
+            };
+            return ordem.Where(b => PnlAtalhos.Children.Contains(b));
+        }
 
         private void RodapeAtalhos_SizeChanged(object sender, SizeChangedEventArgs e)
         {
