@@ -195,4 +195,31 @@ public class BackofficeTests
         Assert.Empty(amb.Db.BuscarVendasSemFiscal());
         Assert.Equal((false, "Este cupom já foi convertido em NFC-e."), amb.Db.ValidarTransmitirDavParaNfce(cupomId));
     }
+    [Fact]
+    public async Task OrcamentoSalvoComItensParcelaETotal()
+    {
+        using var banco = new BancoTemporario();
+        // A retaguarda fica num endereço de 127.0.0.1 sem servidor: o orçamento fica pendente.
+        using var settings = new AppSettingsDeTeste($$"""
+            { "API": { "Ambiente": "Personalizado", "BaseUrl": "http://127.0.0.1:{{Configuracao.PortaLivre()}}", "Token": "t" } }
+            """);
+        Sessao.UsuarioID = 3;
+        Sessao.WebEmpId = 1;
+
+        var orcamento = new NovoOrcamentoViewModel(new ApiClient(), banco.Db);
+        orcamento.AdicionarItem(new Produto { Id = 1, Nome = "Arroz 5kg", ValorUnitario = "25.00", Unidade = "UN" }, 2m);
+        orcamento.AdicionarItem(new Produto { Id = 2, Nome = "Feijão 1kg", ValorUnitario = "8.50", Unidade = "UN" }, 1m);
+        orcamento.Desconto = "3,50";
+        orcamento.TipoPagamentoSelecionado = "17-PIX";
+        // Valor em branco: a parcela cobre o que falta do total.
+        orcamento.AdicionarParcela();
+
+        Assert.True(await orcamento.SalvarAsync());
+
+        Assert.Equal(55m, Convert.ToDecimal(banco.Escalar("SELECT valor_total FROM orcamentos")));
+        Assert.Equal(0L, banco.Escalar("SELECT sincronizado FROM orcamentos"));
+        Assert.Equal(58.5m, Convert.ToDecimal(banco.Escalar("SELECT SUM(quantidade * valor) FROM item_orcamentos")));
+        Assert.Equal("17", banco.Escalar("SELECT tipo_pagamento FROM fatura_orcamentos"));
+        Assert.Equal(55m, Convert.ToDecimal(banco.Escalar("SELECT valor_parcela FROM fatura_orcamentos")));
+    }
 }
