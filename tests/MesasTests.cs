@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using PDV.Core.Application.Services;
 using PDV.Core.Domain.Entities;
+using PDV.Core.Infrastructure.External.Fiscal;
 using PDV.Desktop.Wpf;
 using PDV.Stubs.Retaguarda;
 using Xunit;
@@ -64,5 +65,48 @@ public class MesasTests
 
         var comanda = ComandaPdvServico.BuscarAbertaPorNumero(db, "12")!;
         Assert.Contains("pagamento parcial", ComandaPdvServico.ValidarParaVenda(comanda, false));
+    }
+
+    [Fact]
+    public async Task FechamentoDeMesaPeloAppGarcomViraVendaNoCaixa()
+    {
+        using var banco = new BancoTemporario();
+        var db = banco.Db;
+        Sessao.UsuarioID = 5;
+        var configuracao = Configuracao.Api();
+        var caixa = new CaixaService(db, configuracao);
+        var venda = new VendaService(db, new FiscalService(new FiscalManager(db), configuracao));
+        db.SalvarMesas(new() { new Mesa { Id = 3, Nome = "Mesa 3", Status = 1 } });
+        db.SalvarProdutos(new() { new Produto { Id = 1, Nome = "Picanha", ValorUnitario = "50.00" }, new Produto { Id = 2, Nome = "Refrigerante", ValorUnitario = "6.50" } });
+
+        // Mesa aberta no PDV (taxa de 10%) e fechada pelo garçom no app, com troco.
+        var comanda = db.AbrirComandaLocal(null, new Mesa { Id = 3, Nome = "Mesa 3" }, "Ana", null, 10m, true).Nova!;
+        comanda.Itens.Add(new ComandaItem { Id = -1, ComandaId = comanda.Id, ProdutoId = 1, ProdutoNome = "Picanha", Quantidade = 1, ValorUnitario = 50m, SubTotal = 50m });
+        comanda.Itens.Add(new ComandaItem { Id = -2, ComandaId = comanda.Id, ProdutoId = 2, ProdutoNome = "Refrigerante", Quantidade = 2, ValorUnitario = 6.5m, SubTotal = 13m });
+        comanda.Total = 63m;
+        comanda.Taxa = 6.3m;
+        db.SalvarComanda(comanda);
+        var garcom = new PDV.Garcom.GarcomDb(banco.Caminho);
+        garcom.GarantirTabelas();
+        var fechamento = garcom.FinalizarMesa(comanda.Id, 1, "Beto",
+            new() { new PDV.Garcom.PagamentoFinalizacaoDto { Forma = "Dinheiro", Valor = 80m } }, cobrarTaxa: true);
+        Assert.Equal(69.3m, fechamento.TotalConta);
+
+        // Sem caixa aberto a finalização espera; com o caixa aberto vira venda (timer do painel).
+        await GarcomFinalizacaoProcessor.ProcessarAsync(db, venda, caixa);
+        Assert.Equal("PENDENTE", banco.Escalar("SELECT status FROM garcom_finalizacoes"));
+        Assert.True(caixa.AbrirCaixa(5, 100m));
+        await GarcomFinalizacaoProcessor.ProcessarAsync(db, venda, caixa);
+
+        Assert.Equal("PROCESSADA", banco.Escalar("SELECT status FROM garcom_finalizacoes"));
+        var numero = (string)banco.Escalar("SELECT numero_cupom FROM garcom_finalizacoes")!;
+        var cupom = db.BuscarCupomCompleto(db.BuscarCupomIdPorNumero(numero)!.Value)!;
+        Assert.Equal(63m, cupom.Subtotal);
+        Assert.Equal(69.3m, cupom.Total);
+        Assert.Equal(2, cupom.Itens.Count);
+        var pagamento = Assert.Single(cupom.Pagamentos);
+        Assert.Equal("01", pagamento.TipoPagamentoId);
+        Assert.Equal(69.3m, pagamento.ValorTotal);
+        Assert.Equal(10.7m, pagamento.Troco);
     }
 }
