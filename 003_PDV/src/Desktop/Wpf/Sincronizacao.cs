@@ -709,7 +709,7 @@ public static class Sincronizacao
                 return new ItemVendaAPI
                 {
                     produto_id = item.ProdutoId,
-                    quantidade = (int)item.Quantidade,
+                    quantidade = item.Quantidade,
                     valor_unitario = item.ValorUnitario,
                     sub_total = item.Subtotal,
                     descricao = item.Descricao,
