@@ -40,6 +40,33 @@ public class ImpressaoTests
     }
 
     [Fact]
+    public void CupomNaoFiscalEmModoFastReportSaiDoModeloQueAcompanhaOPrograma()
+    {
+        using var banco = new BancoTemporario();
+        Emitente(banco);
+        var saida = Path.Combine(banco.Pasta, "FastReport");
+        Environment.SetEnvironmentVariable("FASTREPORT_SAIDA", saida);
+        try
+        {
+            var cupom = new CupomNaoFiscalDTO
+            {
+                CodigoVenda = "000124", DataVenda = DateTime.Now, Total = 7.5m, ValorRecebido = 10m, Troco = 2.5m,
+                Itens = { new CupomNaoFiscalItemDTO { ProdutoNome = "CAFE", Quantidade = 3, ValorUnitario = 2.5m, Subtotal = 7.5m } }
+            };
+            Assert.True(new CupomNaoFiscalService(banco.Db, Fiscal("FastReport")).Imprimir(cupom));
+
+            var texto = File.ReadAllText(Assert.Single(Directory.GetFiles(saida, "Termica-*.txt")));
+            Assert.Contains("Padaria Modelo", texto);
+            Assert.Contains("CAFE", texto);
+            Assert.Matches(@"Total:\s+7[,.]5", texto);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("FASTREPORT_SAIDA", null);
+        }
+    }
+
+    [Fact]
     public void CupomNaoFiscalSemImpressoraOuComModoInvalidoNaoImprime()
     {
         using var banco = new BancoTemporario();
