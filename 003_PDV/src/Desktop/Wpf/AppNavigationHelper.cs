@@ -54,7 +54,8 @@ internal static class AppNavigationHelper
     /// </summary>
     private static void RegistrarEstilosGlobais()
     {
-        // A failed style load is only logged, so the screens still open with default scrollbars.
+        // A failed style load is only logged, but the screens take their colours and styles from
+        // this dictionary too: without it, those that use them as StaticResource do not open.
         try
         {
             Application.Current.Resources.MergedDictionaries.Add(new ResourceDictionary

@@ -36,7 +36,6 @@ public class ConfigSistema
     public string NomeImpressoraNfe { get; set; } = string.Empty;
     public string ModoImpressaoCupomNaoFiscal { get; set; } = "EscPos";
     public bool ImprimirNfceAutomaticamente { get; set; }
-    public bool AmbienteProducao { get; set; }
     public string CertPath { get; set; } = string.Empty;
     public string CertSenha { get; set; } = string.Empty;
     public string NfceLogoDanfe { get; set; } = string.Empty;
@@ -45,11 +44,18 @@ public class ConfigSistema
     public bool GavetaHabilitada { get; set; } = true;
     public string GavetaVia { get; set; } = "Impressora";
     public string GavetaPorta { get; set; } = "COM1";
-    public string BalancaPorta { get; set; } = "COM1";
+    public int GavetaTipoComando { get; set; } = 4;
 
-    // TEF
+    // TEF (sem Tef:Provider, o Program usa o SiTef)
     public bool TefHabilitado { get; set; }
-    public string TefProvider { get; set; } = "SuperTef";
+    public string TefProvider { get; set; } = "Sitef";
+    public string SuperTefBaseUrl { get; set; } = "https://api.supertef.com.br/api";
+    public string SuperTefToken { get; set; } = string.Empty;
+    public string SuperTefClienteChave { get; set; } = string.Empty;
+    public string SitefIp { get; set; } = string.Empty;
+    public string SitefEmpresa { get; set; } = "00000000";
+    public string SitefTerminal { get; set; } = "000001";
+    public string SitefEmpresaCnpj { get; set; } = string.Empty;
     public List<string> FormasTef { get; set; } = new() { "TEF POS" };
 
     // iFood
@@ -89,6 +95,9 @@ public class ConfigSistema
     {
         string Texto(string secao, string chave, string padrao = "") =>
             AppSettingsManager.ObterValor(json, secao, chave, padrao) ?? padrao;
+        // Tef:SuperTef e Tef:Sitef: subseções lidas como seções do objeto "Tef".
+        string Tef(string subsecao, string chave, string padrao = "") =>
+            AppSettingsManager.ObterValor(json["Tef"] as JObject ?? new JObject(), subsecao, chave, padrao) ?? padrao;
 
         var c = new ConfigSistema
         {
@@ -100,16 +109,22 @@ public class ConfigSistema
             NomeImpressoraNfe = Texto("Fiscal", "NomeImpressoraNfe"),
             ModoImpressaoCupomNaoFiscal = Texto("Fiscal", "ModoImpressaoCupomNaoFiscal", "EscPos"),
             ImprimirNfceAutomaticamente = AppSettingsManager.ObterValor(json, "Fiscal", "ImprimirNfceAutomaticamente", false),
-            AmbienteProducao = AppSettingsManager.ObterValor(json, "Fiscal", "AmbienteProducao", false),
             CertPath = Texto("CertificateSettings", "Path"),
             CertSenha = Texto("CertificateSettings", "Password"),
             NfceLogoDanfe = Texto("Fiscal", "LogoDanfe"),
             GavetaHabilitada = AppSettingsManager.ObterValor(json, "Gaveta", "Habilitada", true),
             GavetaVia = Texto("Gaveta", "Via", "Impressora"),
             GavetaPorta = Texto("Gaveta", "PortaPadrao", "COM1"),
-            BalancaPorta = Texto("Balanca", "PortaPadrao", "COM1"),
+            GavetaTipoComando = AppSettingsManager.ObterValor(json, "Gaveta", "TipoComando", 4),
             TefHabilitado = AppSettingsManager.ObterValor(json, "Tef", "Habilitado", false),
-            TefProvider = Texto("Tef", "Provider", "SuperTef"),
+            TefProvider = Texto("Tef", "Provider", "Sitef"),
+            SuperTefBaseUrl = Tef("SuperTef", "BaseUrl", "https://api.supertef.com.br/api"),
+            SuperTefToken = Tef("SuperTef", "Token"),
+            SuperTefClienteChave = Tef("SuperTef", "ClienteChave"),
+            SitefIp = Tef("Sitef", "Tef_Ip"),
+            SitefEmpresa = Tef("Sitef", "Tef_Empresa", "00000000"),
+            SitefTerminal = Tef("Sitef", "Tef_Terminal", "000001"),
+            SitefEmpresaCnpj = Tef("Sitef", "Tef_EmpresaCnpj"),
             PdvLogo = Texto("Tema", nameof(PdvLogo))
         };
         if (json["Tef"]?["FormasTef"] is JArray formas)
@@ -142,17 +157,24 @@ public class ConfigSistema
         AppSettingsManager.DefinirValor(json, "Fiscal", "NomeImpressoraNfe", NomeImpressoraNfe ?? string.Empty);
         AppSettingsManager.DefinirValor(json, "Fiscal", "ModoImpressaoCupomNaoFiscal", ModoImpressaoCupomNaoFiscal ?? "EscPos");
         AppSettingsManager.DefinirValor(json, "Fiscal", "ImprimirNfceAutomaticamente", ImprimirNfceAutomaticamente);
-        AppSettingsManager.DefinirValor(json, "Fiscal", "AmbienteProducao", AmbienteProducao);
         AppSettingsManager.DefinirValor(json, "Fiscal", "LogoDanfe", NfceLogoDanfe ?? string.Empty);
         AppSettingsManager.DefinirValor(json, "CertificateSettings", "Path", CertPath ?? string.Empty);
         AppSettingsManager.DefinirValor(json, "CertificateSettings", "Password", CertSenha ?? string.Empty);
         AppSettingsManager.DefinirValor(json, "Gaveta", "Habilitada", GavetaHabilitada);
         AppSettingsManager.DefinirValor(json, "Gaveta", "Via", GavetaVia ?? "Impressora");
         AppSettingsManager.DefinirValor(json, "Gaveta", "PortaPadrao", GavetaPorta ?? string.Empty);
-        AppSettingsManager.DefinirValor(json, "Balanca", "PortaPadrao", BalancaPorta ?? string.Empty);
+        AppSettingsManager.DefinirValor(json, "Gaveta", "TipoComando", GavetaTipoComando);
         AppSettingsManager.DefinirValor(json, "Tef", "Habilitado", TefHabilitado);
-        AppSettingsManager.DefinirValor(json, "Tef", "Provider", TefProvider ?? "SuperTef");
-        json["Tef"]!["FormasTef"] = new JArray(FormasTef.ToArray<object>());
+        AppSettingsManager.DefinirValor(json, "Tef", "Provider", TefProvider ?? "Sitef");
+        var tef = (JObject)json["Tef"]!;
+        AppSettingsManager.DefinirValor(tef, "SuperTef", "BaseUrl", (SuperTefBaseUrl ?? string.Empty).Trim());
+        AppSettingsManager.DefinirValor(tef, "SuperTef", "Token", (SuperTefToken ?? string.Empty).Trim());
+        AppSettingsManager.DefinirValor(tef, "SuperTef", "ClienteChave", (SuperTefClienteChave ?? string.Empty).Trim());
+        AppSettingsManager.DefinirValor(tef, "Sitef", "Tef_Ip", (SitefIp ?? string.Empty).Trim());
+        AppSettingsManager.DefinirValor(tef, "Sitef", "Tef_Empresa", (SitefEmpresa ?? string.Empty).Trim());
+        AppSettingsManager.DefinirValor(tef, "Sitef", "Tef_Terminal", (SitefTerminal ?? string.Empty).Trim());
+        AppSettingsManager.DefinirValor(tef, "Sitef", "Tef_EmpresaCnpj", (SitefEmpresaCnpj ?? string.Empty).Trim());
+        tef["FormasTef"] = new JArray(FormasTef.ToArray<object>());
         GravarIfood(json);
         AppSettingsManager.DefinirValor(json, "Tema", nameof(PdvLogo), PdvLogo ?? string.Empty);
         foreach (var chave in ChavesCores)
@@ -197,8 +219,8 @@ public class ConfigSistemaViewModel : ObservableObject
     {
         new ConfigAbaNavItem("\uE774", "Retaguarda", "Ambiente, token e sincronização"),
         new ConfigAbaNavItem("\uE749", "Impressão", "Impressoras e DANFE"),
-        new ConfigAbaNavItem("\uE8D7", "Fiscal", "Certificado e ambiente"),
-        new ConfigAbaNavItem("\uE88E", "Periféricos", "Gaveta, balança e TEF"),
+        new ConfigAbaNavItem("\uE8D7", "Fiscal", "Certificado digital"),
+        new ConfigAbaNavItem("\uE88E", "Periféricos", "Gaveta e TEF"),
         new ConfigAbaNavItem("\uE719", "iFood", "Autorização da loja"),
         new ConfigAbaNavItem("\uE790", "Aparência", "Cores e logo"),
         new ConfigAbaNavItem("\uE72E", "Segurança", "Senha técnica e cupom")
@@ -207,8 +229,10 @@ public class ConfigSistemaViewModel : ObservableObject
     public IReadOnlyList<ApiEnvironmentSettings.Opcao> AmbientesApi { get; } = ApiEnvironmentSettings.ListarOpcoes();
     public ObservableCollection<string> Impressoras { get; } = new();
     public ObservableCollection<string> Portas { get; } = new();
-    public IReadOnlyList<string> ModosImpressao { get; } = new[] { "EscPos", "Raster" };
+    public IReadOnlyList<string> ModosImpressao { get; } = new[] { "EscPos", "FastReport" };
     public IReadOnlyList<string> ViasGaveta { get; } = new[] { "Impressora", "Serial" };
+    /// <summary>Gaveta:TipoComando (<see cref="CashDrawerKickType"/>).</summary>
+    public IReadOnlyList<int> TiposComandoGaveta { get; } = new[] { 1, 2, 3, 4 };
     public IReadOnlyList<string> ProvedoresTef { get; } = new[] { "SuperTef", "Sitef" };
     public ObservableCollection<FormaTefItem> FormasTef { get; } = new();
     public ObservableCollection<TemaCorItem> CoresTema { get; } = new();
@@ -384,7 +408,7 @@ public class ConfigSistemaViewModel : ObservableObject
         try { portas = SerialPort.GetPortNames(); }
         catch { portas = Array.Empty<string>(); }
         Portas.Clear();
-        foreach (var porta in portas.Concat(new[] { _config.GavetaPorta, _config.BalancaPorta })
+        foreach (var porta in portas.Concat(new[] { _config.GavetaPorta })
                      .Where(p => !string.IsNullOrWhiteSpace(p))
                      .Distinct(StringComparer.OrdinalIgnoreCase)
                      .OrderBy(p => p))

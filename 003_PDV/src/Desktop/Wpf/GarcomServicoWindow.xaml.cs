@@ -145,7 +145,7 @@ public partial class GarcomServicoWindow : Window
         IsEnabled = false;
         try
         {
-            // The action returns ok and msg; when ok is false the message is shown in the Erro
+            // The action returns ok and msg; when ok is false the message is shown in the Error
             // brush and nothing is thrown.
             var (ok, msg) = await Task.Run(acao);
             LblMensagem.Text = msg;
