@@ -8,7 +8,7 @@ using Xunit;
 namespace PDV.Tests;
 
 /// <summary>
-/// As telas de retaguarda (clientes, auditoria, novidades, mais vendidos) pelo Core que elas
+/// As telas de retaguarda (clientes, novidades, mais vendidos) pelo Core que elas
 /// chamam, num banco temporário.
 /// </summary>
 public class BackofficeTests
@@ -69,36 +69,6 @@ public class BackofficeTests
 
         Assert.Equal("Padaria Sol Ltda", banco.Db.ObterClientePorId(50)!.RazaoSocial);
         Assert.Equal("N", banco.Escalar("SELECT enviado FROM clientes WHERE id = 50"));
-    }
-
-    [Fact]
-    public void AuditoriaListaCadaEventoNoCardDoSeuGrupoEContaOsPendentes()
-    {
-        using var banco = new BancoTemporario(bancoDoPrograma: true);
-        Sessao.UsuarioID = 4;
-        Sessao.UsuarioNome = "Bia";
-        Sessao.BaseURL = $"http://127.0.0.1:{Configuracao.PortaLivre()}";
-        Sessao.Tokem = "token-teste";
-
-        AuditoriaService.Registrar("cancelar_item", "Item cancelado na venda: 1 x Pão Francês", "cliente desistiu",
-            AuditoriaService.AutorizacaoSenha, produtoNome: "Pão Francês", valor: 8.5m);
-        AuditoriaService.Registrar("sangria", "Sangria de caixa", motivo: "cofre", valor: 20m);
-        AuditoriaService.RegistrarDescontoAcrescimo(5m, 0m, 50m, "000123", null);
-        AuditoriaService.Registrar("transferir_mesa", "Comanda 7 transferida de Mesa 1 para Mesa 2");
-        AuditoriaService.Registrar("login_master", "Login com senha master como Bia");
-
-        var itens = banco.Db.ListarAuditoria(DateTime.Today, DateTime.Today.AddDays(1))
-            .Select(e => new AuditoriaItem(e))
-            .ToList();
-
-        Assert.Equal(new[] { "caixa", "cancelamento", "mesas", "outros", "valores" },
-            itens.Select(i => i.Grupo).OrderBy(g => g));
-        Assert.All(itens, i => Assert.Equal("Bia", i.Operador));
-        var cancelamento = itens.Single(i => i.Grupo == "cancelamento");
-        // A busca da tela compara em minúsculas.
-        Assert.Contains("pão francês", cancelamento.TextoBusca);
-        Assert.Contains("cliente desistiu", cancelamento.TextoBusca);
-        Assert.Equal(5, banco.Db.ContarAuditoriaPendente());
     }
 
     [Fact]

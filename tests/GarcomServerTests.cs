@@ -88,17 +88,18 @@ public sealed class GarcomServerTests : IDisposable
         try { Directory.Delete(_pasta, true); } catch { }
     }
 
-    private object? Sql(string sql)
+    private object? Sql(string sql, params (string Nome, object Valor)[] valores)
     {
         using var cn = new SqliteConnection($"Data Source={_banco}");
         cn.Open();
         using var cmd = cn.CreateCommand();
         cmd.CommandText = sql;
+        foreach (var (nome, valor) in valores) cmd.Parameters.AddWithValue(nome, valor);
         return cmd.ExecuteScalar();
     }
 
     private JsonNode Fila(string tipo) =>
-        JsonNode.Parse((string)Sql($"SELECT payload FROM mesas_fila_sync WHERE tipo = '{tipo}' ORDER BY id DESC LIMIT 1;")!)!;
+        JsonNode.Parse((string)Sql("SELECT payload FROM mesas_fila_sync WHERE tipo = $tipo ORDER BY id DESC LIMIT 1;", ("$tipo", tipo))!)!;
 
     private async Task<(HttpStatusCode Status, JsonNode? Json)> Chamar(HttpMethod metodo, string rota, object? corpo = null,
         string? token = null, string? chave = null)

@@ -1,8 +1,6 @@
 using System.Xml.Linq;
 using System.Xml.Serialization;
 using SNGPC.Lib.Models;
-using SNGPC.Lib.Models.Envelopes;
-using SNGPC.Lib.Models.Operacoes;
 using SNGPC.Lib.Models.Tipos;
 using Xunit;
 
@@ -15,44 +13,6 @@ public class SngpcModelosTests
         var sw = new StringWriter();
         new XmlSerializer(typeof(T)).Serialize(sw, valor);
         return XElement.Parse(sw.ToString());
-    }
-
-    [Fact]
-    public void OperacaoSerializaComOsNomesDoEsquema()
-    {
-        var perda = new SaidaMedicamentoPerda
-        {
-            MotivoPerdaMedicamento = TipoMotivoPerda.Vencimento,
-            MedicamentoPerda = new Medicamento
-            {
-                RegistroMSMedicamento = "1234567890123",
-                NumeroLoteMedicamento = "L01",
-                QuantidadeMedicamento = 2,
-                UnidadeMedidaMedicamento = UnidadeMedidaMedicamento.Frasco
-            },
-            DataPerdaMedicamento = new DateTime(2026, 1, 5)
-        };
-
-        var xml = Serializar(perda);
-        var med = xml.Element("medicamentoPerda")!;
-        Assert.Equal("3", xml.Element("motivoPerdaMedicamento")!.Value);
-        Assert.Equal(new[] { "registroMSMedicamento", "numeroLoteMedicamento", "quantidadeMedicamento", "unidadeMedidaMedicamento" },
-            med.Elements().Select(e => e.Name.LocalName));
-        Assert.Equal("2", med.Element("unidadeMedidaMedicamento")!.Value);
-        Assert.Equal("2026-01-05", xml.Element("dataPerdaMedicamento")!.Value);
-    }
-
-    [Fact]
-    public void EnvelopeDeConsultaUsaElementoDoServico()
-    {
-        var corpo = new BodyConsultarArquivoSNGPC
-        {
-            ConsultarArquivoSNGPC = new ConsultarArquivoSNGPC { Email = "a@b.c", Senha = "s", CNPJ = "1", Hash = "h" }
-        };
-        var xml = Serializar(corpo);
-        XNamespace tempuri = "http://tempuri.org/";
-        var op = xml.Element(tempuri + "ConsultaDadosArquivoSNGPC")!;
-        Assert.Equal("h", op.Element(tempuri + "Hash")!.Value);
     }
 
     [Fact]

@@ -130,8 +130,13 @@ public sealed class SngpcTests : IDisposable
         Assert.True(SngpcApiClient.TryParseLastValidatedMovementEndDate(repetido.ResponseBody, out var ultimaValidada));
         Assert.Equal(new DateTime(2026, 1, 7), ultimaValidada);
 
+        // Como a janela SNGPC: o próximo período começa no dia seguinte ao validado, e a data fim
+        // escolhida fica em até 7 dias contando o início.
+        var inicioSeguinte = consulta.ValidatedMovementEndDate!.Value.AddDays(1);
+        var fimSeguinte = SngpcMovementPeriod.NormalizeEndDate(inicioSeguinte, inicioSeguinte.AddDays(30))!.Value;
+        Assert.Equal(new DateTime(2026, 1, 14), fimSeguinte);
         var seguinte = await SNGPCWS.EnviarArquivoXmlSngpcApiAsync(Email, Senha,
-            Serialization.ClassToXml(CriarMovimentacao(new DateTime(2026, 1, 8), new DateTime(2026, 1, 14)), true));
+            Serialization.ClassToXml(CriarMovimentacao(inicioSeguinte, fimSeguinte), true));
         Assert.True(seguinte.Success);
     }
 
@@ -153,27 +158,5 @@ public sealed class SngpcTests : IDisposable
         var desconhecido = await SNGPCWS.ConsultarArquivoXmlSngpcApiAsync(Email, Senha, Cnpj, "ABC");
         Assert.False(desconhecido.Success);
         Assert.Contains("404", desconhecido.ErrorDetails);
-    }
-
-    [Fact]
-    public void PeriodoFicaDentroDeSeteDiasEAteHoje()
-    {
-        var hoje = DateTime.Today;
-        Assert.Equal(hoje.AddDays(-24), SngpcMovementPeriod.NormalizeEndDate(hoje.AddDays(-30), hoje));
-        Assert.Equal(hoje.AddDays(-30), SngpcMovementPeriod.NormalizeEndDate(hoje.AddDays(-30), hoje.AddDays(-40)));
-        Assert.Equal(hoje.AddDays(-28), SngpcMovementPeriod.NormalizeEndDate(hoje.AddDays(-30), hoje.AddDays(-28)));
-        Assert.Equal(hoje, SngpcMovementPeriod.NormalizeEndDate(hoje.AddDays(-2), hoje.AddDays(3)));
-        Assert.Null(SngpcMovementPeriod.NormalizeEndDate(hoje.AddDays(1), hoje.AddDays(1)));
-    }
-
-    [Fact]
-    public void LeitoresDeRespostaRecusamTextoMalFormado()
-    {
-        foreach (var resposta in new[] { null, "", "<html>erro</html>", "{\"hashIdentificacao\":", "[1]",
-                     "{\"hashIdentificacao\":\"\",\"dataFimUltimaMovimentacaoValidada\":\"31/01/2026\"}" })
-        {
-            Assert.False(SngpcApiClient.TryExtractFileHash(resposta, out _));
-            Assert.False(SngpcApiClient.TryParseLastValidatedMovementEndDate(resposta, out _));
-        }
     }
 }

@@ -24,8 +24,12 @@ public class SuperTefTests
 
         Assert.True(retorno.Sucesso, retorno.Mensagem);
         Assert.Equal(0, retorno.CodigoRetorno);
-        Assert.Equal("VISA", retorno.Bandeira);
-        Assert.False(string.IsNullOrEmpty(retorno.CodigoAutorizacao));
+        // Bandeira, autorização e NSU guardados são os do pagamento aprovado que o SuperTEF responde pelo id.
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", "token-tef");
+        var aprovado = JObject.Parse(await http.GetStringAsync($"http://127.0.0.1:{porta}/api/pagamentos/by-uniqueid/{retorno.NsuLocal}"))["payment_data"]!;
+        Assert.Equal(((string?)aprovado["brand"], (string?)aprovado["authorization_code"], (string?)aprovado["nsu"]),
+            (retorno.Bandeira, retorno.CodigoAutorizacao, retorno.NsuHost));
         var pedido = JObject.Parse(retorno.DadosAdicionais)["payment_order"]!;
         Assert.Equal("2", (string?)pedido["transaction_type"]);
         Assert.Equal(25.9m, (decimal)pedido["amount"]!);

@@ -25,7 +25,7 @@ public class VendaTests
         using var banco = new BancoTemporario();
         var vendas = Servico(banco);
 
-        // 9,00 + 15,00 = 24,00; - 2,00 de desconto + 1,00 de acréscimo = 23,00; dinheiro 20 + 10 com troco 7.
+        // 9,00 + 15,00 = 24,00; - 2,00 de desconto + 1,00 de acréscimo = 23,00; débito 3 + dinheiro 20, sem troco.
         var (ok, numero, nfce) = await vendas.FinalizarVendaAsync(Itens(), "Dinheiro", null!, emitirNfce: false,
             pagamentosMultiplos: new List<PagamentoItem> { new("Cartão de Débito", 3m), new("Dinheiro", 20m) },
             troco: 0m, desconto: 2m, acrescimo: 1m);
