@@ -2,8 +2,7 @@
 // SuperTefClient/SuperTefService (003_PDV) chamam: POST pagamentos cria um pagamento e
 // GET pagamentos/by-uniqueid/{id} responde o estado dele. Não há terminal nem cartão de verdade:
 // o pagamento fica "pago" (payment_status 4) a partir da segunda consulta, como se o cliente
-// tivesse passado o cartão depois da primeira; CancelarPagamento faz o papel do operador que
-// cancela no POS (payment_status 5).
+// tivesse passado o cartão depois da primeira.
 using System.Globalization;
 using System.Text.Json.Nodes;
 
@@ -11,7 +10,7 @@ namespace PDV.Stubs.SuperTef;
 
 public sealed class ServidorSuperTef : IDisposable
 {
-    private const int Aguardando = 1, Pago = 4, Cancelado = 5;
+    private const int Aguardando = 1, Pago = 4;
 
     private readonly object _trava = new();
     private readonly Rotas _rotas = new();
@@ -34,19 +33,6 @@ public sealed class ServidorSuperTef : IDisposable
     public void Parar() => _http.Parar();
 
     public void Dispose() => Parar();
-
-    /// <summary>O operador cancela no POS um pagamento ainda não pago. Devolve false se não houver.</summary>
-    public bool CancelarPagamento(int paymentUniqueid)
-    {
-        lock (_trava)
-        {
-            if (!_pagamentos.TryGetValue(paymentUniqueid, out var p) || Ler.Inteiro(p.Pagamento["payment_status"]) != Aguardando)
-                return false;
-            p.Pagamento["payment_status"] = Cancelado;
-            p.Pagamento["payment_message"] = "Pagamento cancelado no POS.";
-            return true;
-        }
-    }
 
     private Resposta Tratar(Requisicao r)
     {

@@ -106,7 +106,6 @@ public class Ide
     public int FinNFe { get; set; } = 1;
     public int IndFinal { get; set; }
     public int IndPres { get; set; } = 1;
-    public int? IndIntermed { get; set; }
     public int ProcEmi { get; set; }
     public string VerProc { get; set; }
     /// <summary>Entrada em contingência (com XJust).</summary>
@@ -147,7 +146,6 @@ public class Dest
 {
     [XmlElement("CNPJ")] public string CNPJ { get; set; }
     [XmlElement("CPF")] public string CPF { get; set; }
-    public string IdEstrangeiro { get; set; }
     public string XNome { get; set; }
     public Endereco EnderDest { get; set; }
     /// <summary>1 contribuinte, 2 isento, 9 não contribuinte.</summary>
@@ -181,18 +179,14 @@ public class Prod
     public double QTrib { get; set; }
     public double VUnTrib { get; set; }
     public double? VFrete { get; set; }
-    public double? VSeg { get; set; }
     public double? VDesc { get; set; }
     public double? VOutro { get; set; }
     /// <summary>1: o valor do item compõe o total da nota.</summary>
     public int IndTot { get; set; } = 1;
-    public string XPed { get; set; }
-    public string NItemPed { get; set; }
 }
 
 public class Imposto
 {
-    public double? VTotTrib { get; set; }
     [XmlElement("ICMS")] public ICMS ICMS { get; set; }
     [XmlElement("IPI")] public IPI IPI { get; set; }
     [XmlElement("PIS")] public PIS PIS { get; set; }
@@ -332,7 +326,6 @@ public class ICMSTot
     public double VCOFINS { get; set; }
     public double VOutro { get; set; }
     public double VNF { get; set; }
-    public double? VTotTrib { get; set; }
 }
 
 public class Transp
@@ -349,7 +342,6 @@ public class Pag
 
 public class DetPag
 {
-    public int? IndPag { get; set; }
     /// <summary>Código do meio de pagamento: "01" dinheiro, "03" crédito, "04" débito, "17" PIX...</summary>
     public string TPag { get; set; }
     public string XPag { get; set; }
@@ -362,13 +354,11 @@ public class Card
     /// <summary>1 integrado ao sistema (TEF), 2 não integrado (POS).</summary>
     public int TpIntegra { get; set; } = 2;
     [XmlElement("CNPJ")] public string CNPJ { get; set; }
-    public string TBand { get; set; }
     public string CAut { get; set; }
 }
 
 public class InfAdic
 {
-    public string InfAdFisco { get; set; }
     public string InfCpl { get; set; }
 }
 
