@@ -19,7 +19,7 @@ internal static class GarcomUrlHelper
     {
         try
         {
-            // O mesmo config.json que o serviço instalado usa (GarcomServicoHelper).
+            // The same config.json the installed service uses (GarcomServicoHelper.CaminhoConfig).
             var path = GarcomServicoHelper.CaminhoConfig;
             if (File.Exists(path))
             {

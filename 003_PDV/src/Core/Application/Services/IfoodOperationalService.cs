@@ -380,8 +380,8 @@ namespace PDV.Core.Application.Services
         }
 
         /// <summary>
-        /// Id local de um pedido cujo id iFood não é numérico (UUID): o mesmo em toda execução,
-        /// positivo, tirado do SHA-256 do id.
+        /// Local id for an order whose iFood id is not numeric (a UUID): positive, taken from the
+        /// SHA-256 of the id, so it is the same on every run.
         /// </summary>
         private static int IdEstavel(string orderId)
         {

@@ -233,8 +233,8 @@ namespace PDV.Core.Infrastructure.Data
         }
 
         /// <summary>
-        /// Bancos antigos criaram usuarios sem as colunas que vieram depois: acrescenta as que
-        /// faltam, logo após o CREATE.
+        /// Older databases created usuarios without the columns added later; this adds the missing
+        /// ones, right after the CREATE.
         /// </summary>
         private static void EnsureUsuariosTableMigration(SqliteConnection connection)
         {

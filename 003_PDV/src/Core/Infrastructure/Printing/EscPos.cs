@@ -258,8 +258,9 @@ namespace PDV.Core.Infrastructure.Printing
             {
                 var pasta = System.IO.Path.Combine(ApplicationConstants.GetDataDirectory(), "Preview");
                 System.IO.Directory.CreateDirectory(pasta);
-                // O contador separa impressões no mesmo milissegundo (um ticket por impressora de
-                // produção sai em sequência), que com só o horário sobrescreviam uma à outra.
+                // The counter after the millisecond timestamp keeps previews written in the same
+                // millisecond (one ticket per production printer, in a row) from overwriting each
+                // other.
                 var arquivo = System.IO.Path.Combine(pasta, $"preview_{DateTime.Now:yyyyMMdd_HHmmssfff}_{System.Threading.Interlocked.Increment(ref _previewSeq) % 10000:D4}.txt");
                 var texto = ConverterParaTextoPreview(ToBytes());
                 System.IO.File.WriteAllText(arquivo, texto, Encoding.GetEncoding(850));
