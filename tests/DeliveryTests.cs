@@ -1,15 +1,26 @@
 using System.Text.Json.Nodes;
-using Newtonsoft.Json;
 using PDV.Core.Application.DTOs.Delivery;
 using PDV.Core.Application.Services;
+using PDV.Core.Domain.Entities;
+using PDV.Desktop.Wpf;
 using Xunit;
 
 namespace PDV.Tests;
 
 public class DeliveryTests
 {
+    /// <summary>
+    /// Passo da tela que termina redesenhando o quadro (Application.Current, do WPF, que não carrega
+    /// aqui): o que ele grava no banco e na fila vem antes e fica feito.
+    /// </summary>
+    private static async Task NaTela(Func<Task> passo)
+    {
+        try { await passo(); }
+        catch (FileNotFoundException e) when (e.Message.Contains("PresentationFramework")) { }
+    }
+
     [Fact]
-    public async Task PedidoFeitoNoPdvChegaNaRetaguardaAteFinalizar()
+    public async Task PedidoFeitoNaTelaDeDeliveryChegaNaRetaguardaAteFinalizar()
     {
         using var banco = new BancoTemporario();
         using var nuvem = new Nuvem();
@@ -19,22 +30,21 @@ public class DeliveryTests
         await sync.SincronizarBairrosAsync(db);
         Assert.Equal(7.5m, db.ListarBairrosDeliveryCache().Single(b => b.Nome == "Liberdade").ValorEntrega);
 
-        // Como a tela de delivery grava: pedido com id temporário, item, aprovação e finalização,
-        // cada passo na fila com o payload que PedidoDeliverySyncService lê.
-        var dados = new PedidoDeliveryAberturaDados { ClienteNome = "Bruno", ClienteFone = "11911112222", BairroId = 2, Rua = "Rua Galvão Bueno", Numero = "10" };
-        var pedidoTemp = db.ProximoTempPedidoDeliveryId();
-        db.InserirPedidoDeliveryLocal(dados, pedidoTemp, db.ProximoNumeroLocalPedidoDelivery());
-        db.DeliveryFilaEnqueue(pedidoTemp, "CRIAR_PEDIDO", null, JsonConvert.SerializeObject(dados));
-        var itemTemp = db.ProximoTempItemDeliveryId();
-        db.AdicionarItemPedidoDeliveryLocal(pedidoTemp, itemTemp, 1, null, "X-Burguer", 2, 18.5m, 37m, "", null);
-        db.DeliveryFilaEnqueue(pedidoTemp, "ADD_ITEM", itemTemp, JsonConvert.SerializeObject(new
+        // A tela de delivery (PedidosDeliveryViewModel) grava cada passo no banco local e na fila:
+        // pedido com id temporário, item, taxa, desconto, aprovação e finalização sem o PDV.
+        var vm = new PedidosDeliveryViewModel(db);
+        var pedido = db.ProximoTempPedidoDeliveryId();
+        await NaTela(() => vm.CriarPedidoAsync(new PedidoDeliveryAberturaDados
         {
-            tempItemId = itemTemp, produtoId = 1, quantidade = 2m, valorUnitario = 18.5m, subTotal = 37m
+            ClienteNome = "Bruno", ClienteFone = "11911112222", BairroId = 2, Rua = "Rua Galvão Bueno", Numero = "10"
         }));
-        db.AtualizarEstadoPedidoDeliveryLocal(pedidoTemp, "aprovado");
-        db.DeliveryFilaEnqueue(pedidoTemp, "ATUALIZAR_ESTADO", null, JsonConvert.SerializeObject(new { estado = "aprovado" }));
-        db.AtualizarEstadoPedidoDeliveryLocal(pedidoTemp, "finalizado", "17");
-        db.DeliveryFilaEnqueue(pedidoTemp, "FINALIZAR_PDV", null, JsonConvert.SerializeObject(new { tipoPagamento = "17", trocoPara = 50m }));
+        vm.AdicionarItemLocal(pedido, new Produto { Id = 1, Nome = "X-Burguer", ValorUnitario = "18.50" }, 2m, "sem cebola");
+        vm.PersistirTaxaEntregaLocal(pedido, 9m);
+        vm.EnfileirarTaxaEntregaParaSync(pedido, 9m);
+        vm.PersistirDescontoLocal(pedido, 5m, 0m);
+        vm.EnfileirarDescontoParaSync(pedido, 5m, 0m);
+        await NaTela(() => vm.AprovarAsync(pedido));
+        await NaTela(() => vm.FinalizarSemPdvAsync(pedido, "17", null, 50m, null));
 
         var (ok, erro) = await sync.ProcessarFilaAsync(db);
         Assert.True(ok, erro);
@@ -43,12 +53,16 @@ public class DeliveryTests
         var remoto = nuvem.Servidor.Colecao("pedidos_delivery").Single(p => (string?)p!["cliente_nome"] == "Bruno")!;
         Assert.Equal("finalizado", (string?)remoto["estado"]);
         Assert.Equal("17", (string?)remoto["tipo_pagamento"]);
-        Assert.Equal(44.5m, (decimal)remoto["valor_total"]!);
-        var itemRemoto = Assert.Single((JsonArray)remoto["itens"]!)!;
+        Assert.Equal(9m, (decimal)remoto["valor_entrega"]!);
+        Assert.Equal(5m, (decimal)remoto["desconto"]!);
+        Assert.Equal(41m, (decimal)remoto["valor_total"]!);
+        var item = Assert.Single((JsonArray)remoto["itens"]!)!;
+        Assert.Equal(37m, (decimal)item["sub_total"]!);
+        Assert.Equal("sem cebola", (string?)item["observacao"]);
 
         // O pedido e o item locais passam aos ids da retaguarda.
         var pedidoApi = (int)remoto["id"]!;
-        Assert.Equal(pedidoApi, db.ResolverPedidoDeliveryIdLocal(pedidoTemp));
-        Assert.Equal((int)itemRemoto["id"]!, Assert.Single(db.ListarItensPedidoDeliveryLocal(pedidoApi)).Id);
+        Assert.Equal(pedidoApi, db.ResolverPedidoDeliveryIdLocal(pedido));
+        Assert.Equal((int)item["id"]!, Assert.Single(db.ListarItensPedidoDeliveryLocal(pedidoApi)).Id);
     }
 }

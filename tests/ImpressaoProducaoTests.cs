@@ -2,6 +2,7 @@ using PDV.Core.Application.DTOs.Delivery;
 using PDV.Core.Application.Services;
 using PDV.Core.DTOs;
 using PDV.Core.Domain.Entities;
+using PDV.Desktop.Wpf;
 using Xunit;
 
 namespace PDV.Tests;
@@ -14,9 +15,10 @@ public class ImpressaoProducaoTests
             .Select(f => File.ReadAllText(f, System.Text.Encoding.GetEncoding(850))).ToArray();
 
     [Fact]
-    public void TicketDeCozinhaSaiUmPorImpressoraDeProducaoEMarcaOTicket()
+    public async Task TicketDeCozinhaSaiUmPorImpressoraDeProducaoEMarcaOTicket()
     {
         using var banco = new BancoTemporario();
+        using var nuvem = new Nuvem();
         using var settings = new AppSettingsDeTeste("""{ "Fiscal": { "Preview": true }, "ImpressaoProducao": { "ImprimirCliente": true } }""");
         var db = banco.Db;
         db.SalvarProdutos(new List<Produto>
@@ -31,28 +33,19 @@ public class ImpressaoProducaoTests
         db.SincronizarAdicionais(new List<AdicionalApiDto> { new() { Id = 5, Nome = "Bacon", Valor = 3m } },
             new List<ProdutoAdicionalApiDto> { new() { ProdutoId = 1, AdicionalId = 5 } });
 
-        var ticket = new TicketCozinha
-        {
-            ComandaId = 40, MesaNome = "Mesa 4", ComandaNumero = "1004", ClienteNome = "João",
-            Itens =
-            {
-                new ComandaItem { Id = 1, ProdutoId = 1, ProdutoNome = "X-Burguer", Quantidade = 2, Observacao = "sem cebola", AdicionaisEscolhidos = { 5 } },
-                new ComandaItem { Id = 2, ProdutoId = 2, ProdutoNome = "Chopp", Quantidade = 1 },
-                new ComandaItem { Id = 3, ProdutoId = 3, ProdutoNome = "Água", Quantidade = 1 },
-                new ComandaItem { Id = 4, ProdutoId = 4, ProdutoNome = "Pizza Grande", Quantidade = 1, SaboresEscolhidos = { 11, 12 } },
-            }
-        };
+        // Tela Mesas: itens lançados na comanda da Mesa 4 e enviados à cozinha (F4).
+        var comanda = db.AbrirComandaLocal(1004, new Mesa { Id = 4, Nome = "Mesa 4" }, "João", null, 10m, true).Nova!;
+        var vm = new MesasViewModel(db, null!, null!, null!, null!, nuvem.Config, null!);
+        vm.SelecionarComandaPorId(comanda.Id);
+        vm.AdicionarItem(db.BuscarProdutoPorId(1), 2m, "sem cebola", new List<int> { 5 });
+        vm.AdicionarItem(db.BuscarProdutoPorId(2), 1m, "");
+        vm.AdicionarItem(db.BuscarProdutoPorId(3), 1m, "");
+        var pizza = db.BuscarProdutoPorId(4);
+        pizza.Pizza = new PizzaEscolha { Sabores = { new() { ProdutoId = 11 }, new() { ProdutoId = 12 } } };
+        vm.AdicionarItem(pizza, 1m, "");
+        await vm.EnviarParaCozinhaAsync(vm.ComandaAtiva!.Itens.Select(i => i.Id).ToList());
 
-        // Como MesasViewModel.EnviarParaCozinhaAsync: grava o ticket, imprime e marca se algo saiu.
-        var ticketId = db.SalvarTicketCozinha(ticket);
-        var resultado = ImpressaoCozinha.Imprimir(ticket, db.ObterImpressoraProduto, db.ListarAdicionaisProduto,
-            pid => db.BuscarProdutoPorId(pid)?.Nome ?? $"#{pid}",
-            tid => db.CarregarCardapioPizza().Tamanhos.FirstOrDefault(t => t.Id == tid)?.Nome);
-        if (resultado.Impressos.Count > 0) db.MarcarTicketImpresso(ticketId);
-
-        Assert.Equal(new[] { "Cozinha", "Bar" }, resultado.Impressos);
-        Assert.Empty(resultado.Falhas);
-        Assert.Equal(1L, banco.Escalar("SELECT impresso FROM tickets_cozinha WHERE id = $id", ("$id", ticketId)));
+        Assert.Equal(1L, banco.Escalar("SELECT impresso FROM tickets_cozinha"));
 
         var impressoes = Impressoes(settings);
         Assert.Equal(2, impressoes.Length);

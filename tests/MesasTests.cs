@@ -1,6 +1,4 @@
 using System.Text.Json.Nodes;
-using Newtonsoft.Json;
-using PDV.Core.Application.DTOs.Delivery;
 using PDV.Core.Application.Services;
 using PDV.Core.Domain.Entities;
 using PDV.Core.Infrastructure.External.Fiscal;
@@ -113,65 +111,35 @@ public class MesasTests
     }
 
     [Fact]
-    public async Task ItemDescontoETaxaLancadosNaTelaDeDeliveryChegamNaRetaguarda()
-    {
-        using var banco = new BancoTemporario();
-        using var nuvem = new Nuvem();
-        var db = banco.Db;
-        var sync = new PedidoDeliverySyncService(new ApiClient());
-        await sync.SincronizarBairrosAsync(db);
-        var dados = new PedidoDeliveryAberturaDados { ClienteNome = "Carla", ClienteFone = "11933334444", BairroId = 2, Rua = "Rua Galvão Bueno", Numero = "20" };
-        var pedido = db.ProximoTempPedidoDeliveryId();
-        db.InserirPedidoDeliveryLocal(dados, pedido, db.ProximoNumeroLocalPedidoDelivery());
-        db.DeliveryFilaEnqueue(pedido, "CRIAR_PEDIDO", null, JsonConvert.SerializeObject(dados));
-
-        // O que a tela de detalhe do pedido grava e enfileira (PedidosDeliveryViewModel).
-        var vm = new PedidosDeliveryViewModel(db);
-        vm.AdicionarItemLocal(pedido, new Produto { Id = 1, Nome = "X-Burguer", ValorUnitario = "18.50" }, 2m, "sem cebola");
-        vm.PersistirTaxaEntregaLocal(pedido, 9m);
-        vm.EnfileirarTaxaEntregaParaSync(pedido, 9m);
-        vm.PersistirDescontoLocal(pedido, 5m, 0m);
-        vm.EnfileirarDescontoParaSync(pedido, 5m, 0m);
-
-        var (ok, erro) = await sync.ProcessarFilaAsync(db);
-        Assert.True(ok, erro);
-        var remoto = nuvem.Servidor.Colecao("pedidos_delivery").Single(p => (string?)p!["cliente_nome"] == "Carla")!;
-        var item = Assert.Single((JsonArray)remoto["itens"]!)!;
-        Assert.Equal(37m, (decimal)item["sub_total"]!);
-        Assert.Equal("sem cebola", (string?)item["observacao"]);
-        Assert.Equal(9m, (decimal)remoto["valor_entrega"]!);
-        Assert.Equal(5m, (decimal)remoto["desconto"]!);
-        Assert.Equal(41m, (decimal)remoto["valor_total"]!);
-        Assert.Equal((int)item["id"]!, Assert.Single(db.ListarItensPedidoDeliveryLocal(db.ResolverPedidoDeliveryIdLocal(pedido))).Id);
-    }
-
-    [Fact]
     public async Task ItemLancadoNaTelaMesasChegaNaRetaguardaESaiDelaAoSerCancelado()
     {
         using var banco = new BancoTemporario();
         using var nuvem = new Nuvem();
         var db = banco.Db;
         var api = new MesaApiService(Sessao.BaseURL, Sessao.WebEmpId, Sessao.Tokem);
+        // Cartão 9 aberto offline (id temporário) e um item no F2 da tela Mesas: os dois entram na
+        // fila, que os leva à retaguarda e passa a comanda e o item locais aos ids dela.
         var aberta = db.AbrirComandaLocal(9, null, "Rui", null, 10m, true).Nova!;
-        Assert.True((await api.ProcessarFilaMesasAsync(db, aberta.Id)).Ok);
-        var pedido = db.ResolverIdComanda(aberta.Id);
-        JsonArray ItensRemotos() => (JsonArray)nuvem.Servidor.Colecao("comandas").Single(c => (int)c!["id"]! == pedido)!["itens"]!;
-
-        // F2 na tela Mesas: o item entra na comanda local e na fila; a fila leva à retaguarda.
         var vm = new MesasViewModel(db, null!, null!, null!, null!, nuvem.Config, null!);
-        vm.SelecionarComandaPorId(pedido);
+        vm.SelecionarComandaPorId(aberta.Id);
         vm.AdicionarItem(new Produto { Id = 1, Nome = "X-Burguer", ValorUnitario = "18.50", Unidade = "UN" }, 2m, "sem cebola");
-        Assert.True((await api.ProcessarFilaMesasAsync(db, pedido)).Ok);
-        var remoto = Assert.Single(ItensRemotos())!;
+        var (ok, erro) = await api.ProcessarFilaMesasAsync(db);
+        Assert.True(ok, erro);
+        Assert.Empty(db.MesasFilaListar());
+        var remota = (JsonObject)Assert.Single(nuvem.Servidor.Colecao("comandas"))!;
+        Assert.Equal("Rui", (string?)remota["cliente_nome"]);
+        var remoto = Assert.Single((JsonArray)remota["itens"]!)!;
         Assert.Equal(37m, (decimal)remoto["sub_total"]!);
         Assert.Equal("sem cebola", (string?)remoto["observacao"]);
-        var local = Assert.Single(db.BuscarComandaPorId(pedido)!.Itens);
-        Assert.Equal((int)remoto["item_id"]!, local.Id);
+        var local = db.BuscarComandaPorId(aberta.Id)!;
+        Assert.Equal((int)remota["id"]!, local.Id);
+        var item = Assert.Single(local.Itens);
+        Assert.Equal((int)remoto["item_id"]!, item.Id);
 
         // Cancelar o item já enviado leva a remoção à retaguarda.
-        vm.SelecionarComandaPorId(pedido);
-        await vm.RemoverItemAsync(new ComandaItemRow(local, System.Globalization.CultureInfo.GetCultureInfo("pt-BR")));
-        Assert.Empty(ItensRemotos());
-        Assert.Empty(db.BuscarComandaPorId(pedido)!.Itens);
+        vm.SelecionarComandaPorId(local.Id);
+        await vm.RemoverItemAsync(new ComandaItemRow(item, System.Globalization.CultureInfo.GetCultureInfo("pt-BR")));
+        Assert.Empty((JsonArray)nuvem.Servidor.Colecao("comandas")[0]!["itens"]!);
+        Assert.Empty(db.BuscarComandaPorId(local.Id)!.Itens);
     }
 }

@@ -2,14 +2,14 @@ using System.Text.Json.Nodes;
 using PDV.Core.Application.DTOs.Enquetes;
 using PDV.Core.Application.Services;
 using PDV.Core.Domain.Entities;
+using PDV.Desktop.Wpf;
 using Xunit;
 
 namespace PDV.Tests;
 
 /// <summary>
 /// Primeiro acesso (Program.ExecutarSincronizacaoPrimeiroAcesso) e a sincronização periódica
-/// (Sincronizacao.SincronizarTudoAsync, arquivo ainda fora do build): as mesmas chamadas do Core,
-/// na mesma ordem, contra a retaguarda substituta.
+/// (Sincronizacao.SincronizarTudoAsync, como o painel a roda), contra a retaguarda substituta.
 /// </summary>
 public class SincronizacaoTests
 {
@@ -80,19 +80,7 @@ public class SincronizacaoTests
         db.InserirCliente(cliente, "N");
         db.SalvarRespostaEnquete(new EnqueteRespostaLocal { EnqueteId = 1, UsuarioId = 1, Itens = { new EnqueteRespostaItemDto { PerguntaId = 1, Nota = 5 } } });
 
-        await new ClienteSyncService(api).EnviarPendentesAsync(db);
-        foreach (var c in db.BuscarCupomNaoEnviadosDoCaixa(caixa.Id, caixa.CreatedAt!))
-        {
-            var pendente = new Venda
-            {
-                total = c.Total, usuario_id = 1, cliente_nome = "Consumidor Final",
-                itens = c.Itens.Select(i => new ItemVendaAPI { produto_id = i.ProdutoId, quantidade = i.Quantidade, valor_unitario = i.ValorUnitario, sub_total = i.Subtotal }).ToList(),
-                fatura = c.Pagamentos.Select(p => new Fatura { tipo_pagamento = p.TipoPagamentoId, valor = p.ValorTotal }).ToList()
-            };
-            Assert.True(await api.PostVendaPendenteAsync(pendente, c.Id));
-        }
-        await AuditoriaService.EnviarPendentesAsync();
-        await EnqueteService.SincronizarAsync(db);
+        await Sincronizacao.SincronizarTudoAsync(api, db, null, caixaService);
 
         Assert.Empty(db.BuscarCupomNaoEnviados());
         var venda = Assert.Single(nuvem.Servidor.Colecao("vendas"))!;
