@@ -53,10 +53,10 @@ public class GarcomConfig
             {
                 var json = File.ReadAllText(configPath);
                 using var doc = JsonDocument.Parse(json);
-                // A number that does not fit in an int makes GetInt32 throw, which ends parsing,
-                // so later keys in the file keep their defaults.
-                if (doc.RootElement.TryGetProperty("Port", out var port) && port.ValueKind == JsonValueKind.Number)
-                    cfg.Port = port.GetInt32();
+                // A number that does not fit in an int is skipped, so the port keeps its default
+                // and later keys in the file are still read.
+                if (doc.RootElement.TryGetProperty("Port", out var port) && port.ValueKind == JsonValueKind.Number && port.TryGetInt32(out var porta))
+                    cfg.Port = porta;
                 if (doc.RootElement.TryGetProperty("DatabasePath", out var path) && path.ValueKind == JsonValueKind.String)
                     cfg.DatabasePath = path.GetString() ?? cfg.DatabasePath;
                 if (doc.RootElement.TryGetProperty("ApiKey", out var key) && key.ValueKind == JsonValueKind.String)
@@ -64,7 +64,7 @@ public class GarcomConfig
                 if (doc.RootElement.TryGetProperty("ImpressoraConta", out var imp) && imp.ValueKind == JsonValueKind.String)
                     cfg.ImpressoraConta = imp.GetString() ?? "";
             }
-            catch { }
+            catch (Exception ex) { GarcomLog.Info("Erro ao ler config.json em " + configPath + ": " + ex.Message); }
         }
         else
         {
