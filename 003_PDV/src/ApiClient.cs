@@ -1824,9 +1824,15 @@ public class ApiClient
             var responseContent = await response.Content.ReadAsStringAsync();
             if (response.IsSuccessStatusCode)
             {
-                // JObject.Parse throws on a non-object body. The catch then reports failure even
-                // though the server returned success.
-                var msg = JObject.Parse(responseContent)["message"]?.ToString() ?? "Recebimento registrado com sucesso.";
+                // An empty or non-object body keeps the default message, since the server already
+                // returned success.
+                var msg = "Recebimento registrado com sucesso.";
+                try
+                {
+                    if (JToken.Parse(responseContent) is JObject jo)
+                        msg = jo["message"]?.ToString() ?? msg;
+                }
+                catch (JsonException) { }
                 Logger.ApiEnvio(
                     endpoint,
                     "POST",
