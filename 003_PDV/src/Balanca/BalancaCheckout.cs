@@ -348,6 +348,8 @@ namespace PDV.Balanca
             string retorno = string.Empty;
             string retornoTotal = string.Empty;
             int cont = 0;
+            peso = "";
+            tara = "";
 
             ///	Buffer de bytes a ser lido
             byte[] readBuffer = new byte[_serialPort.BytesToRead];
@@ -359,7 +361,7 @@ namespace PDV.Balanca
                 retornoTotal += Convert.ToString(Convert.ToChar(b));
 
                 // A frame cut off near the end of the buffer throws an index error, which is
-                // swallowed here, so the earlier peso and tara values stay.
+                // swallowed here, so the values of an earlier frame in this buffer stay.
                 try
                 {
                     if (b == 0x70) // Balança - 2 tipo STX 0x70
@@ -381,8 +383,8 @@ namespace PDV.Balanca
                 cont++;
             }
 
-            // peso keeps its last value between calls, so no frame in the buffer returns the
-            // previous weight. Two decimals are placed here; "001234" becomes "0012.34".
+            // peso is cleared at the start of each call, so no frame in the buffer returns an
+            // empty string. Two decimals are placed here; "001234" becomes "0012.34".
             if (peso.Length > 2)
             {
                 retorno = peso.Insert(peso.Length - 2, ".");
@@ -476,9 +478,10 @@ namespace PDV.Balanca
                     }
                 }
                 Console.WriteLine($"[BalancaCheckout] Modelo 5 - Recebido: {pesoMontado}");
-                // Fewer than three digits make the index negative and Insert throws. "12345"
+                // Fewer than three digits leave the result empty. "12345"
                 // becomes "12.345".
-                retorno = pesoMontado.Insert(pesoMontado.Length - 3, ".");
+                if (pesoMontado.Length > 2)
+                    retorno = pesoMontado.Insert(pesoMontado.Length - 3, ".");
             }
 
             if (retorno == "00.000" || retorno == "0.000" || retorno == "0.0000")
@@ -533,7 +536,7 @@ namespace PDV.Balanca
 
         /// <summary>
         /// This sends its own request byte again, even when Pede has already sent one. The finally
-        /// block closes the port directly and does not clear _Status.
+        /// block closes the port directly and clears _Status.
         /// </summary>
         private string RecebeModelo7()
         {
@@ -589,6 +592,7 @@ namespace PDV.Balanca
                 {
                     _serialPort.Close();
                 }
+                _Status = false;
             }
 
             return "";
