@@ -16,7 +16,7 @@ namespace PDV.Core.Application.Services
     /// Fluxo de login:
     ///   1. Se a senha digitada é a senha master → login de gerente (LoginMaster)
     ///   2. Tenta login ONLINE (API)
-    ///   3. Se falhar → tenta login OFFLINE (cache SQLite local)
+    ///   3. Se o servidor não responder → tenta login OFFLINE (cache SQLite local)
     ///
     /// Após login online bem-sucedido, credenciais são salvas localmente
     /// para permitir acesso futuro sem internet.
@@ -26,6 +26,7 @@ namespace PDV.Core.Application.Services
         private readonly IConfiguration _configuration;
         private readonly HttpClient _httpClient;
         private readonly DatabaseHelper _dbHelper;
+        private bool _loginOnlineRejeitado;
 
         public AuthService(
             IConfiguration configuration,
@@ -66,6 +67,9 @@ namespace PDV.Core.Application.Services
                 }
                 return usuario;
             }
+
+            if (_loginOnlineRejeitado)
+                return null;
 
             // 🔴 OFFLINE: tentar autenticar com cache local
             Logger.Warning("Login online falhou — tentando autenticação offline", "AuthService.Login");
@@ -137,6 +141,7 @@ namespace PDV.Core.Application.Services
         /// </summary>
         private Usuario? TentarLoginOnline(string email, string senha)
         {
+            _loginOnlineRejeitado = false;
             try
             {
                 string apiUrl = $"{PDV.Core.Infrastructure.Configuration.ApiEnvironmentSettings.ResolverBaseUrlApi(_configuration)}/api/pdv/login";
@@ -154,12 +159,14 @@ namespace PDV.Core.Application.Services
                 if (!response.IsSuccessStatusCode)
                 {
                     Logger.Error($"Login online HTTP {(int)response.StatusCode}: {responseContent}", "AuthService.TentarLoginOnline");
+                    _loginOnlineRejeitado = (int)response.StatusCode is 401 or 403;
                     return null;
                 }
 
                 if (responseContent.Contains("Erro") || responseContent.Contains("error"))
                 {
                     Logger.Error($"Erro na resposta: {responseContent}", "AuthService.TentarLoginOnline");
+                    _loginOnlineRejeitado = true;
                     return null;
                 }
 
