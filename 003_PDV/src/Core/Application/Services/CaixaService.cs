@@ -645,8 +645,8 @@ namespace PDV.Core.Application.Services
 
                 // Converte valor de abertura string para decimal de forma segura
                 decimal valorAbertura = 0;
-                decimal.TryParse(caixaLocalParaSync.ValorAbertura,
-                    System.Globalization.NumberStyles.Any,
+                decimal.TryParse(caixaLocalParaSync.ValorAbertura?.Replace(',', '.'),
+                    System.Globalization.NumberStyles.AllowDecimalPoint | System.Globalization.NumberStyles.AllowLeadingSign | System.Globalization.NumberStyles.AllowLeadingWhite | System.Globalization.NumberStyles.AllowTrailingWhite,
                     System.Globalization.CultureInfo.InvariantCulture,
                     out valorAbertura);
 
