@@ -176,9 +176,9 @@ namespace PDV.Core.Application.Services
             // have nothing to link to.
             if (okPost && saved != null && saved.Id > 0)
             {
-                // A negative Id marks a local provisional record and must be replaced by the Id
-                // the API returned. A positive local Id is kept and only marked as sent.
-                if (idLocal < 0)
+                // A local Id that differs from the Id the API returned is replaced by it. The
+                // same Id is kept and only marked as sent.
+                if (idLocal != saved.Id)
                     db.SubstituirClienteAposSync(idLocal, saved);
                 else
                     db.MarcarClienteEnviado(idLocal);
