@@ -13,7 +13,8 @@ namespace PDV.Core.Application.Services
 {
     /// <summary>
     /// Gets, renews and stores iFood OAuth tokens. Each new token and user code is written back to
-    /// appsettings.json, while _settings keeps the values read at construction.
+    /// appsettings.json, while _settings keeps the values read at construction, apart from the
+    /// refresh token and the spent authorization code.
     /// </summary>
     public sealed class IfoodAuthService
     {
@@ -183,6 +184,9 @@ namespace PDV.Core.Application.Services
                         // Token saving swallows its own errors, so a failed write still returns
                         // the token but loses it on restart.
                         SalvarTokenNoAppSettings(token);
+                        _settings.AuthorizationCode = string.Empty;
+                        if (!string.IsNullOrWhiteSpace(token.RefreshToken))
+                            _settings.RefreshToken = token.RefreshToken;
                         return token;
                     }
 
@@ -449,6 +453,10 @@ namespace PDV.Core.Application.Services
                 appSettings["Ifood"]!["RefreshToken"] = token.RefreshToken ?? _settings.RefreshToken;
                 // Uses the round-trip "O" format so the expiry reads back with its offset.
                 appSettings["Ifood"]!["AccessTokenExpiresAtUtc"] = token.ExpiresAtUtc.ToString("O");
+                // The single-use authorization code, and the user code it answered, are spent once
+                // a token is obtained.
+                appSettings["Ifood"]!["AuthorizationCode"] = string.Empty;
+                appSettings["Ifood"]!["UserCode"] = string.Empty;
 
                 AppSettingsManager.Salvar(appSettings);
             }
