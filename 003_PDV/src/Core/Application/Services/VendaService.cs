@@ -115,6 +115,7 @@ namespace PDV.Core.Application.Services
                 var indexDinheiroComTroco = troco > 0m
                     ? pagamentos.FindLastIndex(p => string.Equals(p.FormaPagamento, "Dinheiro", StringComparison.OrdinalIgnoreCase))
                     : -1;
+                CupomPagamento? pagamentoTef = null;
 
                 // Payment order matters: the change goes on the last cash entry, and the TEF data
                 // is attached by method name.
@@ -157,6 +158,7 @@ namespace PDV.Core.Application.Services
                         // otherwise it stays unset.
                         if (int.TryParse(resultadoTef.NsuLocal, out var puid))
                             cupomPagamento.PaymentUniqueid = puid;
+                        pagamentoTef ??= cupomPagamento;
                     }
 
                     cupom.Pagamentos.Add(cupomPagamento);
@@ -181,6 +183,13 @@ namespace PDV.Core.Application.Services
                     }
                 }
 
+                // The card payment is placed last so the TEF record below links to its row.
+                if (pagamentoTef != null)
+                {
+                    cupom.Pagamentos.Remove(pagamentoTef);
+                    cupom.Pagamentos.Add(pagamentoTef);
+                }
+
                 // The cupom must be saved first: the TEF record below needs its id, and the NFC-e
                 // is issued from the stored cupom.
                 int cupomId = _dbHelper.SalvarCupom(cupom);
@@ -195,7 +204,7 @@ namespace PDV.Core.Application.Services
                         try
                         {
                             // The TEF record is linked to the last payment row of this cupom,
-                            // which presumes the card payment was saved last.
+                            // where the card payment was placed before saving.
                             var cupomPagamentoId = _dbHelper.ObterUltimoCupomPagamentoId(cupomId);
                             var superTefPagamento = Newtonsoft.Json.JsonConvert.DeserializeObject<SuperTefPagamento>(resultadoTef.DadosAdicionais);
                             // Two payload shapes are accepted: one with a PaymentOrder, otherwise
