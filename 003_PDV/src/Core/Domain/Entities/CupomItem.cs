@@ -1,3 +1,5 @@
+using System.Globalization;
+
 namespace PDV.Core.Domain.Entities
 {
     /// <summary>
@@ -88,7 +90,8 @@ namespace PDV.Core.Domain.Entities
             Origem = produto.Origem;
             
             // Valor vem do valor unitário do produto
-            decimal.TryParse(produto.ValorUnitario, out decimal valorUnitario);
+            if (!decimal.TryParse(produto.ValorUnitario, NumberStyles.Float, CultureInfo.InvariantCulture, out decimal valorUnitario))
+                decimal.TryParse(produto.ValorUnitario, out valorUnitario);
             ValorUnitario = valorUnitario;
             
             Quantidade = quantidade;
