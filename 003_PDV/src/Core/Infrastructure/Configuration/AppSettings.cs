@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
@@ -240,6 +241,8 @@ public static class AppSettingsManager
             config[secao]![chave] = boolVal;
         else if (valor is int intVal)
             config[secao]![chave] = intVal;
+        else if (valor is decimal or double or float)
+            config[secao]![chave] = ((IFormattable)valor).ToString(null, CultureInfo.InvariantCulture);
         else
             config[secao]![chave] = valor?.ToString() ?? "";
     }
