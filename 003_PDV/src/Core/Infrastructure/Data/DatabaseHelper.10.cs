@@ -416,7 +416,7 @@ namespace PDV.Core.Infrastructure.Data
             try
             {
                 // item_descricao exists only in queries that select it; when absent, GetOrdinal
-                // throws IndexOutOfRangeException, which is caught so the product name is used.
+                // throws ArgumentOutOfRangeException, which is caught so the product name is used.
                 var iDesc = reader.GetOrdinal("item_descricao");
                 if (!reader.IsDBNull(iDesc))
                 {
@@ -427,7 +427,7 @@ namespace PDV.Core.Infrastructure.Data
                         return desc.Trim();
                 }
             }
-            catch (IndexOutOfRangeException) { }
+            catch (ArgumentOutOfRangeException) { }
 
             return produto;
         }
