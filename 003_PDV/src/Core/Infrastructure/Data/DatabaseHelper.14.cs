@@ -263,7 +263,7 @@ namespace PDV.Core.Infrastructure.Data
             FROM   comandas c
             LEFT JOIN comanda_itens ci ON ci.comanda_id = c.id
             WHERE  c.status=1 AND c.em_atendimento=1
-            ORDER  BY c.comanda_numero ASC, ci.id ASC;";
+            ORDER  BY c.comanda_numero ASC, c.id ASC, ci.id ASC;";
 
             using var rd = cmd.ExecuteReader();
             // int.MinValue is a starting value no real row is expected to carry, so the first row
@@ -276,8 +276,8 @@ namespace PDV.Core.Infrastructure.Data
                 int id = rd.GetInt32(rd.GetOrdinal("id"));
 
                 // A new tab starts only when the id changes. Rows of one tab must therefore be
-                // contiguous, which the ORDER BY guarantees unless two tabs share a comanda_numero
-                // and their rows interleave.
+                // contiguous, which the ORDER BY guarantees by sorting on the tab id before the
+                // item id.
                 if (id != currentId)
                 {
                     comanda = new Comanda
