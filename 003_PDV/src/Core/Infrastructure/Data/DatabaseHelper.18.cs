@@ -401,7 +401,7 @@ namespace PDV.Core.Infrastructure.Data
                     {
                         // valor_unitario may come back as text or a number, so it is parsed with
                         // invariant culture. A value that cannot be read becomes 0.
-                        decimal.TryParse(rd.IsDBNull(2) ? "0" : rd.GetValue(2)?.ToString(), NumberStyles.Any,
+                        decimal.TryParse(rd.IsDBNull(2) ? "0" : Convert.ToString(rd.GetValue(2), CultureInfo.InvariantCulture), NumberStyles.Any,
                             CultureInfo.InvariantCulture, out var unit);
                         var s = new PizzaSabor
                         {
