@@ -241,7 +241,7 @@ namespace PDV.Core.Infrastructure.Data
                 LEFT JOIN caixa cx ON cx.id = c.caixa_id
                 WHERE c.enviado = 'N'
                 AND NOT (
-                    c.caixa_id = $caixa_id
+                    IFNULL(c.caixa_id = $caixa_id, 0)
                     OR (
                         c.caixa_id IS NULL
                         AND datetime(c.data_venda) >= datetime($data_abertura)
