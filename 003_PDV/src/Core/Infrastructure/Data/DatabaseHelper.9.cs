@@ -54,7 +54,7 @@ namespace PDV.Core.Infrastructure.Data
                 {
                     while (reader.Read())
                     {
-                        // Columns 0 to 4, 6, 9, 12, 14 and 15 are read as non-null. DateTime.Parse
+                        // Columns 0 to 4, 6, 12, 14 and 15 are read as non-null. DateTime.Parse
                         // throws if a stored date string cannot be parsed. Columns 16 to 18 are
                         // read only when the result has them, and a missing emission type defaults
                         // to 1.
@@ -69,7 +69,7 @@ namespace PDV.Core.Infrastructure.Data
                             ValorTotal = reader.GetDecimal(6),
                             NomeArquivoXml = reader.IsDBNull(7) ? null : reader.GetString(7),
                             CaminhoArquivoXml = reader.IsDBNull(8) ? null : reader.GetString(8),
-                            StatusEnvio = reader.GetString(9),
+                            StatusEnvio = reader.IsDBNull(9) ? null : reader.GetString(9),
                             CodigoStatus = reader.IsDBNull(10) ? null : (int?)reader.GetInt32(10),
                             MensagemStatus = reader.IsDBNull(11) ? null : reader.GetString(11),
                             DataEmissao = DateTime.Parse(reader.GetString(12)),
