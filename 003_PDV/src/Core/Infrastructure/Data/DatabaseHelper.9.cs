@@ -152,6 +152,7 @@ namespace PDV.Core.Infrastructure.Data
 
                 // Se o ID do caixa foi fornecido (API do Pai), usamos ele diretamente.
                 var existe = false;
+                var existePorId = false;
                 // A positive Id comes from the server and is looked up directly. If it is missing
                 // or zero, or no row has it, the check falls back to the user's open session
                 // (status 1).
@@ -160,6 +161,7 @@ namespace PDV.Core.Infrastructure.Data
                     cmd.CommandText = "SELECT COUNT(*) FROM caixa WHERE id = $id";
                     cmd.Parameters.AddWithValue("$id", caixa.Id);
                     existe = Convert.ToInt32(cmd.ExecuteScalar()) > 0;
+                    existePorId = existe;
                 }
 
                 if (!existe)
@@ -180,7 +182,7 @@ namespace PDV.Core.Infrastructure.Data
                 if (existe)
                 {
                     // UPDATE
-                    if (caixa.Id > 0)
+                    if (existePorId)
                     {
                         cmd.CommandText = @"
                         UPDATE caixa SET
