@@ -455,7 +455,7 @@ public partial class DatabaseHelper
                 {
                     caixaId = readerCaixa.GetInt32(0);
                     dados.NumeroCaixa = caixaId;
-                    dados.ValorAbertura = readerCaixa.IsDBNull(1) ? 0 : readerCaixa.GetDecimal(1);
+                    dados.ValorAbertura = !readerCaixa.IsDBNull(1) && decimal.TryParse(Convert.ToString(readerCaixa.GetValue(1), System.Globalization.CultureInfo.InvariantCulture)!.Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var va) ? va : 0;
                     if (!readerCaixa.IsDBNull(2) && DateTime.TryParse(readerCaixa.GetString(2), out var d))
                         dados.DataAbertura = d;
                     dados.Operador = readerCaixa.IsDBNull(3) ? "Operador" : readerCaixa.GetString(3);
