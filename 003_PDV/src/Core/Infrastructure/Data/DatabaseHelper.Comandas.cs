@@ -192,6 +192,8 @@ namespace PDV.Core.Infrastructure.Data
             Exec(cn, "UPDATE pagamentos_parciais SET comanda_id=$novo WHERE comanda_id=$ant;", ("$novo", idNovo), ("$ant", idAntigo));
             Exec(cn, "UPDATE mesas_fila_sync SET pedido_id=$novo WHERE pedido_id=$ant;", ("$novo", idNovo), ("$ant", idAntigo));
             Exec(cn, "UPDATE tickets_cozinha SET comanda_id=$novo WHERE comanda_id=$ant;", ("$novo", idNovo), ("$ant", idAntigo));
+            Exec(cn, "UPDATE comandas_taxa_sync SET comanda_id=$novo WHERE comanda_id=$ant;", ("$novo", idNovo), ("$ant", idAntigo));
+            Exec(cn, "UPDATE comanda_itens_remap SET comanda_id=$novo WHERE comanda_id=$ant;", ("$novo", idNovo), ("$ant", idAntigo));
             trans.Commit();
         }
 
