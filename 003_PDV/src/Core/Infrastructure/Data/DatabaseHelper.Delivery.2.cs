@@ -192,9 +192,8 @@ namespace PDV.Core.Infrastructure.Data
                 // transaction. The public overload opens a separate connection.
                 if (PedidoDeliveryExisteLocal(cn, p.Id))
                 {
-                    // The update only touches a row whose origem equals the given origem. If the
-                    // row exists with another origem, its columns stay unchanged, but its items
-                    // below are still deleted and rewritten.
+                    // The update touches the row with this id whatever its origem, and the origem
+                    // column keeps its stored value. Its items below are deleted and rewritten.
                     Exec(cn, @"
                     UPDATE pedidos_delivery SET
                         numero_sequencial=$ns, estado=$e, valor_total=$vt, valor_entrega=$ve,
@@ -203,7 +202,7 @@ namespace PDV.Core.Infrastructure.Data
                         endereco_resumo=$end, endereco_referencia=$ref, retirada=$ret,
                         sincronizado=1, created_at=$criado, hora=$hora, troco_para=$troco, motoboy_id=$mot,
                         data_agendamento=$dataAg, inicio_agendamento=$iniAg, fim_agendamento=$fimAg
-                    WHERE id=$id AND origem=$orig;",
+                    WHERE id=$id;",
                     ("$ns", p.NumeroSequencial.HasValue ? p.NumeroSequencial.Value : DBNull.Value),
                     ("$e", p.Estado ?? "novo"),
                     ("$vt", p.ValorTotal),
@@ -226,8 +225,7 @@ namespace PDV.Core.Infrastructure.Data
                     ("$dataAg", !string.IsNullOrWhiteSpace(dataAg) ? dataAg : DBNull.Value),
                     ("$iniAg", !string.IsNullOrWhiteSpace(iniAg) ? iniAg : DBNull.Value),
                     ("$fimAg", !string.IsNullOrWhiteSpace(fimAg) ? fimAg : DBNull.Value),
-                    ("$id", p.Id),
-                    ("$orig", origem));
+                    ("$id", p.Id));
                 }
                 else
                 {
@@ -327,11 +325,11 @@ namespace PDV.Core.Infrastructure.Data
 
         private static string NormalizarDataHoraPedidoDelivery(string createdAt)
         {
-            // The invariant culture is tried first and pt-BR second, so ISO dates and
+            // pt-BR is tried first and the invariant culture second, so ISO dates and
             // day/month/year text are both accepted.
-            if (DateTime.TryParse(createdAt, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var dt))
+            if (DateTime.TryParse(createdAt, CultureInfo.GetCultureInfo("pt-BR"), DateTimeStyles.AssumeLocal, out var dt))
                 return dt.ToString("yyyy-MM-dd HH:mm:ss");
-            if (DateTime.TryParse(createdAt, CultureInfo.GetCultureInfo("pt-BR"), DateTimeStyles.AssumeLocal, out dt))
+            if (DateTime.TryParse(createdAt, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out dt))
                 return dt.ToString("yyyy-MM-dd HH:mm:ss");
             return DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
         }
@@ -354,10 +352,10 @@ namespace PDV.Core.Infrastructure.Data
             if (string.IsNullOrWhiteSpace(p.CreatedAt))
                 return false;
 
-            // The same invariant-then-pt-BR parsing order is used as when saving, so stored dates
+            // The same pt-BR-then-invariant parsing order is used as when saving, so stored dates
             // are read back the same way.
-            if (DateTime.TryParse(p.CreatedAt, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var dt)
-                || DateTime.TryParse(p.CreatedAt, CultureInfo.GetCultureInfo("pt-BR"), DateTimeStyles.AssumeLocal, out dt))
+            if (DateTime.TryParse(p.CreatedAt, CultureInfo.GetCultureInfo("pt-BR"), DateTimeStyles.AssumeLocal, out var dt)
+                || DateTime.TryParse(p.CreatedAt, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out dt))
                 return dt.Date == d.Date;
 
             return false;
