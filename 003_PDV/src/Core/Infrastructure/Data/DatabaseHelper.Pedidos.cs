@@ -295,21 +295,20 @@ namespace PDV.Core.Infrastructure.Data
             // the fee.
             var subtotal = totalItens + entrega;
             // A percentage discount overrides the fixed one whenever it is above zero. It is
-            // rounded to cents, e.g. subtotal 87.50 at 10% gives 8.75. The result is written back
-            // to desconto, so the stored fixed value is overwritten by the derived amount on every
-            // recalculation.
+            // rounded to cents, e.g. subtotal 87.50 at 10% gives 8.75. A percentage result is
+            // written back to desconto, while a fixed value is kept as stored.
             var desconto = descPct > 0
                 ? Math.Round(subtotal * descPct / 100m, 2)
                 : descFixo;
             // Caps the discount at the subtotal so the total cannot go negative. For example,
-            // subtotal 20.00 with a fixed discount of 25.00 stores a discount of 20.00 and a total
-            // of 0.
+            // subtotal 20.00 with a fixed discount of 25.00 gives a total of 0, and the stored
+            // fixed discount stays 25.00.
             if (desconto > subtotal)
                 desconto = subtotal;
             var total = Math.Max(0, subtotal - desconto);
             Exec(cn,
                 "UPDATE pedidos_delivery SET valor_total=$t, desconto=$desc WHERE id=$id;",
-                ("$t", total), ("$desc", desconto), ("$id", pedidoId));
+                ("$t", total), ("$desc", descPct > 0 ? desconto : descFixo), ("$id", pedidoId));
         }
 
         public (decimal desconto, decimal total) AtualizarDescontoPedidoDeliveryLocal(int pedidoId, decimal descontoFixo, decimal descontoPercentual, string? filaPayloadJson = null)
@@ -362,7 +361,7 @@ namespace PDV.Core.Infrastructure.Data
             var total = Math.Max(0, subtotal - desconto);
 
             Exec(cn, "UPDATE pedidos_delivery SET valor_total=$t, desconto=$desc WHERE id=$id;",
-                ("$t", total), ("$desc", desconto), ("$id", pedidoId));
+                ("$t", total), ("$desc", descontoPercentual > 0 ? desconto : descFixo), ("$id", pedidoId));
 
             // A discount change is queued for sync only when a payload is supplied. Without one,
             // the order is just flagged as unsynced.
