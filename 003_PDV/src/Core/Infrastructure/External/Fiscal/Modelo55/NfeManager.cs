@@ -662,6 +662,8 @@ public sealed class NfeManager
             if (!CStatEventoRegistrado.Contains(cStat))
             {
                 _db.SalvarNfeEvento(evento);
+                if (cStat == 573 && !cancelamento)
+                    _db.AtualizarSequenciaCce(nota.Id, sequencia);
                 var jaExiste = cStat == 573 ? " O evento já estava registrado; use Consultar para atualizar a nota." : "";
                 return NfeResultado.Falha($"{descricao} rejeitado ({cStat}): {motivo}.{jaExiste}", nota.Status, cStat);
             }
