@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
@@ -217,16 +218,15 @@ namespace PDV.Core.Infrastructure.External.Integrations.Tef
                 }
                 // ParmsClient: formato "1=CNPJ_LOJA;2=CNPJ_SH"
                 var sbParams = new StringBuilder();
-                sbParams.Append("[MultiplosCupons=1];");
                 if (!string.IsNullOrEmpty(cnpjLoja))
-                    sbParams.Append("ParmsClient=1=").Append(cnpjLoja).Append(";");
+                    sbParams.Append("1=").Append(cnpjLoja).Append(";");
                 if (!string.IsNullOrEmpty(cnpjSh))
                     sbParams.Append("2=").Append(cnpjSh);
                 // With both CNPJs L and S this produces
-                // "[[MultiplosCupons=1];ParmsClient=1=L;2=S]". With only L it produces
-                // "[[MultiplosCupons=1];ParmsClient=1=L]". With neither, the next line replaces it
+                // "[MultiplosCupons=1];[ParmsClient=1=L;2=S]". With only L it produces
+                // "[MultiplosCupons=1];[ParmsClient=1=L]". With neither, the next line replaces it
                 // with "[MultiplosCupons=1]".
-                var parametrosConfig = "[" + sbParams.ToString().TrimEnd(';') + "]";
+                var parametrosConfig = "[MultiplosCupons=1];[ParmsClient=" + sbParams.ToString().TrimEnd(';') + "]";
                 if (string.IsNullOrEmpty(cnpjLoja) && string.IsNullOrEmpty(cnpjSh))
                     parametrosConfig = "[MultiplosCupons=1]";
 
@@ -307,8 +307,8 @@ namespace PDV.Core.Infrastructure.External.Integrations.Tef
 
                 var funcao = ObterFuncaoSiTef(formaPagamento);
                 Logger.TefInfo($"SitefService IniciarTransacao: formaPagamento=\"{formaPagamento ?? ""}\" -> funcao SiTef={funcao} (2=Débito, 3=Crédito, 122=PIX - SelneLio)");
-                // "N2" uses the current culture. Under a pt-BR culture, 1234.5 becomes "1.234,50".
-                var valorStr = valor.ToString("N2");
+                // The value is formatted without thousands separators and with a comma decimal, so 1234.5 becomes "1234,50".
+                var valorStr = valor.ToString("0.00", CultureInfo.InvariantCulture).Replace('.', ',');
                 // With no linked document, the current time (HHmmss) is used as the cupom. The
                 // same value is kept for the later FinalizaFuncaoSiTefInterativo.
                 _cupomFiscalAtual = string.IsNullOrEmpty(documentoVinculado) ? DateTime.Now.ToString("HHmmss") : documentoVinculado;
@@ -331,6 +331,7 @@ namespace PDV.Core.Infrastructure.External.Integrations.Tef
                 // the dialogue. This includes 0.
                 if (ret != RET_CONTINUA)
                 {
+                    LimparCamposT();
                     return Task.FromResult(RetornoParaTefResult(ret, "Transação não iniciada."));
                 }
 
@@ -898,6 +899,7 @@ namespace PDV.Core.Infrastructure.External.Integrations.Tef
                 var operador = "PDV";
                 var parametros = "{TipoTratamento=4}";
 
+                LimparCamposT();
                 var ret = SiTEFDLL.IniciaFuncaoSiTefInterativo(110, valorStr, docVinc, dataFisc, horaFisc, operador, parametros);
                 Logger.TefInfo($"SitefService ExecutarAdministrativoAsync: IniciaFuncao 110 ret={ret}");
                 if (ret == RET_CONTINUA)
@@ -929,6 +931,7 @@ namespace PDV.Core.Infrastructure.External.Integrations.Tef
                 var operador = "PDV";
                 var parametros = "{TipoTratamento=4}";
 
+                LimparCamposT();
                 var ret = SiTEFDLL.IniciaFuncaoSiTefInterativo(111, valorStr, docVinc, dataFisc, horaFisc, operador, parametros);
                 Logger.TefInfo($"SitefService Ativação: IniciaFuncaoSiTefInterativo 111 ret={ret}");
                 if (ret == RET_CONTINUA)
@@ -968,6 +971,7 @@ namespace PDV.Core.Infrastructure.External.Integrations.Tef
                 var oper = string.IsNullOrEmpty(operador) ? "PDV" : operador;
                 var parametros = "{TipoTratamento=4}";
 
+                LimparCamposT();
                 var ret = SiTEFDLL.IniciaFuncaoSiTefInterativo(funcao, valorStr, docVinc, dataFisc, horaFisc, oper, parametros);
                 Logger.TefInfo($"SitefService Cancelamento: IniciaFuncaoSiTefInterativo funcao={funcao} ret={ret}");
                 if (ret == RET_CONTINUA)
@@ -1005,6 +1009,7 @@ namespace PDV.Core.Infrastructure.External.Integrations.Tef
                 var operador = "PDV";
                 var parametros = "";
 
+                LimparCamposT();
                 var ret = SiTEFDLL.IniciaFuncaoSiTefInterativo(130, valorStr, docVinc, dataFisc, horaFisc, operador, parametros);
                 Logger.TefInfo($"SitefService ExecutarPendenciasAsync: IniciaFuncaoSiTefInterativo 130 ret={ret}");
                 if (ret == RET_CONTINUA)
