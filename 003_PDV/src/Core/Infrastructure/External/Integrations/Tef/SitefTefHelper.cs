@@ -61,6 +61,7 @@ namespace PDV.Core.Infrastructure.External.Integrations.Tef
                 var buffer = new byte[bufferSize];
                 int continuar = 0;
                 string comprovanteCompleto = "";
+                bool comprovanteRecebido = false;
 
                 while (true)
                 {
@@ -84,6 +85,7 @@ namespace PDV.Core.Infrastructure.External.Integrations.Tef
                     if (tipoCampo == TipoCampoComprovante)
                     {
                         comprovanteCompleto = mensagem;
+                        comprovanteRecebido = true;
                         var confirm = onComprovante?.Invoke(mensagem);
                         // A null answer (no callback, or the operator dismissed it) finishes with
                         // 0 like a rejection but returns -15 instead of -2.
@@ -113,8 +115,11 @@ namespace PDV.Core.Infrastructure.External.Integrations.Tef
                     Thread.Sleep(150);
                 }
 
-                // If the flow ends with 0 and no receipt was seen, the parse gets an empty string
-                // and still returns success.
+                // A flow that ends with 0 without a receipt is confirmed here, since the receipt
+                // branch is what confirms otherwise. The parse then gets an empty string and
+                // returns success.
+                if (!comprovanteRecebido)
+                    CliSiTefInterop.FinalizaTransacaoSiTefInterativo(1, numeroCupom, dataFiscal, horaFiscal);
                 var resultado = ExtrairResultadoComprovante(comprovanteCompleto);
                 return resultado;
             }
