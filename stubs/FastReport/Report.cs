@@ -185,10 +185,8 @@ namespace FastReport
             File.WriteAllLines(Path.Combine(pasta, $"{impressora}-{DateTime.Now:yyyyMMddHHmmssfff}.txt"), _preparado, Encoding.UTF8);
         }
 
-        /// <summary>O stand-in não tem designer: o modelo fica como está.</summary>
-        public void Design()
-        {
-        }
+        /// <summary>O stand-in não tem designer: o modelo fica como está e nada é alterado.</summary>
+        public bool Design() => false;
 
         public void Dispose()
         {

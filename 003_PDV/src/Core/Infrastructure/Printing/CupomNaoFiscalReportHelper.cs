@@ -607,10 +607,10 @@ public static class CupomNaoFiscalReportHelper
         {
             // Same order of choice as printing: DAV first, then the standard template.
             report.Load(caminhoFrx);
-            report.Design();
-            // Saved after the Designer closes, so the file on disk is overwritten with whatever
-            // state the report is in.
-            report.Save(caminhoFrx);
+            // Saved after the Designer closes only when the Designer reports the report as
+            // modified, so closing without changes leaves the file on disk as it was.
+            if (report.Design())
+                report.Save(caminhoFrx);
         }
     }
 }
