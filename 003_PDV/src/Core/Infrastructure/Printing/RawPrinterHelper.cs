@@ -78,11 +78,12 @@ namespace PDV.Core.Infrastructure.Printing
                     pDataType = "RAW"
                 };
 
-                // On these early returns the handle is closed here and closed again in the finally
-                // block, because hPrinter stays non-zero.
+                // On these early returns the handle is closed here and hPrinter is cleared, so the
+                // finally block skips it.
                 if (!StartDocPrinter(hPrinter, 1, di))
                 {
                     ClosePrinter(hPrinter);
+                    hPrinter = IntPtr.Zero;
                     return false;
                 }
 
@@ -90,6 +91,7 @@ namespace PDV.Core.Infrastructure.Printing
                 {
                     EndDocPrinter(hPrinter);
                     ClosePrinter(hPrinter);
+                    hPrinter = IntPtr.Zero;
                     return false;
                 }
 
