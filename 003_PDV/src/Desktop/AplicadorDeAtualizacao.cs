@@ -155,7 +155,7 @@ internal static class AplicadorDeAtualizacao
                 {
                     preservados++;
                 }
-                else
+                else if (!string.Equals(relativo, "versao.txt", StringComparison.OrdinalIgnoreCase))
                 {
                     var destinoArquivo = Path.Combine(destino, relativo);
                     Directory.CreateDirectory(Path.GetDirectoryName(destinoArquivo)!);
