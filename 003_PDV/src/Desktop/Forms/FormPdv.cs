@@ -321,19 +321,7 @@ namespace PDV.Desktop
                     MostrarMensagem("Aviso: Nenhum emitente encontrado no banco de dados.", TipoMensagem.Aviso);
 
                     // Tentar novamente em 2 segundos (pode ser que a tabela ainda não tenha sido populada)
-                    Task.Delay(2000).ContinueWith(_ =>
-                    {
-                        // Skips the retry when the form has no window handle, because Invoke would
-                        // throw.
-                        if (this.IsHandleCreated)
-                        {
-                            this.Invoke(new Action(() =>
-                            {
-                                Console.WriteLine("[FormPdv] Tentando carregar emitente novamente...");
-                                CarregarEmitente();
-                            }));
-                        }
-                    });
+                    AgendarNovaTentativaEmitente();
                 }
             }
             catch (Exception ex)
@@ -344,6 +332,30 @@ namespace PDV.Desktop
                 lblTopEmpresa.Text = "Erro ao carregar";
             }
         } // fecha CarregarEmitente
+
+        private void AgendarNovaTentativaEmitente()
+        {
+            Task.Delay(2000).ContinueWith(_ =>
+            {
+                // Skips the retry when the form has no window handle, because Invoke would
+                // throw.
+                if (!this.IsHandleCreated)
+                    return;
+
+                // Checks off the UI thread; the screen reloads only once an issuer exists.
+                if (_dbHelper.GetEmitente() == null)
+                {
+                    AgendarNovaTentativaEmitente();
+                    return;
+                }
+
+                this.Invoke(new Action(() =>
+                {
+                    Console.WriteLine("[FormPdv] Tentando carregar emitente novamente...");
+                    CarregarEmitente();
+                }));
+            });
+        }
 
         private void ConfigurarBalança()
         {
