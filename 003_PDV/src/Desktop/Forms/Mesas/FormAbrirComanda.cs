@@ -47,7 +47,7 @@ public class FormAbrirComanda : FormLayoutPadrao
 
         // Próximo número após o maior já aberto
         int primeiro = 1;
-        // Suggests one more than the highest open number. Leading zeros are trimmed first, so
+        // Suggests one more than the highest open number, capped at 9999. Leading zeros are trimmed first, so
         // "007" counts as 7 and the suggestion becomes 8. Numbers that do not parse count as 0,
         // and null numbers are ignored.
         if (_abertas.Any())
@@ -56,7 +56,7 @@ public class FormAbrirComanda : FormLayoutPadrao
                 .Where(c => c.Comanda_Numero != null)
                 .Select(c => int.TryParse(c.Comanda_Numero!.TrimStart('0'), out var n) ? n : 0)
                 .ToList();
-            primeiro = numeros.Any() ? numeros.Max() + 1 : 1;
+            primeiro = numeros.Any() ? Math.Min(numeros.Max(), 9998) + 1 : 1;
         }
 
         int y = 20;
