@@ -344,7 +344,14 @@ namespace PDV.Desktop.Forms.Mesas
 
         private void SelecionarCategoria(int index)
         {
+            var cardsAntigos = _flpProdutos.Controls.Cast<Control>().ToList();
             _flpProdutos.Controls.Clear();
+            foreach (var cardAntigo in cardsAntigos)
+            {
+                var fontes = cardAntigo.Controls.Cast<Control>().Select(f => f.Font).ToList();
+                cardAntigo.Dispose();
+                foreach (var fonte in fontes) fonte.Dispose();
+            }
             _flpProdutos.AutoScrollPosition = new Point(0, 0);
             _selecionado = null;
             // Clearing the selection, price, quantity and note on every category switch stops a
