@@ -402,7 +402,7 @@ namespace PDV.Desktop.Forms.Mesas
             var t = s.Trim();
             // The invariant culture is tried first, so "1.234" reads as 1.234 and not 1234; Br is
             // used only when that fails.
-            if (decimal.TryParse(t, NumberStyles.Any, CultureInfo.InvariantCulture, out valor))
+            if (decimal.TryParse(t, NumberStyles.Float, CultureInfo.InvariantCulture, out valor))
                 return true;
             return decimal.TryParse(t, NumberStyles.Any, Br, out valor);
         }
@@ -514,10 +514,11 @@ namespace PDV.Desktop.Forms.Mesas
 
         private void AtualizarLabelTaxa()
         {
-            // With the fee off, the spinner shows 0. Setting it fires NudTaxa_ValueChanged, which
-            // saves the configuration again.
-            nudTaxa.Value = _taxaAtiva ? _taxaPercentual : 0;
+            // The spinner always shows the configured percentage, even with the fee off. The
+            // checkbox is set first, because setting the spinner fires NudTaxa_ValueChanged, which
+            // reads the checkbox and saves the configuration again.
             chkTaxaAtiva.Checked = _taxaAtiva;
+            nudTaxa.Value = _taxaPercentual;
         }
 
         private void NudTaxa_ValueChanged(object? sender, EventArgs e)
@@ -593,9 +594,9 @@ namespace PDV.Desktop.Forms.Mesas
                 // ValorUnitario is parsed with the invariant culture only, unlike
                 // TryParsePrecoProduto, so a comma-decimal string such as "12,50" throws and is
                 // reported by the catch below. The value is the line total (unit price times qty),
-                // for example 12.50 × 3 = 37.50, and the same figure is sent as ValorUnitario in
+                // for example 12.50 × 3 = 37.50, and the same figure is sent as SubTotal in
                 // the queued payload.
-                decimal valorUnit = decimal.Parse(produto.ValorUnitario ?? "0", CultureInfo.InvariantCulture) * qtd;
+                decimal valorUnit = decimal.Parse(produto.ValorUnitario ?? "0", NumberStyles.Float, CultureInfo.InvariantCulture) * qtd;
 
                 // The item is saved locally under a temporary id, and the same id goes into the
                 // ADD_ITEM queue entry so the later sync can match the queued change to this item.
@@ -627,7 +628,7 @@ namespace PDV.Desktop.Forms.Mesas
                     ItemTempId = novoItemId,
                     ProdutoId = produto.Id,
                     Quantidade = qtd,
-                    ValorUnitario = valorUnit,
+                    SubTotal = valorUnit,
                     Observacao = obs
                 });
                 // The item is queued for sync every time, even when the back office is reachable;
