@@ -150,8 +150,8 @@ namespace PDV.Desktop.Forms.Mesas
             pnlComandasSemMesa.BackColor = Color.FromArgb(228, 228, 228);
             pnlComandasSemMesa.Controls.Add(flpAvulsas);
             pnlComandasSemMesa.Controls.Add(lblTituloSemMesa);
-            splitMain.Panel1.Controls.Add(pnlComandasSemMesa);
             splitMain.Panel1.Controls.Add(pnlMesaScrollHost);
+            splitMain.Panel1.Controls.Add(pnlComandasSemMesa);
             splitMain.Panel1.Controls.Add(pnlDashHeader);
             lblComandaInfo.Name = "lblComandaInfo";
             lblComandaInfo.Dock = DockStyle.Top;
