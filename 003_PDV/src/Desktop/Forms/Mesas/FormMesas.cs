@@ -387,8 +387,19 @@ public partial class FormMesas : FormLayoutPadrao
 
     private void CarregarGrid()
     {
+        var antigos = flpMesas.Controls.Cast<Control>()
+            .Concat(flpAvulsas.Controls.Cast<Control>())
+            .ToList();
         flpMesas.Controls.Clear();
         flpAvulsas.Controls.Clear();
+        // Disposal is posted so a card raising the current click is not disposed mid-event.
+        if (antigos.Count > 0)
+        {
+            if (IsHandleCreated)
+                BeginInvoke(new Action(() => DescartarControles(antigos)));
+            else
+                DescartarControles(antigos);
+        }
         // Ordering is alphabetical and ignores case, not numeric, so "Mesa 10" sorts before "Mesa
         // 2".
         foreach (var mesa in _mesas.OrderBy(m => m.Nome, StringComparer.OrdinalIgnoreCase))
@@ -426,6 +437,16 @@ public partial class FormMesas : FormLayoutPadrao
 
         AtualizarPainelComanda();
         AjustarLayoutFluxoMesas();
+    }
+
+    private void DescartarControles(List<Control> controles)
+    {
+        foreach (var c in controles)
+        {
+            var fonte = TagBotaoNovaAvulsa.Equals(c.Tag) ? c.Font : null;
+            c.Dispose();
+            fonte?.Dispose();
+        }
     }
 
     private async void MesaCartao_OnClick(object? sender, EventArgs e)
