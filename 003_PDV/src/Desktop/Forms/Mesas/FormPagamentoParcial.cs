@@ -252,10 +252,9 @@ namespace PDV.Desktop.Forms.Mesas
             if (_tabs.SelectedTab == _tabDiv)
             {
                 int nP = (int)_numPessoas.Value;
-                // Decimal division keeps the full precision. For example, 100 / 3 = 33.3333…,
-                // which displays as "R$ 33,33" while the full value is used for the remaining
-                // balance.
-                valor = _comanda.Restante / nP;
+                // The share is rounded to cents. For example, 100 / 3 = 33.3333… becomes 33,33,
+                // and that rounded value is used for the remaining balance.
+                valor = Math.Round(_comanda.Restante / nP, 2);
                 _lblValorPessoa.Text = "R$ " + valor.ToString("N2", Br);
                 decimal tp = _comanda.TotalPago;
                 decimal r  = _comanda.Restante;
@@ -296,10 +295,9 @@ namespace PDV.Desktop.Forms.Mesas
             if (_tabs.SelectedTab == _tabDiv)
             {
                 int nP   = (int)_numPessoas.Value;
-                // The amount is recomputed from the comanda rather than taken from the label, so
-                // ValorPago keeps the unrounded quotient. With three people splitting R$ 100, each
-                // payment is 33.333…, not 33,33.
-                ValorPago     = _comanda.Restante / nP;
+                // The amount is recomputed from the comanda rather than taken from the label, and
+                // rounded to cents. With three people splitting R$ 100, a payment is 33,33.
+                ValorPago     = Math.Round(_comanda.Restante / nP, 2);
                 Modalidade    = "divisao";
                 // In split mode no items are attributed to the payment, so the list is empty.
                 ItensCobertos = new List<int>();
