@@ -266,8 +266,8 @@ namespace PDV.Desktop
             // because which view holds it depends on the bitness of the process and of the OS.
             string[] chavesRegistro =
             {
-                @"SOFTWARE\dotnet\Setup\InstalledVersions\x86\sharedframework\Microsoft.WindowsDesktop.App",
-                @"SOFTWARE\WOW6432Node\dotnet\Setup\InstalledVersions\x86\sharedframework\Microsoft.WindowsDesktop.App"
+                @"SOFTWARE\dotnet\Setup\InstalledVersions\x86\sharedfx\Microsoft.WindowsDesktop.App",
+                @"SOFTWARE\WOW6432Node\dotnet\Setup\InstalledVersions\x86\sharedfx\Microsoft.WindowsDesktop.App"
             };
 
             Version maiorVersao = null;
@@ -280,9 +280,9 @@ namespace PDV.Desktop
                     continue;
                 }
 
-                foreach (var nomeVersao in registro.GetSubKeyNames())
+                foreach (var nomeVersao in registro.GetValueNames())
                 {
-                    // Subkey names that are not versions are skipped. Only major 9 counts, and the
+                    // Value names that are not versions are skipped. Only major 9 counts, and the
                     // highest one wins. For example, 9.0.3 and 9.0.11 give 9.0.11.
                     if (Version.TryParse(nomeVersao, out var versao) &&
                         versao.Major == 9)
