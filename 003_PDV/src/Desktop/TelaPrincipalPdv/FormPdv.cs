@@ -599,7 +599,8 @@ namespace PDV.Desktop
                 using var ms  = new System.IO.MemoryStream(bytes);
                 // Throws on bytes that are not a valid image. That exception is caught below and
                 // hides the box.
-                var       img = System.Drawing.Image.FromStream(ms);
+                using var src = System.Drawing.Image.FromStream(ms);
+                var       img = new System.Drawing.Bitmap(src);
 
                 // If the form was closed during the download, the result is dropped.
                 if (pictureBox2.IsDisposed || !pictureBox2.IsHandleCreated) return;
