@@ -124,13 +124,20 @@ namespace PDV.Desktop.Wpf
                 Interval = TimeSpan.FromSeconds(10)
             };
             // Every 10 s the counters and alerts are refreshed and waiter closings are processed.
-            // DispatcherTimer ticks on the UI thread, and the handler is async void, so an
-            // exception from ProcessarAsync escapes to the dispatcher.
+            // DispatcherTimer ticks on the UI thread, and the handler is async void, so exceptions
+            // are caught and logged here. ProcessarAsync guards itself against overlapping ticks.
             _refreshTimer.Tick += async (s, e) =>
             {
-                _viewModel.Recarregar();
-                AtualizarAvisosPlena();
-                await GarcomFinalizacaoProcessor.ProcessarAsync(_dbHelper, _vendaService, _caixaService);
+                try
+                {
+                    _viewModel.Recarregar();
+                    AtualizarAvisosPlena();
+                    await GarcomFinalizacaoProcessor.ProcessarAsync(_dbHelper, _vendaService, _caixaService);
+                }
+                catch (Exception ex)
+                {
+                    Logger.Warning("Atualização periódica falhou — " + ex.Message, nameof(DashboardWindow));
+                }
             };
             _refreshTimer.Start();
             // Reloads whenever the window regains focus, for example after a modal child closes,
