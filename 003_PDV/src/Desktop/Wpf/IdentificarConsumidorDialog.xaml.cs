@@ -75,7 +75,7 @@ public partial class IdentificarConsumidorDialog : Window
         return _todosClientes
             .Where(c => (c.RazaoSocial?.Contains(termo, StringComparison.OrdinalIgnoreCase) ?? false)
                      || (c.NomeFantasia?.Contains(termo, StringComparison.OrdinalIgnoreCase) ?? false)
-                     || (c.CpfCnpj?.Contains(digitos, StringComparison.OrdinalIgnoreCase) ?? false))
+                     || (digitos.Length > 0 && (c.CpfCnpj?.Contains(digitos, StringComparison.OrdinalIgnoreCase) ?? false)))
             .ToList();
     }
 
@@ -99,6 +99,7 @@ public partial class IdentificarConsumidorDialog : Window
 
     private void SelecionarCliente(Cliente cliente)
     {
+        var anterior = ClienteFormatacao.SomenteDigitos(_clienteSelecionado?.CpfCnpj);
         _clienteSelecionado = cliente;
         PainelDadosCliente.Visibility = Visibility.Visible;
         PainelListaClientes.Visibility = Visibility.Collapsed;
@@ -116,6 +117,13 @@ public partial class IdentificarConsumidorDialog : Window
             // being applied.
             _suprimirBusca = true;
             TxtCpfCnpj.Text = FormatarCpfCnpj(documento);
+            _suprimirBusca = false;
+        }
+        else if (anterior.Length >= 11 && ClienteFormatacao.SomenteDigitos(TxtCpfCnpj.Text) == anterior)
+        {
+            // The box holds the previous customer's document, not one the operator typed.
+            _suprimirBusca = true;
+            TxtCpfCnpj.Text = "";
             _suprimirBusca = false;
         }
 
