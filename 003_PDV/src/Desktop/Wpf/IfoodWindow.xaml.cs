@@ -36,6 +36,7 @@ public partial class IfoodWindow : Window
         // AtualizarEstadoIntegracaoAsync catches its own exceptions, so nothing escapes to the
         // dispatcher.
         _pollingTimer.Tick += async (_, __) => await AtualizarEstadoIntegracaoAsync();
+        Closed += (_, __) => _pollingTimer.Stop();
 
         Loaded += async (_, __) =>
         {
@@ -94,7 +95,7 @@ public partial class IfoodWindow : Window
             TxtClientSecret.Text = string.IsNullOrWhiteSpace(clientSecret) ? "Não informado" : "********";
             TxtUserCode.Text = string.IsNullOrWhiteSpace(userCode) ? "Não gerado" : userCode;
             TxtAuthorizationCode.Text = string.IsNullOrWhiteSpace(authorizationCode) ? "Não informado" : authorizationCode;
-            TxtAccessToken.Text = string.IsNullOrWhiteSpace(accessToken) ? "Não informado" : accessToken;
+            TxtAccessToken.Text = string.IsNullOrWhiteSpace(accessToken) ? "Não informado" : ResumirToken(accessToken);
             TxtRefreshToken.Text = string.IsNullOrWhiteSpace(refreshToken) ? "Não informado" : ResumirToken(refreshToken);
             TxtWebhookUrl.Text = string.IsNullOrWhiteSpace(webhookUrl) ? "Não informado" : webhookUrl;
             TxtWebhookSecret.Text = string.IsNullOrWhiteSpace(webhookSecret) ? "Não informado" : "********";
@@ -221,7 +222,7 @@ public partial class IfoodWindow : Window
                 TxtTokenStatus.Text = string.Equals(statusLoja.Status, "Token válido", StringComparison.OrdinalIgnoreCase)
                     ? "Token válido"
                     : statusLoja.EstaAberta ? "Loja aberta" : "Loja fechada";
-                TxtAccessToken.Text = token.AccessToken;
+                TxtAccessToken.Text = ResumirToken(token.AccessToken);
                 BtnValidarToken.IsEnabled = !string.IsNullOrWhiteSpace(token.AccessToken);
                 TxtRefreshToken.Text = string.IsNullOrWhiteSpace(token.RefreshToken) ? "Não informado" : ResumirToken(token.RefreshToken);
                 TxtExpiraEm.Text = token.ExpiresAtUtc.ToLocalTime().ToString("dd/MM/yyyy HH:mm");
