@@ -3,6 +3,8 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
@@ -158,9 +160,13 @@ public static class ImagemCache
         string nome;
         try
         {
-            // Names the file after the last path segment, so two URLs with the same file name
-            // share one cached image.
+            // Names the file after a hash of the full URL plus the last path segment, so two URLs
+            // with the same file name get separate cached images.
             nome = Path.GetFileName(new Uri(url).AbsolutePath);
+            if (nome.Length > 0)
+            {
+                nome = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(url)), 0, 8) + "_" + nome;
+            }
         }
         catch
         {
