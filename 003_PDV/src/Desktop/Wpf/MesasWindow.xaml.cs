@@ -58,6 +58,7 @@ namespace PDV.Desktop.Wpf
             _refreshTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
             _refreshTimer.Tick += (s, e) => _vm.AtualizarCards();
             _refreshTimer.Start();
+            Closed += (s, e) => _refreshTimer.Stop();
 
             // Quando a janela volta ao foco, atualiza de imediato.
             Activated += (s, e) => _vm.AtualizarCards();
