@@ -455,6 +455,11 @@ namespace PDV.Desktop.Wpf
             }
             else
             {
+                if (Pagamentos.Any(p => p.Pagamento.TipoPagamento == "90"))
+                {
+                    Mensagem?.Invoke("Pagamento", "\"Sem pagamento\" não pode ser combinado com outras formas.", true);
+                    return;
+                }
                 // A blank, zero or negative value means "cover what is left of the note".
                 if (valor <= 0) valor = Restante;
                 if (valor <= 0)
@@ -498,6 +503,11 @@ namespace PDV.Desktop.Wpf
             if (!int.TryParse(_intervaloParcelas?.Trim(), out int intervalo) || intervalo < 0 || intervalo > 365)
             {
                 Mensagem?.Invoke("Parcelas", "Informe o intervalo em dias (0 a 365).", true);
+                return;
+            }
+            if (Pagamentos.Any(p => p.Pagamento.TipoPagamento == "90"))
+            {
+                Mensagem?.Invoke("Parcelas", "\"Sem pagamento\" não pode ser combinado com outras formas.", true);
                 return;
             }
             // Instalments only split what is still open. Payments already in the list are kept, so
