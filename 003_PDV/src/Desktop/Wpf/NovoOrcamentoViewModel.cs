@@ -474,6 +474,8 @@ public class NovoOrcamentoViewModel : ObservableObject
                     // ObterIdsPendentesAsync when sincronizado is 0.
                     return;
                 }
+
+                await MarcarOrcamentoSincronizadoAsync(db, orcamentoId, orcamento.LocalId.Value, orcamento.Codigo);
             }
             else
             {
