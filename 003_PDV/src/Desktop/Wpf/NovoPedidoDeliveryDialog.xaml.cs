@@ -311,7 +311,7 @@ namespace PDV.Desktop.Wpf
                 return;
 
             _clienteAvulso = false;
-            _clienteIdSelecionado = linha.Id <= 0 ? null : linha.Id;
+            _clienteIdSelecionado = linha.Id == 0 ? null : linha.Id;
 
             var resumo = string.IsNullOrWhiteSpace(linha.ResumoEndereco)
                 ? "Sem endereço cadastrado"
@@ -338,6 +338,8 @@ namespace PDV.Desktop.Wpf
             if (_api != null && linha.Id > 0 && await _api.VerificarConexaoAsync())
             {
                 var remoto = await _api.GetClienteByIdAsync(linha.Id);
+                if (!ReferenceEquals(LstClientes.SelectedItem, linha))
+                    return;
                 if (remoto != null)
                 {
                     // The API record overrides the local id, snapshot and panel, so later saves
@@ -354,6 +356,8 @@ namespace PDV.Desktop.Wpf
                         resumo2.Telefone,
                         string.IsNullOrWhiteSpace(resumo2.ResumoEndereco) ? "Sem endereço cadastrado" : resumo2.ResumoEndereco);
                     var enderecos = await _api.BuscarEnderecosClienteDeliveryAsync(remoto.Id);
+                    if (!ReferenceEquals(LstClientes.SelectedItem, linha))
+                        return;
                     foreach (var end in enderecos)
                         AdicionarEnderecoApi(end);
                 }
@@ -852,10 +856,9 @@ namespace PDV.Desktop.Wpf
                 return false;
             }
 
-            // Tries pt-BR first ("5,50" is 5.5) then invariant after turning commas into dots, so
-            // "5.50" also gives 5.5; in pt-BR "1.000" parses as 1000 before the fallback is
-            // reached.
-            if (!decimal.TryParse(texto, NumberStyles.Number, Br, out var valor)
+            // Tries pt-BR only when the text has a comma ("5,50" is 5.5, "1.000,50" is 1000.5),
+            // otherwise invariant after turning commas into dots, so "5.50" also gives 5.5.
+            if (!(texto.Contains(',') && decimal.TryParse(texto, NumberStyles.Number, Br, out var valor))
                 && !decimal.TryParse(texto.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out valor))
                 return Recusar("Informe um valor de desconto válido (ex.: 5,00 ou 10).");
 
