@@ -14,7 +14,19 @@ public static class PasswordBoxAssistant
             "BoundPassword",
             typeof(string),
             typeof(PasswordBoxAssistant),
-            new FrameworkPropertyMetadata(default(string), FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnBoundPasswordChanged));
+            new FrameworkPropertyMetadata(default(string), FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnBoundPasswordChanged, CoerceBoundPassword));
+
+    // Runs whenever the bound value is evaluated, even when it equals the default, so the handler is
+    // attached as soon as a binding is applied.
+    private static object CoerceBoundPassword(DependencyObject d, object baseValue)
+    {
+        if (d is PasswordBox box)
+        {
+            box.PasswordChanged -= HandlePasswordChanged;
+            box.PasswordChanged += HandlePasswordChanged;
+        }
+        return baseValue;
+    }
 
     // Flag privada. Evita disparar atualização do VM enquanto o próprio PasswordBox está mudando (loop).
     private static readonly DependencyProperty UpdatingPassword =
