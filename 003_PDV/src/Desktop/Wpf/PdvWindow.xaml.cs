@@ -1808,11 +1808,15 @@ namespace PDV.Desktop.Wpf
         {
             var tecla = TeclaAtalho.De(e);
 
-            // Escape always closes the active window, even while a sale is in progress, and shows
-            // no confirmation.
+            // Escape closes the active window; while a sale is in progress it asks for
+            // confirmation first.
             if (tecla == Key.Escape)
             {
-                if (IsActive) Close();
+                if (IsActive && (_vm.Itens.Count == 0 || DialogHelper.Confirmar(this, "Venda em andamento",
+                        $"Há uma venda em andamento com {_vm.Itens.Count} item(ns).\n\n" +
+                        "Deseja sair do PDV mesmo assim?",
+                        "Sair do PDV", "Voltar", destrutivo: true)))
+                    Close();
                 e.Handled = true;
                 return;
             }
