@@ -889,7 +889,9 @@ public partial class PedidoDeliveryDetalheDialog : System.Windows.Window
         if (string.IsNullOrWhiteSpace(s))
             return null;
         s = s.Replace("R$", "", StringComparison.OrdinalIgnoreCase).Trim();
-        if (decimal.TryParse(s, NumberStyles.Any, Br, out var valor) && valor > 0)
+        decimal valor;
+        if ((s.Contains(',') || !s.Contains('.'))
+            && decimal.TryParse(s, NumberStyles.Any, Br, out valor) && valor > 0)
             return valor;
         if (decimal.TryParse(s.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out valor) && valor > 0)
             return valor;
