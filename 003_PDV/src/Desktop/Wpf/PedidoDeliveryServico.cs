@@ -164,9 +164,9 @@ namespace PDV.Desktop.Wpf
                 var pedidoIdSync = ResolverPedidoIdApi(pedido);
                 // The local order is marked finished only after FinalizarVendaAsync succeeds. A
                 // failed sale leaves the order open so it can be retried.
-                _db.AtualizarEstadoPedidoDeliveryLocal(pedido.Id, "finalizado", tipoPagamentoKey);
+                _db.AtualizarEstadoPedidoDeliveryLocal(pedidoIdSync, "finalizado", tipoPagamentoKey);
                 _db.AtualizarPagamentoPedidoDeliveryLocal(
-                    pedido.Id,
+                    pedidoIdSync,
                     tipoPagamentoKey,
                     valorPagoDinheiro,
                     motoboyId ?? pedido.MotoboyId);
