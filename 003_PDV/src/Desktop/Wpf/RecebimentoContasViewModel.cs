@@ -398,8 +398,12 @@ public class RecebimentoContasViewModel : ObservableObject
         {
             // A new ApiClient is created for each query. Its UltimoStatusFaturas is read from this
             // same instance after the call.
+            var cliente = ClienteSelecionado;
             var api = new ApiClient();
-            var response = await api.GetFaturasClienteAsync(ClienteSelecionado.Id);
+            var response = await api.GetFaturasClienteAsync(cliente.Id);
+
+            // The selection may have changed while waiting; the answer then belongs to another client.
+            if (!ReferenceEquals(ClienteSelecionado, cliente)) return;
 
             if (response == null)
             {
@@ -416,7 +420,7 @@ public class RecebimentoContasViewModel : ObservableObject
             _faturasAtuais = response.Contas?.Select(c => new FaturaCliente
             {
                 Id = c.Id,
-                ClienteId = response.Cliente?.Id ?? ClienteSelecionado.Id,
+                ClienteId = response.Cliente?.Id ?? cliente.Id,
                 Descricao = c.Descricao,
                 Referencia = c.Referencia,
                 DataVencimento = c.DataVencimento,
@@ -430,7 +434,7 @@ public class RecebimentoContasViewModel : ObservableObject
 
             // The rows are saved locally before the grid is filled. If saving throws, the catch
             // clears the grid, so the screen never shows bills that were not stored.
-            _db.SalvarFaturasCliente(ClienteSelecionado.Id, _faturasAtuais);
+            _db.SalvarFaturasCliente(cliente.Id, _faturasAtuais);
 
             Faturas.Clear();
             // Vencidas primeiro, depois A vencer — cada grupo por mais antigo.
