@@ -47,8 +47,8 @@ namespace PDV.Desktop.Wpf
             }
             catch
             {
-                // Any failure while loading the configuration also falls back to the default hash.
-                return SenhaTecnica.GerarHash(SENHA_PADRAO_FABRICA);
+                // Any failure while loading the configuration yields an empty hash, which no typed password matches.
+                return string.Empty;
             }
         }
 
