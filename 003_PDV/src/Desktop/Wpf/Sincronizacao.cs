@@ -83,7 +83,8 @@ public static class Sincronizacao
             db.LimparParaSincronizacaoDoZero();
 
             status?.Invoke("Baixando produtos, clientes e cadastros...");
-            await SincronizarProdutosAsync(api, db, status);
+            if (!await SincronizarProdutosAsync(api, db, status))
+                return (false, "Produtos ou clientes não foram baixados da retaguarda. A base local está incompleta; sincronize do zero de novo.");
 
             status?.Invoke("Atualizando emitente e numeração NFC-e/NF-e...");
             var emitenteResult = await SincronizarEmitenteDaRetaguardaAsync(api, db, status);
@@ -109,8 +110,7 @@ public static class Sincronizacao
         catch (Exception ex)
         {
             Logger.Error("Erro na sincronização do zero", ex, "Sincronizacao");
-            // Only a failure here returns false. Most sync steps catch their own errors, so they
-            // do not reach this handler.
+            // Most sync steps catch their own errors, so they do not reach this handler.
             return (false, ex.Message);
         }
     }
@@ -214,14 +214,15 @@ public static class Sincronizacao
         }
     }
 
-    private static async Task SincronizarProdutosAsync(ApiClient api, DatabaseHelper db, Action<string>? status)
+    /// <summary>False when products or customers were not downloaded.</summary>
+    private static async Task<bool> SincronizarProdutosAsync(ApiClient api, DatabaseHelper db, Action<string>? status)
     {
         try
         {
             if (!await api.VerificarConexaoAsync())
             {
                 status?.Invoke("⚠ Sem conexão — produtos não atualizados");
-                return;
+                return false;
             }
 
             status?.Invoke("Sincronizando produtos...");
@@ -311,11 +312,13 @@ public static class Sincronizacao
                     status?.Invoke($"✓ {listas.Count} lista(s) de preço atualizadas");
                 }
             }
+            return produtos != null && clientes != null;
         }
         catch (Exception ex)
         {
             Logger.Error("Erro na sincronização de produtos", ex, "Sincronizacao");
             status?.Invoke("Erro ao atualizar produtos: " + ex.Message);
+            return false;
         }
     }
 
