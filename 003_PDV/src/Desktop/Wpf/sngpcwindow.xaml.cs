@@ -160,7 +160,7 @@ namespace PDV.Desktop.Wpf
                 .ToArray();
             // This is computed after the reclassification above, so it holds only sends that have
             // a hash and a waiting status.
-            var enviosParaConsultar = _envios.Where(EhEnvioAguardandoConsulta).ToArray();
+            var enviosParaConsultar = _envios.Where(EhEnvioAguardandoConsulta).Reverse().ToArray();
             AtualizarStatusUltimoEnvioVisual();
             GridEnvios.Items.Refresh();
 
