@@ -227,6 +227,7 @@ namespace PDV
             try
             {
                 this.Cursor = Cursors.WaitCursor;
+                btnConfirmar.Enabled = false;
                 // The result is returned as a tuple. A failure reported in error leaves the dialog
                 // open, so the sale can be retried.
                 var apiClient = new ApiClient();
@@ -262,6 +263,7 @@ namespace PDV
             finally
             {
                 this.Cursor = Cursors.Default;
+                btnConfirmar.Enabled = true;
             }
         }
 
