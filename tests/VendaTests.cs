@@ -1,6 +1,7 @@
 using PDV.Core.Application.Services;
 using PDV.Core.Domain.Entities;
 using PDV.Core.Infrastructure.External.Fiscal;
+using PDV.Integrations.Tef;
 using Xunit;
 
 namespace PDV.Tests;
@@ -57,6 +58,20 @@ public class VendaTests
         Assert.Equal(2, pagamentos.Count);
         Assert.All(pagamentos, p => Assert.Equal("05", p.TipoPagamentoId));
         Assert.Equal(new DateTime?[] { venc1, venc1.AddDays(30) }, pagamentos.Select(p => p.Vencimento?.Date));
+    }
+
+    [Fact]
+    public async Task TefDoCartaoFicaLigadoAoPagamentoDoCartaoMesmoComDinheiroDepois()
+    {
+        using var banco = new BancoTemporario();
+        var tef = new TefRetornoResult { Sucesso = true, NsuLocal = "123", DadosAdicionais = "{\"PaymentUniqueid\":123,\"PaymentStatus\":1}" };
+        var (ok, numero, _) = await Servico(banco).FinalizarVendaAsync(Itens(), "Cartão de Crédito", null!, emitirNfce: false,
+            resultadoTef: tef, pagamentosMultiplos: new List<PagamentoItem> { new("Cartão de Crédito", 10m), new("Dinheiro", 14m) });
+
+        Assert.True(ok);
+        Assert.Equal("03", banco.Escalar(
+            "SELECT p.tipo_pagamento_id FROM tef_transacao t JOIN cupom_pagamento p ON p.id = t.cupom_pagamento_id WHERE t.cupom_id = $id",
+            ("$id", IdDoCupom(banco, numero))));
     }
 
     [Fact]
