@@ -27,6 +27,19 @@ public class LoginPlanoTests
     }
 
     [Fact]
+    public void SenhaRecusadaPelaNuvemNaoEntraPeloCacheOffline()
+    {
+        using var banco = new BancoTemporario();
+        using var nuvem = new Nuvem();
+        var auth = new AuthService(nuvem.Config, new HttpClient(), banco.Db);
+
+        // A senha mudou na retaguarda; a antiga ficou no cache de um login anterior.
+        var online = auth.Login("caixa@exemplo.com.br", "1234");
+        banco.Db.SalvarUsuarioAuth(online!, "senha-antiga");
+        Assert.Null(auth.Login("caixa@exemplo.com.br", "senha-antiga"));
+    }
+
+    [Fact]
     public async Task PlanoRecusadoPelaNuvemContinuaRecusadoOffline()
     {
         using var nuvem = new Nuvem();
