@@ -65,4 +65,21 @@ public class DeliveryTests
         Assert.Equal(pedidoApi, db.ResolverPedidoDeliveryIdLocal(pedido));
         Assert.Equal((int)item["id"]!, Assert.Single(db.ListarItensPedidoDeliveryLocal(pedidoApi)).Id);
     }
+
+    [Fact]
+    public void DescontoFixoMaiorQueOPedidoSeMantemAoAcrescentarItem()
+    {
+        using var banco = new BancoTemporario();
+        var db = banco.Db;
+        var pedido = db.ProximoTempPedidoDeliveryId();
+        db.InserirPedidoDeliveryLocal(new PedidoDeliveryAberturaDados { ClienteNome = "Carla", Retirada = true }, pedido, db.ProximoNumeroLocalPedidoDelivery());
+        db.AdicionarItemPedidoDeliveryLocal(pedido, db.ProximoTempItemDeliveryId(), 1, null, "Pizza", 1m, 20m, 20m, "", null);
+
+        // Desconto de R$ 25 num pedido de R$ 20: o total fica zero; com mais R$ 20 de item, R$ 15.
+        Assert.Equal(0m, db.AtualizarDescontoPedidoDeliveryLocal(pedido, 25m, 0m).total);
+        db.AdicionarItemPedidoDeliveryLocal(pedido, db.ProximoTempItemDeliveryId(), 2, null, "Pizza", 1m, 20m, 20m, "", null);
+
+        var resumo = db.BuscarPedidoDeliveryResumoLocal(pedido)!;
+        Assert.Equal((25m, 15m), (resumo.Desconto, resumo.ValorTotal));
+    }
 }
