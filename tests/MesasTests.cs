@@ -142,4 +142,20 @@ public class MesasTests
         Assert.Empty((JsonArray)nuvem.Servidor.Colecao("comandas")[0]!["itens"]!);
         Assert.Empty(db.BuscarComandaPorId(local.Id)!.Itens);
     }
+
+    [Fact]
+    public void DuasMesasSemNumeroDeComandaListamCadaUmaComSeusItens()
+    {
+        using var banco = new BancoTemporario();
+        var db = banco.Db;
+        // Mesas vindas da retaguarda sem número de comanda, com itens lançados alternadamente.
+        ComandaItem Item(int id, int comanda) => new() { Id = id, ComandaId = comanda, ProdutoId = 1, ProdutoNome = "Chopp", Quantidade = 1, ValorUnitario = 10m, SubTotal = 10m };
+        db.SalvarComanda(new Comanda { Id = 101, MesaId = 1, MesaNome = "Mesa 1", Status = 1, EmAtendimento = 1, Itens = { Item(1, 101), Item(3, 101) } });
+        db.SalvarComanda(new Comanda { Id = 102, MesaId = 2, MesaNome = "Mesa 2", Status = 1, EmAtendimento = 1, Itens = { Item(2, 102) } });
+
+        var abertas = db.BuscarComandasAbertas();
+        Assert.Equal(2, abertas.Count);
+        Assert.Equal(2, abertas.Single(c => c.Id == 101).Itens.Count);
+        Assert.Single(abertas.Single(c => c.Id == 102).Itens);
+    }
 }
