@@ -1,5 +1,6 @@
 using System.Globalization;
 using PDV.Core.Application.Services;
+using PDV.Core.Domain.Entities;
 using Xunit;
 
 namespace PDV.Tests;
@@ -57,5 +58,13 @@ public class CaixaTests
         var caixaService = new CaixaService(banco.Db, Configuracao.Api());
         Assert.False(caixaService.FecharCaixa(1, Usuario, 10m, 10m, 0m, 0m));
         Assert.False(caixaService.VerificarCaixaAberto(Usuario));
+    }
+
+    [Fact]
+    public void FechamentoLeAberturaGravadaComVirgula()
+    {
+        using var banco = new BancoTemporario();
+        banco.Db.SalvarCaixa(new Caixa { UsuarioId = Usuario, ValorAbertura = "150,50", Status = 1 });
+        Assert.Equal(150.50m, banco.Db.BuscarDadosFechamento(Usuario, 0m).ValorAbertura);
     }
 }
