@@ -95,4 +95,18 @@ public class SincronizacaoTests
         Assert.Equal(0, db.ContarRespostasEnquetePendentes());
         Assert.Single(nuvem.Servidor.Colecao("respostas_enquete"));
     }
+
+    [Fact]
+    public async Task SincronizarDoZeroFalhaQuandoOsProdutosNaoSaoBaixados()
+    {
+        using var banco = new BancoTemporario();
+        using var nuvem = new Nuvem();
+        // A retaguarda responde, mas recusa o token: a base é limpa e nada é baixado.
+        using var appsettings = new AppSettingsDeTeste(Newtonsoft.Json.JsonConvert.SerializeObject(
+            new { API = new { Ambiente = "Personalizado", BaseUrl = nuvem.Url, Token = "token-revogado" } }));
+
+        var (sucesso, _) = await Sincronizacao.SincronizarDoZeroAsync(new ApiClient(), banco.Db);
+
+        Assert.False(sucesso);
+    }
 }
