@@ -55,10 +55,10 @@ namespace PDV.Core.Infrastructure.Data
                     // The price resolver works on strings, so the decimal is formatted with the
                     // invariant culture. A price of 12.5 becomes "12.5" whatever the terminal's
                     // locale is.
-                    var baseSometeven = v.Valor.ToString(CultureInfo.InvariantCulture);
+                    var valorPadrao = v.Valor.ToString(CultureInfo.InvariantCulture);
                     // The price is looked up by the parent product id, not the variation id, so
                     // every variation of a product is resolved against the same product entry.
-                    var resolvido = ResolverValorUnitarioVenda(listaPrecoAtivaId, produtoId, baseSometeven);
+                    var resolvido = ResolverValorUnitarioVenda(listaPrecoAtivaId, produtoId, valorPadrao);
                     // If the resolved text does not parse as a decimal, the variation keeps its
                     // stored price.
                     if (decimal.TryParse(resolvido, NumberStyles.Any, CultureInfo.InvariantCulture, out var vr))
@@ -141,8 +141,8 @@ namespace PDV.Core.Infrastructure.Data
                 if (listaPrecoAtivaId != null)
                 {
                     // A null price is passed to the resolver as an empty string.
-                    var baseSometeven = p.ValorUnitario ?? "";
-                    var resolvido = ResolverValorUnitarioVenda(listaPrecoAtivaId, p.Id, baseSometeven);
+                    var valorPadrao = p.ValorUnitario ?? "";
+                    var resolvido = ResolverValorUnitarioVenda(listaPrecoAtivaId, p.Id, valorPadrao);
                     // Unlike the variation listing, the resolved value is assigned as returned,
                     // without any parse check.
                     p.ValorUnitario = resolvido;
