@@ -274,8 +274,7 @@ namespace PDV.Core.Infrastructure.Data
             command.Parameters.AddWithValue("$dh_cont", (object?)historico.DhCont?.ToString("yyyy-MM-dd HH:mm:ss") ?? DBNull.Value);
             command.Parameters.AddWithValue("$x_just", (object?)historico.XJust ?? DBNull.Value);
 
-            var id = Convert.ToInt32(command.ExecuteScalar());
-            return id;
+            return Convert.ToInt32(command.ExecuteScalar());
         }
 
         /// <summary>

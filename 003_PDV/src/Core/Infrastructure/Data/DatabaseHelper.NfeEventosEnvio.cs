@@ -89,8 +89,7 @@ namespace PDV.Core.Infrastructure.Data
             // control's series; otherwise the current series stays, so the series cannot change
             // once any invoice has a number. Example: control series 1, issuer series 3, no notes
             // gives series 3.
-            var serielLegada = semNotas && emitente.NumeroSerieNfe is > 0 ? emitente.NumeroSerieNfe.Value : atual.NumeroSerie;
-            var serie = serielLegada;
+            var serie = semNotas && emitente.NumeroSerieNfe is > 0 ? emitente.NumeroSerieNfe.Value : atual.NumeroSerie;
             // When the issuer has no series, GetValueOrDefault returns the chosen series itself,
             // so the comparison is true and the issuer's last numbers are still merged.
             var mesmaSerie = serie == emitente.NumeroSerieNfe.GetValueOrDefault(serie);
