@@ -278,23 +278,23 @@ namespace PDV.Desktop.Forms.Mesas
                 int actRow = picker + 38 + 6;
                 // In compact mode the action row is as tall as the taller of the input and the
                 // buttons, so both are centered vertically in it.
-                int quenH = Math.Max(qtyH, bh);
-                int btnYq = actRow + (quenH - bh) / 2;
-                int inputYq = actRow + (quenH - qtyH) / 2;
+                int actRowH = Math.Max(qtyH, bh);
+                int btnY = actRow + (actRowH - bh) / 2;
+                int inputY = actRow + (actRowH - qtyH) / 2;
 
                 int xr = cw - r;
-                xr -= wBtnDel; btnRemoverItem.SetBounds(xr, btnYq, wBtnDel, bh);
-                xr -= 6; xr -= wBtnRem; btnAdicionarItem.SetBounds(xr, btnYq, wBtnRem, bh);
+                xr -= wBtnDel; btnRemoverItem.SetBounds(xr, btnY, wBtnDel, bh);
+                xr -= 6; xr -= wBtnRem; btnAdicionarItem.SetBounds(xr, btnY, wBtnRem, bh);
                 xr -= 6;
 
                 int qtyLeft = l;
                 int qtyW = 48;
                 int obsX = qtyLeft + qtyW + 6;
                 int obsW = Math.Max(52, xr - obsX);
-                txtQuantidade.SetBounds(qtyLeft, inputYq, qtyW, qtyH);
-                txtObservacao.SetBounds(obsX, inputYq, obsW, qtyH);
+                txtQuantidade.SetBounds(qtyLeft, inputY, qtyW, qtyH);
+                txtObservacao.SetBounds(obsX, inputY, obsW, qtyH);
 
-                pnlH = actRow + quenH + bottom;
+                pnlH = actRow + actRowH + bottom;
             }
 
             // The height is changed only when it differs, because setting it raises another layout
@@ -314,18 +314,18 @@ namespace PDV.Desktop.Forms.Mesas
         {
             if (pnlBuscaCampo is null || !pnlBuscaCampo.IsHandleCreated) return;
             int hu = pnlBuscaCampo.ClientSize.Height;
-            int wtot = pnlBuscaCampo.ClientSize.Width;
+            int totalW = pnlBuscaCampo.ClientSize.Width;
             // The icon takes a sixth of the width, from 24 to 40 px; when fewer than 20 px would
             // be left for the text box, layout is skipped.
-            int iw = Math.Clamp(wtot / 6, 24, 40);
-            if (wtot < iw + 20) return;
+            int iw = Math.Clamp(totalW / 6, 24, 40);
+            if (totalW < iw + 20) return;
 
             lblBuscaIcon.SetBounds(0, 0, iw, hu);
             // "Mg" measures the full ascender and descender height, which is used to center the
             // text box vertically.
             int fh = TextRenderer.MeasureText("Mg", txtBuscaProduto.Font).Height;
             int ty = Math.Max(4, (hu - fh) / 2);
-            txtBuscaProduto.SetBounds(iw + 2, ty, wtot - iw - 10, Math.Max(fh, hu - ty * 2));
+            txtBuscaProduto.SetBounds(iw + 2, ty, totalW - iw - 10, Math.Max(fh, hu - ty * 2));
         }
 
         private void PnlBuscaCampo_Paint(object? sender, PaintEventArgs e)
