@@ -62,15 +62,15 @@ namespace PDV.Desktop.Forms.Vendas
                 Location = new Point(10, 12)
             });
 
-            var tabla = new TableLayoutPanel
+            var layoutPrincipal = new TableLayoutPanel
             {
                 Dock = DockStyle.Fill,
                 ColumnCount = 1,
                 RowCount = 2,
                 BackColor = Color.White
             };
-            tabla.RowStyles.Add(new RowStyle(SizeType.Percent, 62));
-            tabla.RowStyles.Add(new RowStyle(SizeType.Percent, 38));
+            layoutPrincipal.RowStyles.Add(new RowStyle(SizeType.Percent, 62));
+            layoutPrincipal.RowStyles.Add(new RowStyle(SizeType.Percent, 38));
 
             _dgvItens = new DataGridView
             {
@@ -110,8 +110,8 @@ namespace PDV.Desktop.Forms.Vendas
             };
             gbPag.Controls.Add(_dgvPagamentos);
 
-            tabla.Controls.Add(gbItens, 0, 0);
-            tabla.Controls.Add(gbPag, 0, 1);
+            layoutPrincipal.Controls.Add(gbItens, 0, 0);
+            layoutPrincipal.Controls.Add(gbPag, 0, 1);
 
             var panelRodape = new Panel
             {
@@ -156,7 +156,7 @@ namespace PDV.Desktop.Forms.Vendas
             panelRodape.Controls.Add(_btnSalvar);
             panelRodape.Controls.Add(btnFechar);
 
-            Controls.Add(tabla);
+            Controls.Add(layoutPrincipal);
             Controls.Add(panelRodape);
             Controls.Add(panelTopo);
         }
