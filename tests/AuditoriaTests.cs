@@ -12,7 +12,7 @@ public class AuditoriaTests
         Sessao.UsuarioID = 3;
         Sessao.UsuarioNome = "Ana";
         Sessao.BaseURL = $"http://127.0.0.1:{Configuracao.PortaLivre()}";
-        Sessao.Tokem = "token/de+teste=";
+        Sessao.Token = "token/de+teste=";
 
         // Como a tela de venda registra o cancelamento: motivo, autorização e os itens em dados.
         AuditoriaService.Registrar("cancelar_venda", "Venda cancelada antes da finalização (2 itens)",

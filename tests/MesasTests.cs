@@ -20,7 +20,7 @@ public class MesasTests
         retaguarda.Iniciar(porta);
         Sessao.BaseURL = $"http://127.0.0.1:{porta}";
         Sessao.WebEmpId = 1;
-        Sessao.Tokem = "token-de-teste";
+        Sessao.Token = "token-de-teste";
         var db = banco.Db;
 
         // Cartão 7 aberto na tela Mesas (offline primeiro) e enviado pela fila à retaguarda.
@@ -28,7 +28,7 @@ public class MesasTests
         aberta.Itens.Add(new ComandaItem { Id = db.ProximoTempItemId(), ComandaId = aberta.Id, ProdutoId = 1, ProdutoNome = "X-Burguer", Quantidade = 2, ValorUnitario = 20m, SubTotal = 40m });
         aberta.Total = 40m;
         db.SalvarComanda(aberta);
-        var (enviou, erro) = await new MesaApiService(Sessao.BaseURL, Sessao.WebEmpId, Sessao.Tokem).ProcessarFilaMesasAsync(db, aberta.Id);
+        var (enviou, erro) = await new MesaApiService(Sessao.BaseURL, Sessao.WebEmpId, Sessao.Token).ProcessarFilaMesasAsync(db, aberta.Id);
         Assert.True(enviou, erro);
         Assert.Equal("7", Assert.Single(retaguarda.Colecao("comandas"))!["numero"]!.ToString());
 
@@ -116,7 +116,7 @@ public class MesasTests
         using var banco = new BancoTemporario();
         using var nuvem = new Nuvem();
         var db = banco.Db;
-        var api = new MesaApiService(Sessao.BaseURL, Sessao.WebEmpId, Sessao.Tokem);
+        var api = new MesaApiService(Sessao.BaseURL, Sessao.WebEmpId, Sessao.Token);
         // Cartão 9 aberto offline (id temporário) e um item no F2 da tela Mesas: os dois entram na
         // fila, que os leva à retaguarda e passa a comanda e o item locais aos ids dela.
         var aberta = db.AbrirComandaLocal(9, null, "Rui", null, 10m, true).Nova!;

@@ -26,7 +26,7 @@ public sealed class Nuvem : IDisposable
         Config = Configuracao.Api(Url, ("API:Token", Token));
         _appsettings = new AppSettingsDeTeste(JsonConvert.SerializeObject(new { API = new { Ambiente = "Personalizado", BaseUrl = Url, Token } }));
         Sessao.BaseURL = Url;
-        Sessao.Tokem = Token;
+        Sessao.Token = Token;
         Sessao.WebEmpId = 1;
         Sessao.UsuarioID = 1;
     }
@@ -35,7 +35,7 @@ public sealed class Nuvem : IDisposable
     {
         Servidor.Dispose();
         _appsettings.Dispose();
-        Sessao.BaseURL = Sessao.Tokem = "";
+        Sessao.BaseURL = Sessao.Token = "";
         Sessao.WebEmpId = Sessao.UsuarioID = 0;
     }
 }

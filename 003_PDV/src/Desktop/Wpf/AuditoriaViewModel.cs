@@ -211,7 +211,7 @@ public class AuditoriaViewModel : ObservableObject
         // Stops a second upload while one is in progress.
         if (Enviando) return;
 
-        if (string.IsNullOrWhiteSpace(Sessao.BaseURL) || string.IsNullOrWhiteSpace(Sessao.Tokem))
+        if (string.IsNullOrWhiteSpace(Sessao.BaseURL) || string.IsNullOrWhiteSpace(Sessao.Token))
         {
             Mensagem?.Invoke("Auditoria", "PDV sem conexão configurada com a retaguarda.", true);
             return;

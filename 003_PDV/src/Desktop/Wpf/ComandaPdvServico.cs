@@ -108,7 +108,7 @@ namespace PDV.Desktop.Wpf
             try
             {
                 var mesaApi = new Core.Application.Services.MesaApiService(
-                    Sessao.BaseURL, Sessao.WebEmpId, Sessao.Tokem);
+                    Sessao.BaseURL, Sessao.WebEmpId, Sessao.Token);
                 // The tab's pending queue entries are sent first, so its orders reach the back
                 // office before it is closed.
                 await mesaApi.ProcessarFilaMesasAsync(db, apenasPedidoId: comandaId);

@@ -327,7 +327,7 @@ public class LoginViewModel : ValidatableObject
             Sessao.UsuarioID = usuario.Id;
             Sessao.UsuarioNome = usuario.Name;
             // Stores the real token, not the display form that may be showing in the field.
-            Sessao.Tokem = SensitiveTokenHelper.ParaSalvar(Token, _tokenArmazenado);
+            Sessao.Token = SensitiveTokenHelper.ParaSalvar(Token, _tokenArmazenado);
 
             // Appsettings is written only when the URL or token field was shown. That case is also
             // marked as a first access.
@@ -416,7 +416,7 @@ public class LoginViewModel : ValidatableObject
             var linhas = new List<string>
             {
                 "[INTEGRAÇÃO]",
-                $"Tokem={Sessao.Tokem}",
+                $"Tokem={Sessao.Token}",
                 $"URL={Url}",
                 $"IdUser={Sessao.UsuarioID}",
                 $"EmpID={Sessao.WebEmpId}",

@@ -74,7 +74,7 @@ public class MesasViewModel : ObservableObject
         FiscalManager fiscalManager)
     {
         _db = db;
-        _api = new MesaApiService(Sessao.BaseURL, Sessao.WebEmpId, Sessao.Tokem);
+        _api = new MesaApiService(Sessao.BaseURL, Sessao.WebEmpId, Sessao.Token);
         _vendaService = vendaService;
         _caixaService = caixaService;
         _cupomNaoFiscalService = cupomNaoFiscalService;

@@ -126,7 +126,7 @@ public static class Sincronizacao
             if (!await api.VerificarConexaoAsync())
                 return;
 
-            var mesaApi = new MesaApiService(Sessao.BaseURL, empId, Sessao.Tokem);
+            var mesaApi = new MesaApiService(Sessao.BaseURL, empId, Sessao.Token);
             status?.Invoke("Enviando fila de mesas/comandas...");
             var (ok, msg) = await mesaApi.ProcessarFilaMesasAsync(db);
             if (ok)
@@ -158,7 +158,7 @@ public static class Sincronizacao
                 return;
             }
 
-            var mesaApi = new MesaApiService(Sessao.BaseURL, empId, Sessao.Tokem);
+            var mesaApi = new MesaApiService(Sessao.BaseURL, empId, Sessao.Token);
             status?.Invoke("Sincronizando layout de mesas...");
             var mesas = await mesaApi.BuscarMesasAsync();
             if (mesaApi.ConfigTaxaServidor is { } taxa)

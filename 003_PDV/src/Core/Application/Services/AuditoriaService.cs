@@ -139,7 +139,7 @@ namespace PDV.Core.Application.Services
         /// <summary>Envia todos os eventos pendentes em lotes. Retorna quantos foram confirmados.</summary>
         public static async Task<int> EnviarPendentesAsync()
         {
-            if (string.IsNullOrWhiteSpace(Sessao.BaseURL) || string.IsNullOrWhiteSpace(Sessao.Tokem))
+            if (string.IsNullOrWhiteSpace(Sessao.BaseURL) || string.IsNullOrWhiteSpace(Sessao.Token))
             {
                 return 0;
             }
@@ -228,7 +228,7 @@ namespace PDV.Core.Application.Services
             try
             {
                 using var request = new HttpRequestMessage(HttpMethod.Post, url);
-                request.Headers.TryAddWithoutValidation("Authorization", Sessao.Tokem);
+                request.Headers.TryAddWithoutValidation("Authorization", Sessao.Token);
                 request.Headers.Add("Accept", "application/json");
                 request.Content = new StringContent(JsonConvert.SerializeObject(payload), Encoding.UTF8, "application/json");
 

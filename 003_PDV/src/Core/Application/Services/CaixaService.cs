@@ -54,7 +54,7 @@ namespace PDV.Core.Application.Services
                 var url = $"{baseUrl}/api/v1/caixa/open?usuario_id={usuarioId}";
 
                 var request = new HttpRequestMessage(HttpMethod.Get, url);
-                request.Headers.TryAddWithoutValidation("Authorization", Sessao.Tokem);
+                request.Headers.TryAddWithoutValidation("Authorization", Sessao.Token);
 
                 // The call blocks on .Result, so this method runs synchronously and any network
                 // exception lands in the catch below, which returns null.
@@ -203,7 +203,7 @@ namespace PDV.Core.Application.Services
                 var content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
 
                 var request = new HttpRequestMessage(HttpMethod.Post, url);
-                request.Headers.TryAddWithoutValidation("Authorization", Sessao.Tokem);
+                request.Headers.TryAddWithoutValidation("Authorization", Sessao.Token);
                 request.Content = content;
 
                 var response = _httpClient.SendAsync(request).Result;
@@ -373,7 +373,7 @@ namespace PDV.Core.Application.Services
                 var content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
 
                 var request = new HttpRequestMessage(HttpMethod.Post, url);
-                request.Headers.TryAddWithoutValidation("Authorization", Sessao.Tokem);
+                request.Headers.TryAddWithoutValidation("Authorization", Sessao.Token);
                 request.Content = content;
 
                 var response = _httpClient.SendAsync(request).Result;
@@ -476,7 +476,7 @@ namespace PDV.Core.Application.Services
                 var content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
 
                 var request = new HttpRequestMessage(HttpMethod.Post, url);
-                request.Headers.TryAddWithoutValidation("Authorization", Sessao.Tokem);
+                request.Headers.TryAddWithoutValidation("Authorization", Sessao.Token);
                 request.Headers.Add("Accept", "application/json");
                 request.Content = content;
 
@@ -573,7 +573,7 @@ namespace PDV.Core.Application.Services
 
                 // This request has no Accept header, unlike the withdrawal request.
                 var request = new HttpRequestMessage(HttpMethod.Post, url);
-                request.Headers.TryAddWithoutValidation("Authorization", Sessao.Tokem);
+                request.Headers.TryAddWithoutValidation("Authorization", Sessao.Token);
                 request.Content = content;
 
                 var response = _httpClient.SendAsync(request).Result;

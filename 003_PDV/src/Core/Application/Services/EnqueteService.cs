@@ -81,7 +81,7 @@ namespace PDV.Core.Application.Services
         /// Nothing is sent or downloaded while the URL or the token is blank.
         /// </summary>
         private static bool Configurado =>
-            !string.IsNullOrWhiteSpace(Sessao.BaseURL) && !string.IsNullOrWhiteSpace(Sessao.Tokem);
+            !string.IsNullOrWhiteSpace(Sessao.BaseURL) && !string.IsNullOrWhiteSpace(Sessao.Token);
 
         private static async Task EnviarPendentesInternoAsync(DatabaseHelper db)
         {
@@ -175,7 +175,7 @@ namespace PDV.Core.Application.Services
         private static void AdicionarCabecalhos(HttpRequestMessage request)
         {
             // The token is sent as the raw Authorization value, with no scheme prefix added.
-            request.Headers.TryAddWithoutValidation("Authorization", Sessao.Tokem);
+            request.Headers.TryAddWithoutValidation("Authorization", Sessao.Token);
             request.Headers.Add("Accept", "application/json");
         }
     }

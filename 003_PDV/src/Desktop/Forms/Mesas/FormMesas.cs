@@ -134,7 +134,7 @@ public partial class FormMesas : FormLayoutPadrao
         WindowState = FormWindowState.Maximized;
         MinimumSize = new Size(960, 600);
         _db         = db;
-        _api        = new MesaApiService(Sessao.BaseURL, Sessao.WebEmpId, Sessao.Tokem);
+        _api        = new MesaApiService(Sessao.BaseURL, Sessao.WebEmpId, Sessao.Token);
         _vendaService = vendaService;
         _caixaService = caixaService;
         _cupomNaoFiscalService = cupomNaoFiscalService;
