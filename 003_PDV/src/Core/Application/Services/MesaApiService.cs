@@ -413,34 +413,34 @@ namespace PDV.Core.Application.Services
                 decimal somaSubItens = 0m;
                 foreach (var itTok in ItensArrayFromDetalhe(jo))
                 {
-                    if (itTok is not JObject itx)
+                    if (itTok is not JObject itemJson)
                         continue;
-                    var subLinha = TokenDecimal(itx["sub_total"], 0m);
+                    var subLinha = TokenDecimal(itemJson["sub_total"], 0m);
                     somaSubItens += subLinha;
                     var ci = new ComandaItem
                     {
-                        Id = TokenInt(itx["item_id"], 0),
+                        Id = TokenInt(itemJson["item_id"], 0),
                         ComandaId = c.Id,
-                        ProdutoId = TokenInt(itx["produto_id"], 0),
-                        ProdutoNome = itx["produto_nome"]?.ToString() ?? "",
+                        ProdutoId = TokenInt(itemJson["produto_id"], 0),
+                        ProdutoNome = itemJson["produto_nome"]?.ToString() ?? "",
                         Unidade = "UN",
-                        Quantidade = TokenDecimal(itx["quantidade"], 0m),
-                        ValorUnitario = TokenDecimal(itx["valor_unitario"], 0m),
+                        Quantidade = TokenDecimal(itemJson["quantidade"], 0m),
+                        ValorUnitario = TokenDecimal(itemJson["valor_unitario"], 0m),
                         SubTotal = subLinha,
-                        Observacao = itx["observacao"]?.ToString(),
+                        Observacao = itemJson["observacao"]?.ToString(),
                         Estado = "novo"
                     };
-                    foreach (var ad in itx["adicionais"] as JArray ?? new JArray())
+                    foreach (var ad in itemJson["adicionais"] as JArray ?? new JArray())
                     {
                         if (ad is JObject adObj && adObj["id"] != null)
                             ci.AdicionaisEscolhidos.Add(TokenInt(adObj["id"], 0));
                     }
 
-                    ci.TamanhoId = TokenIntNullable(itx["tamanho_id"]);
-                    var pc = itx["ponto_carne"]?.ToString();
+                    ci.TamanhoId = TokenIntNullable(itemJson["tamanho_id"]);
+                    var pc = itemJson["ponto_carne"]?.ToString();
                     ci.PontoCarne = string.IsNullOrWhiteSpace(pc) ? null : pc.Trim();
-                    if (itx["sabores"] is JArray jsab)
-                        ci.SaboresEscolhidos = jsab.Select(t => TokenInt(t, 0)).Where(id => id > 0).ToList();
+                    if (itemJson["sabores"] is JArray saboresJson)
+                        ci.SaboresEscolhidos = saboresJson.Select(t => TokenInt(t, 0)).Where(id => id > 0).ToList();
 
                     c.Itens.Add(ci);
                 }
