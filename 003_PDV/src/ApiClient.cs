@@ -2266,8 +2266,7 @@ public class ApiClient
             var content = await response.Content.ReadAsStringAsync();
             if (response.IsSuccessStatusCode)
             {
-                var dto = JsonConvert.DeserializeObject<PizzaConfigApiDto>(content);
-                return dto;
+                return JsonConvert.DeserializeObject<PizzaConfigApiDto>(content);
             }
 
             LogApiConsumoErro(endpoint, "GET", (int)response.StatusCode,

@@ -120,8 +120,7 @@ namespace PDV.Core.Infrastructure.External.Integrations.Tef
                 // returns success.
                 if (!comprovanteRecebido)
                     CliSiTefInterop.FinalizaTransacaoSiTefInterativo(1, numeroCupom, dataFiscal, horaFiscal);
-                var resultado = ExtrairResultadoComprovante(comprovanteCompleto);
-                return resultado;
+                return ExtrairResultadoComprovante(comprovanteCompleto);
             }
             catch (DllNotFoundException)
             {
