@@ -174,7 +174,7 @@ internal static class AplicadorDeAtualizacao
                     }
                 }
 
-                progresso((string?)null!, (int)(95 * (ai + 1) / (double)arquivos.Length));
+                progresso(null!, (int)(95 * (ai + 1) / (double)arquivos.Length));
             }
 
             Logger.Info($"Arquivos atualizados em {destino} (copiados={copiados}, preservados={preservados}, em uso={emUso.Count})", Contexto);
