@@ -156,9 +156,8 @@ namespace PDV.Desktop.Forms.Vendas
                         bool s = _fiscalManager.TransmitirContingenciaParaSefaz(h, out xMotivo);
                         return (s, xMotivo);
                     });
-                    // A call that returns false counts as a failure. An exception thrown by the
-                    // call is not counted: it leaves the loop, skips the summary and the reload,
-                    // and reaches only the finally block.
+                    // A call that returns false counts as a failure. The call catches its own
+                    // errors and returns false for them, so the loop goes on with the next invoice.
                     if (sucesso) ok++; else falha++;
                 }
                 MessageBox.Show($"Concluído: {ok} transmitida(s), {falha} falha(s).", "Contingência", MessageBoxButtons.OK, MessageBoxIcon.Information);
