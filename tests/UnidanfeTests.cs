@@ -40,6 +40,25 @@ public class UnidanfeTests : IDisposable
     }
 
     [Fact]
+    public void GetEmailAccounts_LeTodasAsContasMesmoQuandoASaidaPassaDoBufferDoPipe()
+    {
+        // Sem pasta de configuração, o console lê contas_email.xml da própria pasta.
+        var contas = Path.Combine(Evvinor.Unidanfe.Utility.EmbeddedAssembly.CurrentDirectory, "contas_email.xml");
+        File.WriteAllText(contas, "<info>" + string.Concat(Enumerable.Range(1, 1000).Select(i =>
+            $"<contaEmail><apelido>Loja {i}</apelido><conta>loja{i}@exemplo.com.br</conta><autenticarSMTP>1</autenticarSMTP></contaEmail>")) + "</info>");
+        try
+        {
+            var leitura = Task.Run(UnidanfeServices.GetEmailAccounts);
+            Assert.True(leitura.Wait(TimeSpan.FromSeconds(60)), "o console ficou preso com a saída cheia");
+            Assert.Equal(1000, leitura.Result.Count);
+        }
+        finally
+        {
+            File.Delete(contas);
+        }
+    }
+
+    [Fact]
     public void Execute_ConsoleQueFalhaLevantaUnidanfeException()
     {
         var config = new UnidanfeConfiguration { Arquivo = Path.Combine(_pasta, "inexistente.xml"), PastaConfiguracao = _pasta };

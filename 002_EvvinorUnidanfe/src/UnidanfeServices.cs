@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Threading.Tasks;
 using Evvinor.Unidanfe.Configurations;
 using Evvinor.Unidanfe.Enumerations;
 using Evvinor.Unidanfe.Exceptions;
@@ -92,7 +93,8 @@ namespace Evvinor.Unidanfe
                 // Null properties are omitted, so the console sees only settings that were set.
                 File.WriteAllText(fi.FullName, JsonConvert.SerializeObject(scope.Current, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore }));
 
-                // Output is redirected so the Exited handler can read both streams.
+                // Output is redirected and both streams are drained while the console runs; the
+                // Exited handler takes what was read.
                 var psi = new ProcessStartInfo(Path.Combine(EmbeddedAssembly.CurrentDirectory, "Evvinor.Unidanfe.Console.exe"))
                 {
                     UseShellExecute = false,
@@ -104,6 +106,7 @@ namespace Evvinor.Unidanfe
                 };
 
                 string output = "";
+                Task<string> standardError = null, standardOutput = null;
 
                 using (var process = new Process())
                 {
@@ -112,8 +115,8 @@ namespace Evvinor.Unidanfe
                         var proc = sender as Process;
                         // sOutput reads standard error and sError standard output; error text gets
                         // the "ERROR: " prefix.
-                        var sOutput = (sender as Process).StandardError?.ReadToEnd();
-                        var sError = proc.StandardOutput?.ReadToEnd();
+                        var sOutput = standardError?.Result;
+                        var sError = standardOutput?.Result;
 
                         if (!string.IsNullOrWhiteSpace(sOutput))
                         {
@@ -127,8 +130,14 @@ namespace Evvinor.Unidanfe
                     process.ErrorDataReceived += (sender, e) => { };
 
                     process.StartInfo = psi;
-                    process.EnableRaisingEvents = true;
                     process.Start();
+
+                    // Read before the console exits, so a full pipe cannot block it. Events are
+                    // enabled only after both reads started; Exited is still raised if the console
+                    // has already ended.
+                    standardError = process.StandardError.ReadToEndAsync();
+                    standardOutput = process.StandardOutput.ReadToEndAsync();
+                    process.EnableRaisingEvents = true;
 
                     // With WaitProcess false the method returns right after start and the exit
                     // code is not checked.
@@ -188,8 +197,9 @@ namespace Evvinor.Unidanfe
             // The console answers this action with an info XML block inside the result tags.
             Execute(new UnidanfeConfiguration() { AcaoDLL = AcoesDLL.InfoContasEmail }, AcoesDLL.InfoContasEmail, out object result);
 
-            // The implicit conversion on Info deserializes the returned XML text.
-            Info info = (Info)result?.ToString() ?? "";
+            // The implicit conversion on Info deserializes the returned XML text; no result gives
+            // null.
+            Info info = result == null ? null : (Info)result.ToString();
 
             return info?.ContasEmail;
         }

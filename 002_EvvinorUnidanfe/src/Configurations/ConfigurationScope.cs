@@ -9,10 +9,14 @@ namespace Evvinor.Unidanfe.Configurations
     {
         public static UnidanfeConfiguration Instance { get; private set; }
 
-        public UnidanfeConfiguration Current => Instance;
+        private readonly UnidanfeConfiguration _current;
+
+        /// <summary>The configuration this scope was opened with, not the shared Instance.</summary>
+        public UnidanfeConfiguration Current => _current;
 
         public ConfigurationScope(UnidanfeConfiguration configuration)
         {
+            _current = configuration;
             Instance = configuration;
         }
 
