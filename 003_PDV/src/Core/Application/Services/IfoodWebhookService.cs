@@ -31,7 +31,8 @@ public sealed class IfoodWebhookService
             normalized = normalized["sha256=".Length..];
         }
 
-        // Ordinary string comparison, which stops at the first differing character.
-        return string.Equals(normalized, hash, StringComparison.OrdinalIgnoreCase);
+        // Fixed-time comparison of the lowercased texts, so the time taken does not reveal how
+        // many leading characters match.
+        return CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(normalized.ToLowerInvariant()), Encoding.UTF8.GetBytes(hash));
     }
 }
