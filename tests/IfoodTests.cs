@@ -25,8 +25,11 @@ public class IfoodTests
         }).Build();
 
         // O token vai para o appsettings.json, de onde as telas do iFood o releem.
-        var token = await new IfoodAuthService(config).ObterTokenAsync();
+        var auth = new IfoodAuthService(config);
+        var token = await auth.ObterTokenAsync();
         Assert.Equal(token.AccessToken, (string?)AppSettingsManager.Carregar()["Ifood"]?["AccessToken"]);
+        // O mesmo serviço reaproveita o token ainda válido, sem pedir outro.
+        Assert.Equal(token.AccessToken, (await auth.ObterTokenAsync()).AccessToken);
 
         // Como o painel de delivery faz o polling: status da loja e depois a importação, duas vezes.
         var operacional = new IfoodOperationalService(config);
@@ -39,5 +42,9 @@ public class IfoodTests
         Assert.Equal(4321, pedido.NumeroSequencial);
         Assert.Equal(41.5m, pedido.ValorTotal);
         Assert.Equal(36.5m, Assert.Single(banco.Db.ListarItensPedidoDeliveryLocal(pedido.Id)).SubTotal);
+
+        // Sem o iFood no ar, a consulta falha e a loja não aparece como aberta.
+        ifood.Dispose();
+        Assert.False((await new IfoodOperationalService(config).ConsultarStatusLojaAsync()).EstaAberta);
     }
 }

@@ -14,7 +14,7 @@ namespace PDV.Core.Application.Services
     /// <summary>
     /// Gets, renews and stores iFood OAuth tokens. Each new token and user code is written back to
     /// appsettings.json, while _settings keeps the values read at construction, apart from the
-    /// refresh token and the spent authorization code.
+    /// new access token with its expiry, the refresh token and the spent authorization code.
     /// </summary>
     public sealed class IfoodAuthService
     {
@@ -184,6 +184,8 @@ namespace PDV.Core.Application.Services
                         // Token saving swallows its own errors, so a failed write still returns
                         // the token but loses it on restart.
                         SalvarTokenNoAppSettings(token);
+                        _settings.AccessToken = token.AccessToken;
+                        _settings.AccessTokenExpiresAtUtc = token.ExpiresAtUtc;
                         _settings.AuthorizationCode = string.Empty;
                         if (!string.IsNullOrWhiteSpace(token.RefreshToken))
                             _settings.RefreshToken = token.RefreshToken;

@@ -87,11 +87,13 @@ namespace PDV.Core.Application.Services
             }
             catch (Exception ex)
             {
+                // A failed token fetch, a 401 or a network error leaves the store status unknown,
+                // so it is not reported as open.
                 return new IfoodMerchantStatusResult
                 {
-                    Status = "Token válido",
-                    EstaAberta = true,
-                    Mensagem = $"Token do iFood validado com sucesso. O diagnóstico do merchant falhou, mas a autenticação está correta: {ex.Message}"
+                    Status = "Falha na consulta",
+                    EstaAberta = false,
+                    Mensagem = $"Não foi possível consultar o status da loja no iFood: {ex.Message}"
                 };
             }
         }
