@@ -144,6 +144,22 @@ public class MesasTests
     }
 
     [Fact]
+    public async Task MesasCarregamComATaxaDeServicoAtivaEmTexto()
+    {
+        var porta = Configuracao.PortaLivre();
+        using var retaguarda = new ServidorRetaguarda(new JsonObject
+        {
+            ["mesas"] = new JsonArray(new JsonObject { ["id"] = 1, ["nome"] = "Mesa 1", ["status"] = 1 }),
+            ["taxa_servico"] = new JsonObject { ["percentual"] = 12, ["ativa"] = "1" }
+        });
+        retaguarda.Iniciar(porta);
+        var api = new MesaApiService($"http://127.0.0.1:{porta}", 1, "token-de-teste");
+
+        Assert.Equal("Mesa 1", Assert.Single((await api.BuscarMesasAsync())!).Nome);
+        Assert.Equal((12m, true), api.ConfigTaxaServidor);
+    }
+
+    [Fact]
     public void DuasMesasSemNumeroDeComandaListamCadaUmaComSeusItens()
     {
         using var banco = new BancoTemporario();

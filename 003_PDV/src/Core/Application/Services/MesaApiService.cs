@@ -234,10 +234,10 @@ namespace PDV.Core.Application.Services
             if (ok && jo?["taxa_servico"] is JObject taxaJo)
             {
                 var pct = TokenDecimal(taxaJo["percentual"], 0m);
-                // A missing or zero percentage defaults to 10%. A missing "ativa" flag counts as
-                // active. The cached config is left unchanged when the call fails.
+                // A missing or zero percentage defaults to 10%. A missing or null "ativa" flag
+                // counts as active. The cached config is left unchanged when the call fails.
                 var pctEfetivo = pct > 0 ? pct : 10m;
-                var ativa = taxaJo["ativa"] == null || taxaJo["ativa"].Value<bool>();
+                var ativa = TokenBool(taxaJo["ativa"], true);
                 ConfigTaxaServidor = (pctEfetivo, ativa);
             }
 
