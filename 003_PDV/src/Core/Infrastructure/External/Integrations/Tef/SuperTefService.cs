@@ -111,7 +111,8 @@ namespace PDV.Core.Infrastructure.External.Integrations.Tef
 
         /// <summary>
         /// Result codes: 0 approved, -1 not configured, -5 timeout, -6 cancelled, -100 any
-        /// exception while creating or polling.
+        /// exception while creating or polling, except a failed status query, which waits for the
+        /// next poll.
         /// </summary>
         public async Task<TefRetornoResult> IniciarTransacaoAsync(decimal valor, string formaPagamento, string documentoVinculado = "")
         {
@@ -178,7 +179,18 @@ namespace PDV.Core.Infrastructure.External.Integrations.Tef
                 {
                     await Task.Delay(INTERVALO_POLL_MS);
 
-                    var detalhe = await _client.DetalharPagamentoAsync(paymentUniqueid);
+                    SuperTefPagamento detalhe;
+                    try
+                    {
+                        detalhe = await _client.DetalharPagamentoAsync(paymentUniqueid);
+                    }
+                    catch (Exception ex)
+                    {
+                        // A failed status query does not end the wait, since the payment can still
+                        // be approved on the terminal; the next poll asks again.
+                        Logger.TefWarn("IniciarTransacaoAsync: consulta de status falhou - " + ex.Message);
+                        continue;
+                    }
                     pagamento = detalhe;
 
                     if (detalhe.EstaPago)
