@@ -515,6 +515,17 @@ public partial class FinalizarVendaDialog : Window
         // is removed.
         _pagamentos.RemoveRange(_qtdJaPagos, _pagamentos.Count - _qtdJaPagos);
         _trocos.RemoveRange(_qtdJaPagos, _trocos.Count - _qtdJaPagos);
+        LimparTefSemPagamento();
+    }
+
+    /// <summary>
+    /// Once no TEF payment is left among the new ones, TefResultado is cleared, so the sale does
+    /// not report a card payment it no longer has.
+    /// </summary>
+    private void LimparTefSemPagamento()
+    {
+        if (!_pagamentos.Skip(_qtdJaPagos).Any(p => FormaChamaTef(p.FormaPagamento)))
+            TefResultado = null;
     }
 
     private void RemoverPagamentoSelecionado()
@@ -531,6 +542,7 @@ public partial class FinalizarVendaDialog : Window
         {
             _pagamentos.RemoveAt(index);
             _trocos.RemoveAt(index);
+            LimparTefSemPagamento();
         }
         else
         {
