@@ -256,16 +256,17 @@ public partial class FormPdv : FormLayoutPadrao
                                             }
                                         }
                                     }
-                                    // Reached whenever no TEF response text was returned, even if
-                                    // sucessoTef is false, so the cart is cleared in both cases;
-                                    // only the price list reset below depends on success.
+                                    else
+                                    {
+                                        // On failure the cart is kept for another attempt.
+                                        System.Windows.Forms.MessageBox.Show("Erro ao finalizar venda.", "Erro", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                        return;
+                                    }
                                     _vendaAtual.Clear();
                                     _ultimoItemAdicionado = null;
                                     _totalVendaAtual = 0;
                                     dgvCupom.Rows.Clear();
                                     UpdateUI();
-                                    // The active price list is kept when TEF did not succeed, even
-                                    // though the cart was cleared.
                                     if (sucessoTef)
                                     {
                                         LimparListaPrecoAtiva();
