@@ -1615,11 +1615,17 @@ public class ApiClient
                 var responseContent = await response.Content.ReadAsStringAsync();
                 var tamanhoResposta = GetStringSizeBytes(responseContent);
                 
-                var databaseHelper = new DatabaseHelper(ApplicationConstants.GetCaminhoBanco());
-                // The mark runs before the success log. If it throws, the catch below logs a send
-                // failure and returns false even though the server accepted the sale, so the
-                // coupon stays pending and may be sent again.
-                databaseHelper.AtualizarStatusEnvioCupom(cupomId, "S");
+                // The server has accepted the sale, so a failed local mark is only logged and the
+                // send still counts as done; it is not posted again in this run.
+                try
+                {
+                    var databaseHelper = new DatabaseHelper(ApplicationConstants.GetCaminhoBanco());
+                    databaseHelper.AtualizarStatusEnvioCupom(cupomId, "S");
+                }
+                catch (Exception exMarca)
+                {
+                    Logger.Error($"Venda pendente aceita pelo servidor, mas o cupom {cupomId} não foi marcado como enviado", exMarca, "ApiClient");
+                }
                 
                 Logger.ApiEnvio(
                     endpoint,
