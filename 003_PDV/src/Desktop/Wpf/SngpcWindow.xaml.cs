@@ -83,6 +83,7 @@ namespace PDV.Desktop.Wpf
             // recalculates the end date twice nor saves a date.
             _carregandoPeriodoMovimentacao = false;
             foreach (var c in _db.BuscarCadastrosSngpc()) _cadastros.Add(c);
+            foreach (var m in _db.BuscarMovimentacoesSngpc()) _movimentos.Add(m);
             CbInvProduto.ItemsSource=_cadastros; CbInvProduto.IsEnabled=_cadastros.Count>0; TxtInventarioSemProdutos.Visibility=_cadastros.Count==0?Visibility.Visible:Visibility.Collapsed;
             var classeInventarioAtualizada = false;
             foreach (var i in _db.BuscarItensInventarioSngpc())
